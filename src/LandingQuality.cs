@@ -1,0 +1,9 @@
+namespace Melsavio;
+
+public enum LandingQuality
+{
+    Poor,
+    Fair,
+    Good,
+    Excellent
+}

@@ -1,0 +1,5 @@
+namespace Melsavio.Models;
+
+public sealed record LiveFlightTrailHistory(
+    IReadOnlyList<LiveFlightTrailPoint> Points,
+    long CapturedAtUnixMs);

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Melsavio.Views;
+
+public partial class UpdatePanelView : UserControl
+{
+    public UpdatePanelView()
+    {
+        InitializeComponent();
+    }
+}

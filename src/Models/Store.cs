@@ -1,0 +1,7 @@
+namespace Melsavio.Models;
+
+public enum StoreCategory
+{
+    Convenience,
+    Cosmetic
+}

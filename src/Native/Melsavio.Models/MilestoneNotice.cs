@@ -1,0 +1,7 @@
+namespace Melsavio.Models;
+
+public sealed record MilestoneNotice(
+    string Key,
+    MilestoneRevealData Data,
+    MilestoneDestination Destination,
+    string Target = "");

@@ -1,0 +1,6 @@
+namespace Melsavio.Models;
+
+public sealed record ConfirmedPurchase(
+    string UserId,
+    string Id,
+    IReadOnlyList<PurchaseLine> Lines);

@@ -1,0 +1,7 @@
+namespace Melsavio.Services;
+
+public static class BuildFlavor
+{
+    public const string DevelopmentLabel = "DEV BUILD";
+    public const bool IsDevelopment = false;
+}

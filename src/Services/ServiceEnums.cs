@@ -1,0 +1,79 @@
+namespace Melsavio.Services;
+
+public enum AircraftMatchTier
+{
+    Unknown,
+    None,
+    Family,
+    Exact
+}
+
+public enum AirlineOperationType
+{
+    Passenger,
+    Cargo,
+    Mixed
+}
+
+public enum CloudCareerFetchStatus
+{
+    Found,
+    NotFound,
+    Unavailable
+}
+
+public enum EventRosterPosition
+{
+    Front,
+    Back
+}
+
+public enum FlightRecoveryWindow
+{
+    Shortly,
+    Later,
+    MuchLater
+}
+
+public enum FlightStage
+{
+    FlightNotStarted,
+    PreFlight,
+    TaxiOut,
+    TakeOff,
+    InitialClimb,
+    Climb,
+    CruiseTransition,
+    InitialApproach,
+    Approach,
+    Landing,
+    TaxiIn,
+    PostFlight
+}
+
+internal enum PersistedFileState
+{
+    Missing,
+    Empty,
+    NonEmpty,
+    Inaccessible
+}
+
+public enum ReviewedCatalogMetadataScope
+{
+    AllWorkingMetadata,
+    ApprovedAirlinesOnly
+}
+
+internal enum SimBriefSyncStatus
+{
+    Ready,
+    ExistingPlan,
+    Skipped,
+    NoAccount,
+    Unavailable,
+    DifferentFlight,
+    MissingWaypoints,
+    AwaitingGeneration,
+    Stale
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Melsavio.Views;
+
+public partial class CareerLadderModalView : UserControl
+{
+    public CareerLadderModalView()
+    {
+        InitializeComponent();
+    }
+}
