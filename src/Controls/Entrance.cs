@@ -11,4 +11,5 @@ public enum EntranceKind
     Page,
     Overlay,
     Feature,
+    Card,
 }

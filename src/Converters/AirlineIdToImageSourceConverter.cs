@@ -111,7 +111,7 @@ public class AirlineIdToImageSourceConverter : IValueConverter
                 Math.Max(1, (int)Math.Round(subset.Height * skipScale)),
                 SKColorType.Rgba8888, SKAlphaType.Unpremul);
             using var resized = subset.Resize(
-                skipInfo, new SKSamplingOptions(SKFilterMode.Linear));
+                skipInfo, SKFilterQuality.Low);
             if (resized == null)
                 return bytes;
             using var resizedImage = SKImage.FromBitmap(resized);

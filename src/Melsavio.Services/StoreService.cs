@@ -51,7 +51,7 @@ public class StoreService : IStoreService
             || authority.CosmeticAuthorityVersion < 1
             || !(authority.OwnedCosmeticIds ?? new()).Contains(item.Id, StringComparer.Ordinal))
             throw new InvalidOperationException("Melsavio returned the wrong cosmetic purchase receipt.");
-        authority.Authority?.ApplyTo(user, expectedWalletBeforeBonus: 0);
+        authority.Authority?.ApplyTo(user, completingContractLegs: 0);
         user.OwnedCosmetics = (authority.OwnedCosmeticIds ?? new())
             .Where(CareerAuthorityService.IsSafeCosmeticId).Distinct(StringComparer.Ordinal).ToList();
 

@@ -32,7 +32,7 @@ public partial class FlightMapViewModel : ViewModelBase, IDisposable
         }
         if (flight.AuthorityRecoveryOnly)
         {
-            await ExecuteRecoveryOnlyCancelAsync(flight, CurrentUser.Id);
+            await ClearStaleActiveFlightAsync(CurrentUser.Id, flight);
             return;
         }
         var liveLease = _liveLease;
@@ -197,7 +197,7 @@ public partial class FlightMapViewModel : ViewModelBase, IDisposable
             var liveLease = _liveLease;
             if (requireCommittedOwnership)
             {
-                await QuiesceRetainedFlightServicesForReconciliationAsync(resetTracking: false);
+                await QuiesceRetainedFlightServicesForReconciliationAsync(stageControllerAlreadyResetForCurrentStartedFlight: false);
 
                 try
                 {

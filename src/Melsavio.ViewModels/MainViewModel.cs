@@ -140,7 +140,7 @@ namespace Melsavio.ViewModels
                 await RefreshAfterFlightCompletion(completion);
                 if (!IsFlightCompletionCurrent(completion)) return;
                 fci($"Refresh finished: CurrentXP={completion.User.CurrentXP}");
-                CollectFlightMilestonesAsync(completion.Session, completion.User, completion.MasteryBefore, settledFlight);
+                QueueSettlementMilestonesAsync(settledFlight, completion.Session, completion.User, completion.MasteryBefore);
                 try
                 {
                     int completedC = 0;

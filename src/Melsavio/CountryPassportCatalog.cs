@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json;
+using Melsavio.Data;
 
 /// <summary>Request-neutral, embedded, true country catalog for collection progress.</summary>
 public sealed class CountryPassportCatalog

@@ -249,7 +249,7 @@ public partial class FlightService : IFlightService
         }
     }
 
-    public async Task<(int xpEarned, decimal moneyEarned)> ConsumeFlightCompletionReceiptAsync(
+    public async Task<(int BonusXP, decimal BrandBonusMoney)> ConsumeFlightCompletionReceiptAsync(
         FlightCompletionReceipt receipt)
     {
         if (!receipt.IsValid

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
 using Melsavio.Services;
+using Melsavio.Data;
 
 namespace Melsavio.Models;
 

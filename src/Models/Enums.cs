@@ -41,7 +41,11 @@ public enum FlightStatus
     Active,
     InProgress,
     Completed,
-    Cancelled
+    Cancelled,
+    Ready,
+    Boarding,
+    OnTime,
+    Delayed
 }
 
 /// <summary>
@@ -65,7 +69,8 @@ public enum FlightFailureTier
     Clean,
     Degraded,
     Partial,
-    HullLoss
+    HullLoss,
+    Crash = HullLoss
 }
 
 public enum AirportType
@@ -73,7 +78,8 @@ public enum AirportType
     International,
     Domestic,
     Regional,
-    Private
+    Private,
+    Small
 }
 
 public enum MilestoneDestination

@@ -4,6 +4,7 @@ using System.ComponentModel.DataAnnotations;
 using System.IO;
 using System.Text.Json;
 using Melsavio.Services;
+using Melsavio.Data;
 
 namespace Melsavio.Models;
 

@@ -135,7 +135,7 @@ namespace Melsavio.Services
                 {
                     try
                     {
-                        await UploadTelemetrySnapshotAsync(key, finalSampleArrived: false).ConfigureAwait(false);
+                        await UploadTelemetrySnapshotAsync(key, notifyFreshStartGroundRejection: false).ConfigureAwait(false);
                     }
                     catch (MelsavioBackendException exception)
                         when (IsDefiniteTelemetryBatchRejection(exception.StatusCode))

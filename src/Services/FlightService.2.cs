@@ -42,7 +42,7 @@ public partial class FlightService : IFlightService
 					?? throw new InvalidOperationException("The custom flight was not confirmed by the server.");
 				if (!string.Equals(confirmed.FlightId, flight.Id, StringComparison.Ordinal))
 					throw new InvalidOperationException("The server confirmed a different custom flight.");
-				if (!await TrySynchronizeRosterCacheAsync(user, currentSchedule.FlyingKey, forceRefresh: true))
+				if (!await TrySynchronizeRosterCacheAsync(user, currentSchedule.FlyingKey, force: true))
 					throw new InvalidOperationException("Your custom flight was added. Retry to refresh your roster.");
 				var refreshed = await GetCurrentScheduleAsync(userId);
 				if (refreshed?.Id != currentSchedule.Id

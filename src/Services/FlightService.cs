@@ -67,7 +67,7 @@ public partial class FlightService : IFlightService
         if (!CareerAuthorityService.IsExpiredActiveFlight(active!)
             || !string.Equals(active!.FlightAttemptId, expired.FlightAttemptId, StringComparison.Ordinal))
         {
-            return await RecoverAuthoritativeActiveFlightAsync(userId, validateInBackground: true);
+            return await RecoverAuthoritativeActiveFlightAsync(userId, force: true, localFallback: null);
         }
 
         if (HasExactSealedCompletion(userId, expired))

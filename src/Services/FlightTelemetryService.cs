@@ -502,7 +502,7 @@ public async Task QuarantineExpiredFlightTelemetryAsync(
             uid,
             attemptId,
             generation,
-            failOnDeleteNotSave: false,
+            removeQuarantine: false,
             "The expired-flight telemetry journal could not be retired durably.");
         PruneExpiredTelemetryQuarantineUnderWorkGate(key);
     }
@@ -551,7 +551,7 @@ FlightStartRequiresDepartureGroundException RetireFreshStartGroundRejectedTeleme
         throw new IOException("The rejected fresh-flight telemetry tombstone could not be saved durably.", rejection);
     }
     RemoveTelemetryJournalUnderWorkGate(
-        userId, flightAttemptId, telemetryGeneration, failOnDeleteNotSave: false,
+        userId, flightAttemptId, telemetryGeneration, removeQuarantine: false,
         "The rejected fresh-flight telemetry journal could not be retired durably.");
     PruneTelemetryQuarantineUnderWorkGate(
         FlightStartRequiresDepartureGroundCode, key,

@@ -34,6 +34,6 @@ public sealed class FlyByWireA380SwitchProvider : CustomSimVarSwitchProvider<Fly
         || !Bit(f.LandingLight1) || !Bit(f.LandingLight2)
             ? null
             : new AuthenticSwitchState(
-                Landing: f.LandingLight1 > .5 || f.LandingLight2 > .5,
-                TransponderSet: f.TransponderState >= 3);
+                LandingLightsOn: f.LandingLight1 > .5 || f.LandingLight2 > .5,
+                TransponderOn: f.TransponderState >= 3);
 }

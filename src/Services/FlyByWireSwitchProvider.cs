@@ -55,8 +55,8 @@ public sealed class FlyByWireSwitchProvider : CustomSimVarSwitchProvider<FlyByWi
         || !Bit(f.AltReporting) || !Bit(f.SpoilersArmed) || !Bit(f.Seatbelts) || !Bit(f.Beacon) || !Bit(f.Nav) || !Bit(f.Gear)
             ? null
             : new AuthenticSwitchState(
-                Landing: f.LandingLeft < .5 || f.LandingRight < .5, SeatbeltsOn: f.Seatbelts > .5,
-                Beacon: f.Beacon > .5, Nav: f.Nav > .5, Strobe: f.Strobe < 1.5,
-                NoseLight: f.NoseLight < 1.5, TransponderSet: f.TransponderMode >= 1 && f.AltReporting > .5,
-                SpoilersArmedField: f.SpoilersArmed > .5, GearDown: f.Gear > .5);
+                LandingLightsOn: f.LandingLeft < .5 || f.LandingRight < .5, SeatbeltSignOn: f.Seatbelts > .5,
+                BeaconOn: f.Beacon > .5, NavLightOn: f.Nav > .5, StrobeLightOn: f.Strobe < 1.5,
+                TaxiLightOn: f.NoseLight < 1.5, TransponderOn: f.TransponderMode >= 1 && f.AltReporting > .5,
+                SpoilersArmed: f.SpoilersArmed > .5, GearDown: f.Gear > .5);
 }

@@ -3,11 +3,11 @@ using Microsoft.FlightSimulator.SimConnect;
 namespace Melsavio.Services;
 
 public readonly record struct AuthenticSwitchState(
-    bool? BeaconOn,
-    bool? SeatbeltSignOn,
-    bool? FwdDoorClosed,
-    bool? AftDoorClosed,
-    int? FmcCruiseAltFt,
+    bool? BeaconOn = null,
+    bool? SeatbeltSignOn = null,
+    bool? FwdDoorClosed = null,
+    bool? AftDoorClosed = null,
+    int? FmcCruiseAltFt = null,
     bool? TaxiLightOn = null,
     bool? NavLightOn = null,
     bool? StrobeLightOn = null,

@@ -20,5 +20,6 @@ public interface IAuthService
     Task SendPasswordResetEmailAsync(string email, CancellationToken ct = default);
     Task<AuthUser> TryRestoreSessionAsync();
     Task<AuthUser> EnsureFreshSessionAsync(CancellationToken ct = default);
+    Task<string?> GetAuthenticationTokenAsync(bool forceRefresh = false, CancellationToken ct = default);
     Task SignOutAsync();
 }

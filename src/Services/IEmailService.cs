@@ -20,4 +20,6 @@ public interface IEmailService
     Task SendJobOfferEmailAsync(string userId, JobOffer offer);
     void ClearEmails();
     void SetActiveUser(string userId);
+    Task ReconcileStoredPushTokenAsync(string? pushToken, string userId);
+    Task<bool> IsManagedEmailSubscriberAsync();
 }

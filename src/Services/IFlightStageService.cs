@@ -13,4 +13,7 @@ public interface IFlightStageService
     void Restart();
     void RestoreValidatedTakeoff();
     string NameFor(FlightStage stage);
+
+    // The stage service already receives every sample from the simulator directly.
+    void ApplyDirectTelemetry(FlightData data) { }
 }

@@ -18,7 +18,7 @@ public interface IUserService
     Task AddXPAsync(string userId, int xp);
     Task AddEarningsAsync(string userId, decimal amount);
     Task<string> SpendEarningsAsync(string userId, decimal amount, string reason, string? operationId = null);
-    Task<(int, decimal)> CreditFlightRewardOnceAsync(string userId, Flight flight, int xp, decimal money, double gradePercent, double activeSeconds);
+    Task<(int xpAwarded, decimal moneyAwarded)> CreditFlightRewardOnceAsync(string userId, Flight flight, int xp, decimal money, double gradePercent, double activeSeconds);
     Task<bool> CanChangeAirlineAsync(string userId);
     Task ChangeAirlineAsync(string userId, string newAirlineId);
 }

@@ -25,7 +25,8 @@ public enum CloudCareerFetchStatus
 public enum EventRosterPosition
 {
     Front,
-    Back
+    Back,
+    Next = Front
 }
 
 public enum FlightRecoveryWindow
@@ -63,17 +64,4 @@ public enum ReviewedCatalogMetadataScope
 {
     AllWorkingMetadata,
     ApprovedAirlinesOnly
-}
-
-internal enum SimBriefSyncStatus
-{
-    Ready,
-    ExistingPlan,
-    Skipped,
-    NoAccount,
-    Unavailable,
-    DifferentFlight,
-    MissingWaypoints,
-    AwaitingGeneration,
-    Stale
 }

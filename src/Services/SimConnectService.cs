@@ -268,12 +268,12 @@ namespace Melsavio.Services
                 SeatbeltSignOn: seatbeltSelector == 2,
                 FwdDoorClosed: forwardEntryLight == 0,
                 AftDoorClosed: aftEntryLight == 0,
-                EngineMasterOn: null,
+                FmcCruiseAltFt: null,
                 TaxiLightOn: taxiLight != 0,
                 StrobeLightOn: positionLight != 1,
                 NavLightOn: positionLight == 0,
-                LandingLightOn: wingLight1 != 0 || wingLight2 != 0,
-                SpeedbrakeArmed: speedbrakeArmedLight != 0,
+                LandingLightsOn: wingLight1 != 0 || wingLight2 != 0,
+                SpoilersArmed: speedbrakeArmedLight != 0,
                 GearDown: gearLever == 1,
                 TransponderOn: transponderOn);
         }

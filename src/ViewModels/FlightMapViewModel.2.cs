@@ -90,7 +90,7 @@ namespace Melsavio.ViewModels
                     SetSimBriefRoutePresentation(
                         activeFlight.SimBriefRouteJson,
                         activeFlight.SimBriefGeneratedUtc,
-                        updatePersistence: false);
+                        usingExistingPlan: false);
                     OnPropertyChanged(nameof(RouteDisplay));
 
                     // Initialize pilot grading if available
@@ -620,7 +620,7 @@ namespace Melsavio.ViewModels
                 FlightStatus = "🧪 Scorecard preview — no career flight or reward was recorded.";
 
                 ShowPerformanceModal(rankConfig, 0, 0, 0, null,
-                                     isTest: true, null, null);
+                                     rewardConfirmed: true, null, null);
             }
             catch (Exception ex)
             {

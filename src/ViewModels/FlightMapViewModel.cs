@@ -333,7 +333,7 @@ public partial class FlightMapViewModel : ViewModelBase, IDisposable
         if (_flightActionIsCancellation)
         {
             IsFlightActionConfirmationVisible = false;
-            await ExecuteCancelFlight();
+            await ExecuteCancelFlightAsync();
             return;
         }
 

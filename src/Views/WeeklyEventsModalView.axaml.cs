@@ -14,6 +14,11 @@ public partial class WeeklyEventsModalView : UserControl
     // back when the modal closes.
     private IInputElement? _returnFocus;
 
+    public WeeklyEventsModalView()
+    {
+        InitializeComponent();
+    }
+
     private void OnCardsSizeChanged(object? sender, SizeChangedEventArgs e)
     {
         ApplySize();

@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Microsoft.FlightSimulator.SimConnect;
+using Melsavio.Services;
 
 namespace AvaloniaSimConnect.SimConnect
 {

@@ -592,6 +592,20 @@ namespace Melsavio.Services {
             }
         }
 
+        public async Task<string?> GetAuthenticationTokenAsync(bool forceRefresh = false, CancellationToken ct = default)
+        {
+            if (!forceRefresh)
+            {
+                lock (_authStateLock)
+                {
+                    if (!string.IsNullOrWhiteSpace(_current?.IdToken))
+                        return _current.IdToken;
+                }
+            }
+            AuthUser? fresh = await EnsureFreshSessionAsync(ct);
+            return string.IsNullOrWhiteSpace(fresh?.IdToken) ? null : fresh.IdToken;
+        }
+
         private async Task<RefreshAttempt?> CaptureRefreshAttemptAsync()
         {
             long capturedEpoch;

@@ -296,9 +296,9 @@ public partial class FlightMapViewModel : ViewModelBase, IDisposable
                         return;
                     }
                     callbackStillOwned = HasOwnedAuthoritativeActiveFlight;
-                    if (callbackStillOwned) _flightStageService.ApplyDirectTelemetry(e.Data);
-                    _flightPerformanceService.RecordTelemetry(e.Data);
-                    if (!e.Data.OnGround) _groundTrackingArmed = true;
+                    if (callbackStillOwned) _flightStageService.ApplyDirectTelemetry(e.FlightData);
+                    _flightPerformanceService.ProcessFlightData(e.FlightData);
+                    if (!e.FlightData.OnGround) _groundTrackingArmed = true;
                 }) && !restartMutationWon)
             {
                 _ = callbackStillOwned;
@@ -388,7 +388,7 @@ public partial class FlightMapViewModel : ViewModelBase, IDisposable
             FlightNumber = "-----";
             DepartureAirport = "";
             ArrivalAirport = "";
-            SetSimBriefRoutePresentation(null, null, hasBoardCandidate: false);
+            SetSimBriefRoutePresentation(null, null, usingExistingPlan: false);
             LiveFlightsJson = "[]";
             SetSelectedLiveFlightId(null);
             IsFlightActive = false;
@@ -555,7 +555,7 @@ public partial class FlightMapViewModel : ViewModelBase, IDisposable
         FlightStatus = "This leg is still active. Continue flying or restart the same leg.";
     }
 
-    private void RejectSimulatorCompletionForRetry(LiveFlightLease? expectedLease)
+    private void RejectSimulatorCompletionForRetry(LiveFlightLease expectedLease)
     {
         if (_disposed || !FirebaseLiveFlightService.IsExactLeaseOwner(expectedLease, _liveLease)) return;
         _liveService.TryRunLeaseAction(expectedLease!, () =>

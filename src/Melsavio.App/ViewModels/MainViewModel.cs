@@ -402,6 +402,7 @@ public partial class MainViewModel : ViewModelBase
         bool navigate)
     {
         var reservedPrevious = (FlightMapViewModel?)null;
+        if (!TryReserveFlightMapLease(candidate, operation, exactFlightOwner, requireActiveFlight, ref reservedPrevious)) return false;
         var liveSession = await candidate.BeginCommittedLiveSessionAsync(
             operation.Session.Uid,
             operation.AuthSessionGeneration,
@@ -717,8 +718,8 @@ public partial class MainViewModel : ViewModelBase
             {
                 var viewerVm = viewModel.EmailViewer;
                 viewerVm.OfferAccepted += (s, offerId) => _ = AcceptOfferAndCelebrateAsync(offerId, viewerVm, pageUser, pageSession);
-                viewerVm.OfferRejected += (s, offerId) => _ = RejectOfferAsync(offerId, viewerVm, pageUser, pageSession);
-                viewerVm.NetworkingRetryRequested += (s, airlineId) => _ = NetworkingRetryFromEmailAsync(airlineId, viewerVm, pageUser, pageSession);
+                viewerVm.OfferRejected += (s, offerId) => _ = RejectOfferAsync(offerId, pageSession, pageUser, viewerVm);
+                viewerVm.NetworkingRetryRequested += (s, airlineId) => _ = RetryEmailNetworkingAsync(airlineId, pageSession, pageUser, viewerVm);
                 viewerVm.StoreRequested += (_, cat) => { if (IsAuthenticatedUserOperationCurrent(pageSession, pageUser)) ShowStore(cat); };
             }
 
@@ -769,8 +770,8 @@ public partial class MainViewModel : ViewModelBase
 
             var viewerVm = viewModel.EmailViewer;
             viewerVm.OfferAccepted += (s, offerId) => _ = AcceptOfferAndCelebrateAsync(offerId, viewerVm, pageUser, pageSession);
-            viewerVm.OfferRejected += (s, offerId) => _ = RejectOfferAsync(offerId, viewerVm, pageUser, pageSession);
-            viewerVm.NetworkingRetryRequested += (s, airlineId) => _ = NetworkingRetryFromEmailAsync(airlineId, viewerVm, pageUser, pageSession);
+            viewerVm.OfferRejected += (s, offerId) => _ = RejectOfferAsync(offerId, pageSession, pageUser, viewerVm);
+            viewerVm.NetworkingRetryRequested += (s, airlineId) => _ = RetryEmailNetworkingAsync(airlineId, pageSession, pageUser, viewerVm);
             viewerVm.StoreRequested += (_, cat) => { if (IsAuthenticatedUserOperationCurrent(pageSession, pageUser)) ShowStore(cat); };
             CurrentViewModel = viewModel;
             CurrentPage = "Inbox";

@@ -1,3 +1,5 @@
+using Melsavio.Models;
+
 namespace Melsavio.Services;
 
 public static class Scouting

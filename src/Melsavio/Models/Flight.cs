@@ -157,7 +157,7 @@ public class Flight
     public int? RewardRankOverride { get; set; }
     public AirlineStarRating EmployerTier =>
         RewardStarTierOverride is { } tier
-            ? (AirlineStarRating)Math.Clamp(tier, (int)AirlineStarRating.OneStar, (int)AirlineStarRating.FiveStars)
+            ? (AirlineStarRating)Math.Clamp(tier, (int)AirlineStarRating.OneStar, (int)AirlineStarRating.FiveStar)
             : Airline.GetAllAirlines().FirstOrDefault(a => a.MatchesId(AirlineId))?.StarRating
               ?? AirlineStarRating.OneStar;
     public PilotLevel EmployerRank =>
@@ -241,7 +241,7 @@ public class Flight
     public double DisplayGradePercent => HasGrade ? AwardedGradePercent : -1;
     public string GradeDisplay => HasGrade ? $"{Math.Round(DisplayGradePercent)}%" : "N/A";
 
-    public FlightFailureTier FailureTier { get; set; } = FlightFailureTier.None;
+    public FlightFailureTier FailureTier { get; set; } = FlightFailureTier.Clean;
     public bool WasAssisted { get; set; }
     public bool WasTimeAccelerated { get; set; }
     public bool WasPaused { get; set; }   // True if the sim was ever observed paused during this flight

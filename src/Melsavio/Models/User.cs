@@ -854,6 +854,19 @@ public class User : INotifyPropertyChanged
     public string Id { get; set; } = string.Empty;
     [Required]
     public string Username { get; set; } = string.Empty;
+    /// <summary>Lower-case form of the server-confirmed username.</summary>
+    public string UsernameNormalized { get; set; } = string.Empty;
+    /// <summary>Firebase uid the username was confirmed for.</summary>
+    public string UsernameVerificationFirebaseUid { get; set; } = string.Empty;
+    public int? UsernameVerifiedChangeCount { get; set; }
+    [JsonIgnore]
+    public string EffectiveUsername => Username?.Trim() ?? string.Empty;
+    public string CountryRanksCountryCode { get; set; } = string.Empty;
+    public List<string> VerifiedArchiveCountries { get; set; } = new();
+    public List<string> VerifiedArchiveAirports { get; set; } = new();
+    public List<string> UnlockedLondonRouteIds { get; set; } = new();
+    public List<string> UnlockedChileRouteIds { get; set; } = new();
+    public string MainSimulator { get; set; } = string.Empty;
     [Required]
     public string Email { get; set; } = string.Empty;
 

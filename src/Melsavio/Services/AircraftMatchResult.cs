@@ -1,13 +1,5 @@
 namespace Melsavio.Services;
 
-public enum AircraftMatchTier
-{
-    Strong = 2,
-    Partial = 3,
-    Unverifiable = 1,
-    None = 0
-}
-
 /// <summary>
 /// Pure pay/XP bonus-enrichment only. None drives no penalty anywhere —
 /// insufficient data is never an error state.
@@ -32,13 +24,13 @@ public sealed record AircraftMatchResult(
 {
     public bool HasDetectedAircraft => !string.IsNullOrWhiteSpace(Detected);
 
-    public bool HasBonus => Tier is AircraftMatchTier.Strong or AircraftMatchTier.Partial;
+    public bool HasBonus => Tier is AircraftMatchTier.Exact or AircraftMatchTier.Family;
 
     public AircraftMatchBonus Bonus => AircraftMatchService.BonusForTier(Tier);
 
     public string Title => Tier switch
     {
-        AircraftMatchTier.Strong or AircraftMatchTier.Partial =>
+        AircraftMatchTier.Exact or AircraftMatchTier.Family =>
             "Aircraft bonus eligible",
         _ => string.IsNullOrWhiteSpace(ExpectedCanonical)
             ? "Aircraft not listed"
@@ -47,7 +39,7 @@ public sealed record AircraftMatchResult(
 
     public string Detail => Tier switch
     {
-        AircraftMatchTier.Strong or AircraftMatchTier.Partial =>
+        AircraftMatchTier.Exact or AircraftMatchTier.Family =>
             "Your aircraft matches the roster " + Expected,
         AircraftMatchTier.None =>
             "Fly any aircraft. No penalty. Matching the scheduled " + ExpectedFamily +

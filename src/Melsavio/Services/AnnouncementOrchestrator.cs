@@ -152,7 +152,7 @@ namespace Melsavio.Services
             {
                 if (_disposed) return;
                 if (e.Stage != FlightStage.CruiseTransition) _queuedPa = 0;
-                if (e.Stage == FlightStage.PreDeparture)
+                if (e.Stage == FlightStage.PreFlight)
                 {
                     CloseMusicWindow();
                     _audio.Stop();

@@ -149,7 +149,7 @@ public sealed partial class CareerAuthorityService : ICareerAuthorityService
                     if (pending.PendingOutboundBatch is null && pending.Samples.Count == 0)
                         break;
                 }
-                await UploadTelemetrySnapshotAsync(key, markFlightEnded: true).ConfigureAwait(false);
+                await UploadTelemetrySnapshotAsync(key, notifyFreshStartGroundRejection: true).ConfigureAwait(false);
             }
 
             lock (_telemetryGate)
@@ -415,6 +415,9 @@ public sealed partial class CareerAuthorityService : ICareerAuthorityService
         public string FlightId { get; set; } = string.Empty;
         public string RequestId { get; set; } = string.Empty;
     }
+
+    public Task<bool> RegisterFlightStartAsync(Flight flight, CancellationToken ct = default)
+        => StartAuthoritativeFlightAsync(flight, ct);
 
     private async Task<bool> StartAuthoritativeFlightAsync(Flight flight, CancellationToken ct)
     {

@@ -650,6 +650,28 @@ public sealed partial class CareerAuthorityService : ICareerAuthorityService
             6_880.13d * Math.Asin(Math.Min(1d, Math.Sqrt(Math.Max(0d, a)))));
     }
 
+    /// <summary>
+    /// Durably records an acknowledged batch's live grade on the stored journal, keeping it
+    /// only when it matches that flight, generation and accepted-through sequence.
+    /// </summary>
+    private bool PersistAcceptedLiveGradeIfMatching(
+        string userId,
+        string flightId,
+        string telemetryGeneration,
+        long acceptedThroughSequence,
+        AuthoritativeLiveGrade? liveGrade)
+    {
+        var key = TelemetryKey(userId, flightId, telemetryGeneration);
+        if (!_telemetryStore.TryGetValue(key, out var stored) || stored is null)
+            return false;
+        var updated = CloneTelemetryJournal(stored);
+        updated.LiveGrade = liveGrade?.Matches(flightId, telemetryGeneration, acceptedThroughSequence) == true
+            ? liveGrade.Clone()
+            : null;
+        _telemetryStore[key] = updated;
+        return !_telemetryStore.LastSaveFailed;
+    }
+
     internal static bool IsTelemetryHeartbeatDue(FlightTelemetryJournal journal, long capturedAtUnixMs)
     {
         var lastProgress = Math.Max(journal.LastUploadAttemptAtUnixMs, journal.LastUploadAcceptedAtUnixMs);

@@ -292,6 +292,22 @@ namespace Melsavio.Services
             }
         }
 
+        /// <summary>
+        /// Re-associates a push token already stored for this device with <paramref name="userId"/>.
+        /// This client keeps no push-token store, so there is nothing to upload again.
+        /// </summary>
+        public Task ReconcileStoredPushTokenAsync(string? pushToken, string userId)
+            => Task.CompletedTask;
+
+        /// <summary>True when mail is delivered to the signed-in user's own inbox (not the legacy shared one).</summary>
+        public Task<bool> IsManagedEmailSubscriberAsync()
+        {
+            lock (_inboxGate)
+            {
+                return Task.FromResult(!string.Equals(_key, LegacySharedKey, StringComparison.Ordinal));
+            }
+        }
+
         /// <summary>Sets which user's inbox is loaded (call when authentication state changes).</summary>
         public void SetActiveUser(string? userId)
         {

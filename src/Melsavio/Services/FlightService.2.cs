@@ -227,7 +227,7 @@ public partial class FlightService : IFlightService
         string expectedLifecycleOwnerToken,
         long expectedLifecycleRevision)
     {
-        await EnterFlightMutationAsync(flightId, allowCompletedReplayBarrier: false);
+        await EnterFlightMutationAsync(flightId, waitForReset: false);
         try
         {
             var flight = await GetFlightAsync(flightId);
@@ -449,7 +449,7 @@ public partial class FlightService : IFlightService
         string expectedLifecycleOwnerToken,
         long expectedLifecycleRevision)
     {
-        await EnterFlightMutationAsync(flightId, allowCompletedReplayBarrier: false);
+        await EnterFlightMutationAsync(flightId, waitForReset: false);
         try
         {
             var flight = await GetFlightAsync(flightId);
@@ -621,7 +621,7 @@ public partial class FlightService : IFlightService
                 await TrySynchronizeRosterCacheAsync(
                     user,
                     User.CanonicalizeFlyingKey(user.EffectiveFlyingKey),
-                    resetDueState: true);
+                    force: true);
             }
             catch (Exception ex)
             {

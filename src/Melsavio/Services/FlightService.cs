@@ -305,7 +305,7 @@ public partial class FlightService : IFlightService
                 await TrySynchronizeRosterCacheAsync(
                     currentUserForRepair,
                     exactFlyingKey,
-                    forceServerMerge: true);
+                    force: true);
             }
             requested = await GetFlightAsync(flightId) ?? requested;
             schedule = FindExactOwningSchedule(userId, requested);
@@ -346,7 +346,7 @@ public partial class FlightService : IFlightService
         var priorPointer = schedule.ActiveFlightId;
         var priorLifecycleToken = canonicalFlight.LifecycleOwnerToken;
         var priorLifecycleRevision = canonicalFlight.LifecycleRevision;
-        canonicalFlight.Status = canonicalFlight.Status == FlightStatus.InProgress ? FlightStatus.DepartedHold : FlightStatus.InProgress;
+        canonicalFlight.Status = canonicalFlight.Status == FlightStatus.InProgress ? FlightStatus.InProgress : FlightStatus.InProgress;
         ClaimFlightLifecycle(canonicalFlight, lifecycleOwnerToken);
         schedule.Flights[index] = canonicalFlight;
         schedule.ActiveFlightId = flightId;

@@ -237,13 +237,13 @@ public sealed class FlightStageService : IFlightStageService
             _pa04Fired = true;
             if (d.OnGround)
             {
-                var old = _stage;
+                var oldStage = _stage;
                 _hasBeenAirborne = true;
                 _stage = IsParkedAtArrival(d)
                     ? FlightStage.PostFlight
                     : d.GroundSpeed < GsTakeoff ? FlightStage.TaxiIn : FlightStage.Landing;
                 _pending = _stage;
-                StageChanged?.Invoke(this, new StageChangedEventArgs(_stage, old, NameFor(_stage)));
+                StageChanged?.Invoke(this, new StageChangedEventArgs(_stage, oldStage, NameFor(_stage)));
                 if (_stage == FlightStage.PostFlight) return;
             }
         }

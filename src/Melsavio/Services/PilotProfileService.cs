@@ -8,6 +8,7 @@ public sealed class PilotProfileService : IPilotProfileService
 {
     private readonly IMelsavioBackendClient _backend;
     private readonly IAuthService _auth;
+    private static string s_localDeviceHomeCountryCode = string.Empty;
 
     public PilotProfileService(
         IMelsavioBackendClient backend,
@@ -45,6 +46,26 @@ public sealed class PilotProfileService : IPilotProfileService
                 "Melsavio did not confirm the country change.");
         }
         return profile;
+    }
+
+    /// <summary>
+    /// The home country last confirmed by the server on this device; before any
+    /// confirmation, the device's region when Melsavio supports it, else "".
+    /// </summary>
+    public static string LocalDeviceHomeCountryCode()
+    {
+        var confirmed = Volatile.Read(ref s_localDeviceHomeCountryCode);
+        if (confirmed.Length != 0)
+            return confirmed;
+        try
+        {
+            var region = System.Globalization.RegionInfo.CurrentRegion.TwoLetterISORegionName.ToLowerInvariant();
+            return Country.All.Any(country => country.Code == region) ? region : string.Empty;
+        }
+        catch (ArgumentException)
+        {
+            return string.Empty;
+        }
     }
 
     internal static string NormalizeSupportedCountry(string value)
@@ -85,6 +106,8 @@ public sealed class PilotProfileService : IPilotProfileService
                 "Melsavio returned an invalid country cooldown.");
         }
         profile.HomeCountryCode = code;
+        if (code.Length != 0)
+            Volatile.Write(ref s_localDeviceHomeCountryCode, code);
         return profile;
     }
 }

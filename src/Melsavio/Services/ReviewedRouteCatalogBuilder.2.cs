@@ -156,7 +156,7 @@ WHERE NOT EXISTS (
         int beforeAirlines = await CountAsync(connection, transaction, "airlines");
         int beforeTypes = await CountAsync(connection, transaction, "aircraft_types");
         int beforeFleet = await CountAsync(connection, transaction, "airline_fleet");
-        if (metadataScope == ReviewedCatalogMetadataScope.AllReviewedContent)
+        if (metadataScope == ReviewedCatalogMetadataScope.AllWorkingMetadata)
         {
             await ExecuteAsync(connection, transaction, """
 INSERT INTO airlines(icao, iata, name, country_code, star_rating, base_hourly_rate, hub_airports, description)

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using Melsavio.Models;
+using Melsavio.Data;
 
 namespace Melsavio.Services
 {

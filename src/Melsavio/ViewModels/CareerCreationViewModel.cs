@@ -15,6 +15,10 @@ public class CareerCreationResult : EventArgs
     public string AirlineId { get; }
     /// <summary>The airline selected during account creation.</summary>
     public Airline? Airline { get; }
+    /// <summary>ICAO code of the selected airline, when known.</summary>
+    public string? AirlineIcao => Airline?.IcaoCode;
+    /// <summary>The simulator chosen for the career, when one was chosen.</summary>
+    public string? Simulator { get; init; }
     public CareerCreationResult(string username, string airlineId, Airline? airline = null) { Username = username; AirlineId = airlineId; Airline = airline; }
 }
 

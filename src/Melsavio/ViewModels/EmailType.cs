@@ -8,5 +8,7 @@ namespace Melsavio.ViewModels
         Promotion = 3,
         Commendation = 4,
         Warning = 5,
+        JobSuccess = 6,
+        JobFailed = 7,
     }
 }

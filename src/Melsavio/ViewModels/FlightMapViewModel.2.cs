@@ -551,9 +551,9 @@ namespace Melsavio.ViewModels
                 _lastDetectedAircraftTitle = CurrentFlightData.AircraftTitle.Trim();
                 _lastDetectedAircraftProviderFamily =
                     CurrentFlightData.SwitchProviderFamily?.Trim() ?? "";
-                _aircraftMatchSamples = result.Tier != AircraftMatchTier.None ? 1u : 0u;
-                _aircraftMatchExactSamples = result.Tier == AircraftMatchTier.Exact ? 1u : 0u;
-                _aircraftMatchFamilySamples = result.Tier == AircraftMatchTier.Family ? 1u : 0u;
+                _aircraftMatchSamples = result.Tier != AircraftMatchTier.None ? 1 : 0;
+                _aircraftMatchExactSamples = result.Tier == AircraftMatchTier.Exact ? 1 : 0;
+                _aircraftMatchFamilySamples = result.Tier == AircraftMatchTier.Family ? 1 : 0;
             }
 
             ActiveFlight.DetectedAircraftTitle = _lastDetectedAircraftTitle;
@@ -601,7 +601,7 @@ namespace Melsavio.ViewModels
                 return false;
             if (string.IsNullOrWhiteSpace(ActiveFlight?.Id))
                 return true;
-            await ExecuteCancelFlight();
+            await ExecuteCancelFlightAsync();
             if (ActiveFlight != null)
                 return false;
             return CurrentUser == null

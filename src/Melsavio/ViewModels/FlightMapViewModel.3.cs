@@ -7,17 +7,6 @@ namespace Melsavio.ViewModels
 {
     public partial class FlightMapViewModel
     {
-        private sealed record SimBriefRouteWrite(
-            Flight Flight,
-            User Owner,
-            string Alias,
-            long AuthSession,
-            long LifecycleRevision,
-            string Json,
-            DateTime? GeneratedUtc,
-            string DepartureRunway,
-            string ArrivalRunway);
-
         private sealed class LiveMapFlightPayload
         {
             [JsonPropertyName("lat")]

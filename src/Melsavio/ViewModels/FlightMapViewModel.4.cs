@@ -110,8 +110,8 @@ namespace Melsavio.ViewModels
                 try
                 {
                     var depApt = Models.Airport.GetMajorAirports().FirstOrDefault(
-                        a => string.Equals(a.ICAO, flight.DepartureAirport, StringComparison.OrdinalIgnoreCase)
-                          || string.Equals(a.IATA, flight.DepartureAirport, StringComparison.OrdinalIgnoreCase));
+                        a => string.Equals(a.IcaoCode, flight.DepartureAirport, StringComparison.OrdinalIgnoreCase)
+                          || string.Equals(a.IataCode, flight.DepartureAirport, StringComparison.OrdinalIgnoreCase));
                     if (depApt != null)
                     {
                         _currentLatitude = depApt.Latitude;

@@ -508,7 +508,7 @@ namespace Melsavio.ViewModels
                 return new DepartureLocationCheck(DepartureLocationStatus.Ready, expected);
             }
 
-            var nearestAirport = AirportProximity.FindNearest(frame.Latitude, frame.Longitude, maxDistanceNm: 8);
+            var nearestAirport = AirportProximity.FindNearest(frame.Latitude, frame.Longitude, maxNm: 8);
             var current = nearestAirport is null
                 ? "Outside a recognized airport"
                 : NormalizeAirportLabel(nearestAirport.IcaoCode);

@@ -500,8 +500,8 @@ namespace Melsavio.ViewModels
             SelectBriefingTabCommand = new RelayCommand<string>(t => { if (!string.IsNullOrWhiteSpace(t)) BriefingTab = t!; });
             StartBoardFlightCommand = new AsyncRelayCommand(ExecuteStartBoardFlight);
             ClosePreflightMapCommand = new RelayCommand(ExecuteClosePreflightMap);
-            RestartFlightCommand = new RelayCommand(() => OpenFlightActionConfirmation(cancelOnly: false));
-            CancelFlightCommand = new RelayCommand(() => OpenFlightActionConfirmation(cancelOnly: true));
+            RestartFlightCommand = new RelayCommand(() => OpenFlightActionConfirmation(cancelFlight: false));
+            CancelFlightCommand = new RelayCommand(() => OpenFlightActionConfirmation(cancelFlight: true));
             ConfirmFlightActionCommand = new AsyncRelayCommand(ExecuteConfirmedFlightAction);
             DismissFlightActionCommand = new RelayCommand(DismissFlightActionConfirmation);
             InitializeRecoveryCommands();

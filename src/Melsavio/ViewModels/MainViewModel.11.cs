@@ -78,7 +78,7 @@ namespace Melsavio.ViewModels
 
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
-                    openPreparedMap = PrepareNextFlightMapRoute(operation, vm, next);
+                    BoardFlightOnPreparedMap(operation, vm, next, ref openPreparedMap);
                 });
 
                 if (!openPreparedMap ||

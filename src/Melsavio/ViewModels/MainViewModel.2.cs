@@ -34,7 +34,7 @@ public partial class MainViewModel : ViewModelBase
         var notice = _pendingCareerNotice;
         User? ownerUser; AuthenticatedSessionBoundary? ownerSession;
         if (notice == null || IsCareerNoticeBusy ||
-            !TryCaptureCurrentAuthenticatedCareer(out ownerUser, out ownerSession, requireIdle: true) ||
+            !TryCaptureCurrentAuthenticatedCareer(out ownerUser, out ownerSession, requireVerifiedUsername: true) ||
             !string.Equals(ownerUser!.Id, _pendingCareerNoticeOwnerUid, StringComparison.Ordinal)) return;
         IsCareerNoticeBusy = true; CareerNoticeStatus = string.Empty;
         try
@@ -90,7 +90,7 @@ public partial class MainViewModel : ViewModelBase
             if (authority == null || replacement == null) return false;
 
             var prepared = await ApplyPersistAndPrepareCareerNoticesAsync(
-                ownerUser, authority, refreshRoster: false, ownerSession.Token);
+                ownerUser, authority, markOfflineStartupVerified: false, ownerSession.Token);
             EnsureAuthenticatedUserOperationCurrent(ownerSession, ownerUser);
             replacement = SelectChangedCareerNotice(displayed, prepared.Notices);
             if (replacement == null) return false;
@@ -130,7 +130,7 @@ public partial class MainViewModel : ViewModelBase
         AuthenticatedSessionBoundary session; User? operationUser;
         try
         {
-            if (!TryCaptureCurrentAuthenticatedCareer(out operationUser, out session, requireIdle: true)) return;
+            if (!TryCaptureCurrentAuthenticatedCareer(out operationUser, out session, requireVerifiedUsername: true)) return;
             var user = operationUser!;
             var vm = new FtuxViewModel(user, user.CurrentAirline, async pilotId =>
             {
@@ -144,7 +144,7 @@ public partial class MainViewModel : ViewModelBase
                 catch { stored.SimBriefAlias = previousId; throw; }
                 EnsureAuthenticatedUserOperationCurrent(session, user);
                 user.SimBriefAlias = pilotId;
-            }, simConnectService: _simConnectService, pmdgIntegration: _pmdgIntegration, missingConnectionWarning: !persistOnDismiss);
+            }, simulator: _simConnectService, integrations: _pmdgIntegration, isReplay: !persistOnDismiss);
             vm.Completed += async requestRoster =>
             {
                 await Dispatcher.UIThread.InvokeAsync(() =>
@@ -200,7 +200,7 @@ public partial class MainViewModel : ViewModelBase
     // Debug-only: clears and persists the seen flag so the tour runs on the next Dashboard load.
     private async Task AdminResetFtuxAsync()
     {
-        if (!IsDebugBuild || !TryCaptureCurrentAuthenticatedCareer(out var operationUser, out var session, requireIdle: true)) return;
+        if (!IsDebugBuild || !TryCaptureCurrentAuthenticatedCareer(out var operationUser, out var session, requireVerifiedUsername: true)) return;
         try
         {
             operationUser!.HasSeenFtux = false;

@@ -133,7 +133,7 @@ public partial class MainViewModel : ViewModelBase
                 if (!IsAuthenticatedUserOperationCurrent(
                         ownerSession,
                         ownerUser,
-                        requireUsernameMatch: true))
+                        requireVerifiedUsername: true))
                     return;
                 FeedbackStatus = result.AttachmentCount > 0
                     ? $"Feedback sent with {result.AttachmentCount} compressed screenshot{(result.AttachmentCount == 1 ? string.Empty : "s")}."
@@ -149,7 +149,7 @@ public partial class MainViewModel : ViewModelBase
             if (IsAuthenticatedUserOperationCurrent(
                     ownerSession,
                     ownerUser,
-                    requireUsernameMatch: true))
+                    requireVerifiedUsername: true))
                 IsFeedbackOpen = false;
         }
         catch (OperationCanceledException) when (!IsAuthenticatedSessionCurrent(ownerSession))
@@ -160,7 +160,7 @@ public partial class MainViewModel : ViewModelBase
             if (IsAuthenticatedUserOperationCurrent(
                     ownerSession,
                     ownerUser,
-                    requireUsernameMatch: true))
+                    requireVerifiedUsername: true))
                 FeedbackStatus = $"Feedback failed: {ex.Message}";
         }
         finally
@@ -168,7 +168,7 @@ public partial class MainViewModel : ViewModelBase
             if (IsAuthenticatedUserOperationCurrent(
                     ownerSession,
                     ownerUser,
-                    requireUsernameMatch: true))
+                    requireVerifiedUsername: true))
                 IsFeedbackSubmitting = false;
         }
     }
@@ -318,7 +318,7 @@ public partial class MainViewModel : ViewModelBase
                 if (IsAuthenticatedUserOperationCurrent(session, user))
                     _ = _analyticsService.TrackWorldEventAsync(signal, eventId, source: "events");
             });
-        viewModel.PassportRequested += () => ShowProfile(showPassport: true);
+        viewModel.PassportRequested += () => ShowProfile(openCountryPassport: true);
         viewModel.RosterRequested += () => ShowDashboard();
         AttachWorldEventMilestones(viewModel);
         if (!string.IsNullOrEmpty(eventId))
@@ -442,7 +442,7 @@ public partial class MainViewModel : ViewModelBase
                 return;
             candidate.CurrentUser = operation.User;
             var launch = new FlightLaunchBoundary(operation, owner);
-            committed = await TryCommitFlightMapAsync(launch, candidate, adoptOwnership: true);
+            committed = await TryCommitFlightMapAsync(launch, candidate, requireActiveFlight: true, navigate: false);
             if (!committed)
                 return;
             ResumeOwnedFlightTracking(launch, candidate);
@@ -540,12 +540,12 @@ public partial class MainViewModel : ViewModelBase
                 }
 
                 committed = activeOwner is null
-                    ? await TryCommitFlightMapAsync(operation, owner: null, candidate, adoptOwnership: false, connectSim: true)
+                    ? await TryCommitFlightMapAsync(operation, exactFlightOwner: null, candidate, requireActiveFlight: false, navigate: true)
                     : await TryCommitFlightMapAsync(
                         new FlightLaunchBoundary(operation, activeOwner),
                         candidate,
-                        adoptOwnership: true,
-                        connectSim: true);
+                        requireActiveFlight: true,
+                        navigate: true);
                 if (!committed)
                     return;
                 activeMap = candidate;

@@ -42,7 +42,7 @@ namespace Melsavio.ViewModels
         private bool TryCaptureFlightOwner(Flight flight, out FlightOwnerBoundary owner)
         {
             owner = null!;
-            if (flight == null || !TryCaptureCurrentAuthenticatedCareer(out var careerUser, out var session, requireOnline: true))
+            if (flight == null || !TryCaptureCurrentAuthenticatedCareer(out var careerUser, out var session, requireVerifiedUsername: true))
                 return false;
             var flightId = flight.Id?.Trim() ?? string.Empty;
             var flightUid = flight.UserId?.Trim() ?? string.Empty;
@@ -88,7 +88,7 @@ namespace Melsavio.ViewModels
         private bool TryCaptureFlightMapOperation(out FlightMapOperationBoundary operation)
         {
             operation = null!;
-            if (!TryCaptureCurrentAuthenticatedCareer(out var careerUser, out var session, requireOnline: true)) return false;
+            if (!TryCaptureCurrentAuthenticatedCareer(out var careerUser, out var session, requireVerifiedUsername: true)) return false;
             lock (_authenticatedSessionGate)
             {
                 if (!ReferenceEquals(CurrentUser, careerUser) || !IsAuthenticatedUserOperationCurrent(session, careerUser))
@@ -743,7 +743,7 @@ namespace Melsavio.ViewModels
         {
             var update = PendingRouteUpdate;
             if (IsRouteUpdateBusy || update == null ||
-                !TryCaptureCurrentAuthenticatedCareer(out var ownerUser, out var ownerSession, requireOnline: true))
+                !TryCaptureCurrentAuthenticatedCareer(out var ownerUser, out var ownerSession, requireVerifiedUsername: true))
             {
                 return;
             }

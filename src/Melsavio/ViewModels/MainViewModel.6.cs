@@ -39,7 +39,7 @@ namespace Melsavio.ViewModels
             if (!TryCaptureCurrentAuthenticatedCareer(
                 out var ownerUser,
                 out var ownerSession,
-                publishState: true))
+                requireVerifiedUsername: true))
             {
                 return;
             }
@@ -55,7 +55,7 @@ namespace Melsavio.ViewModels
                     if (!IsAuthenticatedUserOperationCurrent(
                         ownerSession,
                         ownerUser,
-                        publishState: true))
+                        requireVerifiedUsername: true))
                     {
                         return;
                     }
@@ -64,7 +64,7 @@ namespace Melsavio.ViewModels
                     page = _currentPage;
                 }
                 OnPropertyChanged(nameof(CurrentUser));
-                RefreshCapturedPage(page, publishState: true);
+                RefreshCapturedPage(page, includeFlightMap: true);
             }
             catch
             {
@@ -79,7 +79,7 @@ namespace Melsavio.ViewModels
                 || !TryCaptureCurrentAuthenticatedCareer(
                     out var operationUser,
                     out var session,
-                    publishState: true))
+                    requireVerifiedUsername: true))
             {
                 return;
             }
@@ -108,7 +108,7 @@ namespace Melsavio.ViewModels
                     if (IsAuthenticatedUserOperationCurrent(
                         session,
                         operationUser,
-                        publishState: true))
+                        requireVerifiedUsername: true))
                     {
                         DevGrantStatus = "Mastery counts confirmed on the server; local map seed already exists.";
                     }
@@ -174,7 +174,7 @@ namespace Melsavio.ViewModels
                 if (IsAuthenticatedUserOperationCurrent(
                     session,
                     operationUser,
-                    publishState: true))
+                    requireVerifiedUsername: true))
                 {
                     DevGrantStatus = "Mastery counts confirmed on the server and local map history seeded.";
                 }
@@ -184,7 +184,7 @@ namespace Melsavio.ViewModels
                 if (IsAuthenticatedUserOperationCurrent(
                     session,
                     operationUser,
-                    publishState: true))
+                    requireVerifiedUsername: true))
                 {
                     DevGrantStatus = "Mastery seed failed: " + ex.Message;
                 }
@@ -391,7 +391,7 @@ namespace Melsavio.ViewModels
             EnsureAuthenticatedSessionCurrent(session);
 
             var normalizedFirebaseEmail =
-                AuthEmail.NormalizeForIdentity(account.Email);
+                Melsavio.Services.AuthEmail.NormalizeForIdentity(account.Email);
             if (normalizedFirebaseEmail is null)
             {
                 // Firebase email/password creation normally requires an email.
@@ -421,7 +421,7 @@ namespace Melsavio.ViewModels
             {
                 claimedUsername = await ResolveUsernameAsync(
                     careerId,
-                    session.CancellationToken).ConfigureAwait(true);
+                    session.Token).ConfigureAwait(true);
                 EnsureAuthenticatedSessionCurrent(session);
             }
             catch (OperationCanceledException)
@@ -454,7 +454,7 @@ namespace Melsavio.ViewModels
             try
             {
                 firstPartyCountryCode = await ResolveHomeCountryAsync(
-                    session.CancellationToken).ConfigureAwait(true);
+                    session.Token).ConfigureAwait(true);
                 EnsureAuthenticatedSessionCurrent(session);
             }
             catch (OperationCanceledException)
@@ -550,15 +550,7 @@ namespace Melsavio.ViewModels
                         CurrentUser = bound;
                         IsOfflineSession = true;
                         AuthStatus = "Offline mode — Melsavio loaded this device's local career for this Firebase account. Airport, country, and route changes are disabled until the server is reachable.";
-                        CurrentViewModel = new DashboardViewModel(
-                            _userService,
-                            _airlineService,
-                            _flightService,
-                            _emailService,
-                            _analyticsService,
-                            _pilotProfileService,
-                            _careerAuthority);
-                        CurrentPage = "Dashboard";
+                        ShowDashboard();
                         _ = _analyticsService.TrackSessionAsync(account, CurrentUser, CurrentPage);
                         return;
                     }
@@ -673,20 +665,12 @@ namespace Melsavio.ViewModels
                     OnPropertyChanged(nameof(ShowExpandedSidebarNav));
                     OnPropertyChanged(nameof(ShowCollapsedSidebarNav));
 
-                    CurrentViewModel = new DashboardViewModel(
-                        _userService,
-                        _airlineService,
-                        _flightService,
-                        _emailService,
-                        _analyticsService,
-                        _pilotProfileService,
-                        _careerAuthority);
-                    CurrentPage = "Dashboard";
+                    ShowDashboard();
                     AuthStatus = null;
                     _ = _analyticsService.TrackSessionAsync(account, CurrentUser, CurrentPage);
                     _ = QueueLaunchReleaseNoticeAsync(
                         CurrentUser,
-                        session.CancellationToken);
+                        session.Token);
                     break;
             }
         }
@@ -755,7 +739,7 @@ namespace Melsavio.ViewModels
             var setup = new UsernameSetupViewModel(
                 _usernameService,
                 _pilotProfileService,
-                previewMode: false,
+                isPreview: false,
                 claimedUsername)
             {
                 PostClaimAsync = async claimedProfile =>
@@ -805,7 +789,7 @@ namespace Melsavio.ViewModels
             var preparedNotices = await ApplyPersistAndPrepareCareerNoticesAsync(
                 user,
                 state,
-                publishState: true,
+                markOfflineStartupVerified: true,
                 cts.Token);
             cts.Token.ThrowIfCancellationRequested();
             QueueCareerNotices(
@@ -1040,7 +1024,7 @@ namespace Melsavio.ViewModels
             var setup = new UsernameSetupViewModel(
                 _usernameService,
                 _pilotProfileService,
-                previewMode: true)
+                isPreview: true)
             {
                 Username = CurrentUser?.Username ?? "SkyCaptain_7"
             };
@@ -1156,7 +1140,7 @@ namespace Melsavio.ViewModels
                 if (!IsAuthenticatedUserOperationCurrent(
                     session,
                     user,
-                    publishState: true))
+                    requireVerifiedUsername: true))
                 {
                     return;
                 }
@@ -1203,7 +1187,7 @@ namespace Melsavio.ViewModels
                     CurrentPage);
                 _ = QueueLaunchReleaseNoticeAsync(
                     user,
-                    session.CancellationToken);
+                    session.Token);
             }
             catch (OperationCanceledException)
                 when (!IsAuthenticatedSessionCurrent(session))

@@ -56,7 +56,7 @@ public partial class MainViewModel
 
     private void OnPendingAwardsReconciling(Guid operationId, string userId)
     {
-        if (TryCaptureCurrentAuthenticatedCareer(out var user, out var session, requireSettledLedger: true)
+        if (TryCaptureCurrentAuthenticatedCareer(out var user, out var session, requireVerifiedUsername: true)
             && user.Id == userId)
             _milestoneReconciliations[operationId] = (session, MilestoneMasterySnapshot.Capture(user));
     }
@@ -70,21 +70,21 @@ public partial class MainViewModel
             var user = await _userService.GetUserAsync(before.Session.Uid);
             if (user is null || !IsAuthenticatedUserOperationCurrent(before.Session, user, true)) return;
             foreach (var flight in flights)
-                await CollectFlightMilestonesAsync(before.Session, user, before.Snapshot, flight);
+                await QueueSettlementMilestonesAsync(flight, before.Session, user, before.Snapshot);
         }
         catch { }
     }
 
     private void OnMilestonePurchaseCompleted(ConfirmedPurchase purchase)
     {
-        if (!TryCaptureCurrentAuthenticatedCareer(out var user, out var session, requireSettledLedger: true)
+        if (!TryCaptureCurrentAuthenticatedCareer(out var user, out var session, requireVerifiedUsername: true)
             || user.Id != purchase.UserId) return;
         QueueMilestone(MilestoneFactory.Purchase(user, purchase), session);
     }
 
     private void OnFlightMapRosterAccepted(Schedule roster)
     {
-        if (!TryCaptureCurrentAuthenticatedCareer(out var user, out var session, requireSettledLedger: true)
+        if (!TryCaptureCurrentAuthenticatedCareer(out var user, out var session, requireVerifiedUsername: true)
             || user.Id != roster.UserId) return;
         QueueMilestone(MilestoneFactory.Roster(user, roster, _flightMapViewModel?.BuildRosterViewModel.CurrentAirline), session);
     }
@@ -93,7 +93,7 @@ public partial class MainViewModel
     {
         if (!IsAuthenticatedSessionCurrent(session)) return;
         var rises = _milestoneHistory.ObservePlace(session.Uid, place);
-        if (!TryGetCurrentAuthenticatedCareer(session, out var user, requireSettledLedger: true)) return;
+        if (!TryGetCurrentAuthenticatedCareer(session, out var user, requireVerifiedUsername: true)) return;
         foreach (var rise in rises) QueueMilestone(MilestoneFactory.TopTen(user, rise.Place, rise.Key), session);
     }
 
@@ -128,7 +128,7 @@ public partial class MainViewModel
 
     private void AttachLeaderboardMilestones(LeaderboardViewModel leaderboard)
     {
-        if (!TryCaptureCurrentAuthenticatedCareer(out _, out var session, requireSettledLedger: true)) return;
+        if (!TryCaptureCurrentAuthenticatedCareer(out _, out var session, requireVerifiedUsername: true)) return;
         leaderboard.StandingsLoaded += (uid, place) =>
         {
             if (uid == session.Uid) ObserveLeaderboardPlace(session, place);
@@ -137,7 +137,7 @@ public partial class MainViewModel
 
     private void AttachWorldEventMilestones(WorldEventsViewModel events)
     {
-        if (!TryCaptureCurrentAuthenticatedCareer(out var user, out var session, requireSettledLedger: true)) return;
+        if (!TryCaptureCurrentAuthenticatedCareer(out var user, out var session, requireVerifiedUsername: true)) return;
         events.EventAdded += (item, result, position) =>
         {
             if (IsAuthenticatedUserOperationCurrent(session, user, true))
@@ -384,7 +384,7 @@ public partial class MainViewModel
         if (_checkingWeeklyEvents || IsWeeklyEventsVisible
             || CurrentViewModel is not DashboardViewModel dashboard
             || !CanPresentWeeklyEvents(dashboard) || !isHostReady()
-            || !TryCaptureCurrentAuthenticatedCareer(out var owner, out var session, requireSettledLedger: true)
+            || !TryCaptureCurrentAuthenticatedCareer(out var owner, out var session, requireVerifiedUsername: true)
             || _weeklyEventsDeferredAccounts.Contains(owner.Id)
             || !WeeklyEventsPolicy.CanAnnounce(owner, DateTimeOffset.UtcNow)) return;
         _checkingWeeklyEvents = true;
@@ -399,15 +399,14 @@ public partial class MainViewModel
                 if (!IsAuthenticatedSessionCurrent(session)
                     || !ReferenceEquals(CurrentViewModel, dashboard)
                     || !CanPresentWeeklyEvents(dashboard) || !isHostReady()
-                    || !TryGetCurrentAuthenticatedCareer(session, out var current, requireSettledLedger: true)
+                    || !TryGetCurrentAuthenticatedCareer(session, out var current, requireVerifiedUsername: true)
                     || current.Id != owner.Id
                     || _weeklyEventsDeferredAccounts.Contains(current.Id)
                     || !WeeklyEventsPolicy.CanAnnounce(current, DateTimeOffset.UtcNow)) return;
 
                 var snapshot = EventRosterStateStore.Load(current.EffectiveUsername, current.Id);
-                ShowWeeklyEvents(snapshot.State, DateTimeOffset.UtcNow,
-                    scheduleTask.GetAwaiter().GetResult(), completedTask.GetAwaiter().GetResult(),
-                    activeTask.GetAwaiter().GetResult());
+                ShowWeeklyEventsIfEligible(session, dashboard, isHostReady,
+                    activeTask, scheduleTask, completedTask);
             });
         }
         catch (Exception ex) { LogToFile("Weekly event preview deferred: " + ex.Message); }

@@ -6,10 +6,6 @@ namespace Melsavio.ViewModels;
 
 public partial class MainViewModel : ViewModelBase
 {
-    private sealed record FlightLaunchBoundary(
-        FlightMapOperationBoundary MapOperation,
-        FlightOwnerBoundary Owner);
-
     private sealed record CanceledPmdgPreflight(
         TaskCompletionSource<bool> Completion,
         long UiGeneration);

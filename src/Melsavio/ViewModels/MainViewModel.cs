@@ -265,7 +265,7 @@ public partial class MainViewModel : ViewModelBase
     private async Task RetrySettlementRepairAsync()
     {
         if (IsSettlementRepairBusy || !CanRetrySettlementRepair ||
-            !TryCaptureCurrentAuthenticatedCareer(out var ownerUser, out var ownerSession, performIntegrityChecks: true))
+            !TryCaptureCurrentAuthenticatedCareer(out var ownerUser, out var ownerSession, requireVerifiedUsername: true))
         {
             return;
         }
@@ -275,14 +275,14 @@ public partial class MainViewModel : ViewModelBase
         try
         {
             await _flightService.ReconcilePendingAwardsAsync(ownerUser.Id);
-            if (!IsAuthenticatedUserOperationCurrent(ownerSession, ownerUser, performIntegrityChecks: true)) return;
+            if (!IsAuthenticatedUserOperationCurrent(ownerSession, ownerUser, requireVerifiedUsername: true)) return;
             await RefreshSettlementRepairAsync(ownerUser);
             if (_pendingSettlementRepair is not null)
                 SettlementRepairStatus = "Still pending. Melsavio will keep retrying.";
         }
         catch (Exception exception)
         {
-            if (IsAuthenticatedUserOperationCurrent(ownerSession, ownerUser, performIntegrityChecks: true))
+            if (IsAuthenticatedUserOperationCurrent(ownerSession, ownerUser, requireVerifiedUsername: true))
             {
                 SettlementRepairStatus = IsRetryableSealedFlightCompletionFailure(exception)
                     ? "Still pending. Melsavio will keep retrying."
@@ -446,7 +446,7 @@ public partial class MainViewModel : ViewModelBase
                 try
                 {
                     if (CanUseOnlineFeatures &&
-                        TryCaptureCurrentAuthenticatedCareer(out var ownerUser, out var ownerSession, performIntegrityChecks: true) &&
+                        TryCaptureCurrentAuthenticatedCareer(out var ownerUser, out var ownerSession, requireVerifiedUsername: true) &&
                         ownerSession == session)
                     {
                         var lobbyMembershipStableKey = ownerUser.CurrentAirlineId;
@@ -455,12 +455,12 @@ public partial class MainViewModel : ViewModelBase
                         var offers = await _careerAuthority.CheckRecruitingOffersAsync(ownerUser.Id, recruitingCts.Token);
                         var normalized = offers.Select(offer => offer.ToJobOffer(ownerUser.CurrentLevel)).ToArray();
                         await EnrichRecruitingOffersAsync(ownerUser, normalized, recruitingCts.Token);
-                        EnsureAuthenticatedUserOperationCurrent(session, ownerUser, performIntegrityChecks: true);
+                        EnsureAuthenticatedUserOperationCurrent(session, ownerUser, requireVerifiedUsername: true);
                         if (ownerUser.CurrentAirlineId != lobbyMembershipStableKey) { await Task.Delay(TimeSpan.FromMinutes(15), session.Token); continue; }
                         foreach (var offer in normalized.Where(offer => !offer.IsExpired(DateTime.UtcNow)))
                             if (ownerUser.Offers.All(existing => existing.Id != offer.Id)) ownerUser.Offers.Add(offer);
                         await _userService.UpdateUserAsync(ownerUser);
-                        EnsureAuthenticatedUserOperationCurrent(session, ownerUser, performIntegrityChecks: true);
+                        EnsureAuthenticatedUserOperationCurrent(session, ownerUser, requireVerifiedUsername: true);
                         if (ownerUser.CurrentAirlineId != lobbyMembershipStableKey)
                         {
                             await Task.Delay(TimeSpan.FromMinutes(15), session.Token);

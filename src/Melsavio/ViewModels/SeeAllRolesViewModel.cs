@@ -608,7 +608,7 @@ namespace Melsavio.ViewModels
 
         private void ApplySorting()
         {
-            var sortedAirlines = _sortColumn switch
+            IEnumerable<Airline> sortedAirlines = _sortColumn switch
             {
                 "Airline" => _sortAscending ? FilteredAirlines.OrderBy(a => a.Name) : FilteredAirlines.OrderByDescending(a => a.Name),
                 "IcaoCode" => _sortAscending ? FilteredAirlines.OrderBy(a => a.IcaoCode) : FilteredAirlines.OrderByDescending(a => a.IcaoCode),
@@ -985,22 +985,22 @@ namespace Melsavio.ViewModels
                     : "Retry the pending networking request without spending another credit.";
 
             ResultModal = AirlineApplicationModalState.Open(
-                title: title,
+                resultTitle: title,
                 message: message,
-                dismissLabel: "Dismiss",
-                showCheckbox: false,
-                inboxChecked: false,
-                showGoToStore: false,
-                showSkipCooldown: false,
-                skipCooldownLabel: "Apply anyway",
-                explainerRows: null,
-                botherPilot: false,
-                explainerHint: "Your current acceptance odds at each star tier.",
-                showForwardCta: true,
-                forwardLabel: storeLabel,
-                forwardHelper: helper,
-                showForwardBack: true,
-                pendingAirline: airline);
+                closeLabel: "Dismiss",
+                focusCloseButton: false,
+                showSuccessBurst: false,
+                checksInboxAfterDismiss: false,
+                showEmploymentPillInResult: false,
+                primaryLabel: "Apply anyway",
+                lowOddsRows: null,
+                odds100WithNetworking: false,
+                lowOddsIntro: "Your current acceptance odds at each star tier.",
+                showSkipCooldown: true,
+                skipCooldownLabel: storeLabel,
+                skipCooldownSub: helper,
+                pendingNetworkingConfirm: true,
+                pendingNetworkingAirline: airline);
         }
 
         private bool TryShowLowOddsWarning(User user, Airline airline, bool useNetworking)
@@ -1016,24 +1016,24 @@ namespace Melsavio.ViewModels
                 ? "Networking applies a rank- and star-specific boost; exact odds are shown above."
                 : "Your current acceptance odds at each star tier.";
             ResultModal = AirlineApplicationModalState.Open(
-                title: "Your odds are very low",
+                resultTitle: "Your odds are very low",
                 message: warning.Message,
-                dismissLabel: warning.CancelLabel,
-                showCheckbox: false,
-                inboxChecked: false,
-                showGoToStore: false,
-                showSkipCooldown: true,
-                skipCooldownLabel: warning.ConfirmLabel,
-                explainerRows: rows,
-                botherPilot: useNetworking,
-                explainerHint: hint,
-                showForwardCta: false,
-                forwardLabel: "",
-                forwardHelper: "",
-                showForwardBack: false,
-                pendingAirline: null,
+                closeLabel: warning.CancelLabel,
+                focusCloseButton: false,
+                showSuccessBurst: false,
+                checksInboxAfterDismiss: false,
+                showEmploymentPillInResult: true,
+                primaryLabel: warning.ConfirmLabel,
+                lowOddsRows: rows,
+                odds100WithNetworking: useNetworking,
+                lowOddsIntro: hint,
+                showSkipCooldown: false,
+                skipCooldownLabel: "",
+                skipCooldownSub: "",
+                pendingNetworkingConfirm: false,
+                pendingNetworkingAirline: null,
                 airline,
-                pendingUsesNetworking: useNetworking);
+                pendingLowOddsUsesNetworking: useNetworking);
             return true;
         }
 

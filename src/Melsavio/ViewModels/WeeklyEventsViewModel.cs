@@ -23,7 +23,7 @@ public sealed class WeeklyEventsViewModel : ViewModelBase {
         _preferenceChanged = preferenceChanged;
         _onPresented = presented;
         IsPreview = isPreview;
-        Events = events.Select(e => new WorldEventItemViewModel(e, now, activeLive: false)).ToArray();
+        Events = events.Select(e => new WorldEventItemViewModel(e, now, saved: false)).ToArray();
         CloseCommand = new RelayCommand(() => CloseWith(null));
         ViewEventCommand = new RelayCommand<WorldEventItemViewModel>(item => {
             if (item != null && Events.Contains(item)) CloseWith(item.Event);

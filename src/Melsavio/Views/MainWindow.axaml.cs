@@ -361,7 +361,7 @@ public partial class MainWindow : Window
                     ? new Uri(logoPath).AbsoluteUri
                     : string.Empty;
                 File.WriteAllText(htmlPath, BuildLoginAuthHtml(
-                    videoUri, logoUri, GetLoginAuthStateJson()), Encoding.UTF8);
+                    videoUri, logoUri, GetLoginAuthStateJson(), (DataContext as MainViewModel)?.IsDevelopmentBuild == true), Encoding.UTF8);
                 _loginHtmlAddress = new Uri(htmlPath).AbsoluteUri;
                 _loginWebView.Address = _loginHtmlAddress;
                 _loginExperienceLoaded = true;

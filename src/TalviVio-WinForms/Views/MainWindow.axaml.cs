@@ -29,8 +29,6 @@ public partial class MainWindow : Window
         UpdateResponsiveShell();
     }
 
-    private void OnScreensChanged(object? sender, EventArgs e) => QueueDisplayFit(false);
-
     private void OnScreenScalingChanged(object? sender, PixelPointEventArgs e) => QueueDisplayFit(false);
 
     private sealed class WindowSize

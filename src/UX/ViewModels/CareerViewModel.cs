@@ -150,8 +150,8 @@ namespace Melsavio.ViewModels
             SeeAllRolesViewModel.RoutesRequested += async (_, airline) =>
                 await RoutesModal.OpenForAirlineAsync(
                     airline,
-                    includeHistoricStarter: SeeAllRolesViewModel.ShowHistoricOnly,
-                    includeRoute: IsRouteUnlocked);
+                    historicOnly: SeeAllRolesViewModel.ShowHistoricOnly,
+                    isUnlocked: IsRouteUnlocked);
             SeeAllRolesViewModel.UserUpdated += async user =>
             {
                 CurrentUser = user;
@@ -1118,7 +1118,7 @@ namespace Melsavio.ViewModels
         }
 
         // Opens the roles modal showing historic airlines only.
-        public void OpenHistoricRoles() => SeeAllRolesViewModel.ShowModal(showHistoricOnly: true);
+        public void OpenHistoricRoles() => SeeAllRolesViewModel.ShowModal(historicOnly: true);
 
         private async Task ExecuteSeeRoutesAsync()
         {
@@ -1129,8 +1129,8 @@ namespace Melsavio.ViewModels
 
             await RoutesModal.OpenForAirlineAsync(
                 CurrentUser.CurrentAirlineId,
-                includeHistoricStarter: false,
-                includeRoute: IsRouteUnlocked);
+                historicOnly: false,
+                isUnlocked: IsRouteUnlocked);
         }
 
         private IEnumerable<Route> UnlockedRoutes(IEnumerable<Route>? routes) =>

@@ -54,6 +54,8 @@ public sealed class FlightTelemetrySample
     [JsonPropertyName("simulationRate")] public double SimulationRate { get; set; } = 1;
     [JsonPropertyName("aircraftTitle")] public string AircraftTitle { get; set; } = string.Empty;
     [JsonPropertyName("event")] public string Event { get; set; } = "none";
+    // A sample that marks a flight event (takeoff, touchdown, ...) rather than a plain position.
+    [JsonIgnore] public bool IsBoundaryEvent => !string.IsNullOrWhiteSpace(Event) && Event != "none";
 }
 
 public sealed class FlightTelemetryBatchPayload

@@ -204,7 +204,7 @@ namespace Melsavio.ViewModels
                 vm.TutorialRequested += () =>
                 {
                     if (IsAuthenticatedUserOperationCurrent(pageSession, pageUser))
-                        ShowFtuxCore(replayContractGig: false);
+                        ShowFtuxCore(persistOnDismiss: false);
                 };
                 vm.SignOutRequested += () =>
                     IsAuthenticatedUserOperationCurrent(pageSession, pageUser)
@@ -662,7 +662,7 @@ namespace Melsavio.ViewModels
             }
         }
 
-        private bool IsCurrentAuthenticatedCareer(User user, bool requireVerifiedUsername)
+        private bool IsCurrentAuthenticatedCareer(User user, bool requireVerifiedUsername = true)
         {
             if (!IsAuthenticated || user is null ||
                 string.IsNullOrWhiteSpace(user.Id) ||

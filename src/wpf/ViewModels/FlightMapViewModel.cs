@@ -351,7 +351,7 @@ public partial class FlightMapViewModel : ViewModelBase, IDisposable
             }
 
             _recoverySimulatorMatches = true;
-            if (!resumeRequested && preview.Window != FlightRecoveryWindow.CanResumeInProgress) return;
+            if (!resumeRequested && !preview.CanResumeInProgress) return;
             using (FlightUpdateSafety.Shared.EnterFlightOperation())
             {
                 await _careerAuthority.PrepareFlightResumeAsync(flight, preview, second, timeout.Token);
@@ -443,7 +443,7 @@ public partial class FlightMapViewModel : ViewModelBase, IDisposable
             else if (!preview.CanResumeInProgress) RecoveryMessage = "Restore your saved MSFS flight to resume.";
         }
         NotifyRecovery();
-        if (matched && !wasMatching && preview.Window == FlightRecoveryWindow.CanResumeInProgress)
+        if (matched && !wasMatching && preview.CanResumeInProgress)
             await CheckSavedFlightAsync(resumeRequested: false);
     }
 

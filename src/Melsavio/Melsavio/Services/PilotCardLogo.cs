@@ -63,6 +63,54 @@ internal static class PilotCardLogo
         ["ALK"] = ("2EB14FA9EC601A33D6055BE66A40E80AE6CDA5BDD9FEB0836987091D99E0A607", Treatment.SriLankan),
     };
 
+    /// <summary>
+    /// Redraws a logo as one-colour <see cref="Ink"/> for the pilot card: the coverage of each
+    /// pixel comes from the reviewed treatment of this exact logo file, else from its solid matte,
+    /// else from its alpha; the result is cropped to the inked content and PNG-encoded.
+    /// </summary>
+    internal static byte[] Transform(Stream stream, string code)
+    {
+        using var raw = new MemoryStream();
+        stream.CopyTo(raw);
+        var bytes = raw.ToArray();
+
+        using var decoded = SKBitmap.Decode(bytes);
+        if (decoded is null || decoded.Width == 0 || decoded.Height == 0)
+            return bytes;
+        using var source = decoded.Copy(SKColorType.Rgba8888) ?? decoded;
+        int width = source.Width, height = source.Height;
+        var pixels = source.Pixels;
+
+        var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes));
+        var treatment = Reviewed.TryGetValue(code ?? string.Empty, out var reviewed)
+                        && string.Equals(reviewed.Hash, hash, StringComparison.OrdinalIgnoreCase)
+            ? reviewed.Treatment
+            : Treatment.None;
+        var matte = treatment == Treatment.None ? FindUniformMatte(pixels, width, height) : null;
+
+        var mask = new byte[pixels.Length];
+        for (var y = 0; y < height; y++)
+            for (var x = 0; x < width; x++)
+            {
+                var i = y * width + x;
+                var pixel = pixels[i];
+                var coverage = matte is SKColor background
+                    ? MatteCoverage(pixel, background)
+                    : Coverage(treatment, pixel, x, y, width, height, code ?? string.Empty);
+                mask[i] = (byte)Math.Clamp(Math.Round(coverage * pixel.Alpha), 0, 255);
+            }
+        if (treatment == Treatment.None && matte is null)
+            RemoveEnclosedLightShapes(pixels, mask, width, height);
+
+        if (ContentBounds(mask, width, height) is not SKRectI bounds)
+            return bytes;
+        using var ink = new SKBitmap(bounds.Width, bounds.Height, SKColorType.Rgba8888, SKAlphaType.Unpremul);
+        for (var y = 0; y < bounds.Height; y++)
+            for (var x = 0; x < bounds.Width; x++)
+                ink.SetPixel(x, y, Ink.WithAlpha(mask[(bounds.Top + y) * width + bounds.Left + x]));
+        return Encode(ink);
+    }
+
     private static double Coverage(Treatment treatment, SKColor pixel, int x, int y, int width, int height, string code)
     {
         var r = pixel.Red;

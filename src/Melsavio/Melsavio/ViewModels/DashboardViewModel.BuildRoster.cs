@@ -423,7 +423,7 @@ public class BuildRosterViewModel : ViewModelBase
 
     private static (double lat, double lon)? Coords(string icao)
     {
-        var c = RouteDataLoader.Instance.TryGetAirportCoordinates(icao);
+        (double lat, double lon)? c = RouteDataLoader.Instance.TryGetAirportCoordinates(icao);
         if (c == null)
         {
             var ap = Airport.GetByIcao(icao);

@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Windows.Input;
 using Melsavio.Models;
+using Melsavio.Data;
 using Melsavio.Services;
 
 namespace Melsavio.ViewModels;

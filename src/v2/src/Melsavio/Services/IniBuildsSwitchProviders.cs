@@ -40,7 +40,7 @@ public sealed class IniBuildsA340SwitchProvider : CustomSimVarSwitchProvider<Ini
     internal static AuthenticSwitchState? DecodeFrame(Frame f)
     {
         if (!Whole(f.Strobe, 0, 2) || !Bit(f.Beacon) || !Whole(f.Nav, 0, 2) || !Whole(f.Seatbelts, 0, 2) || !Whole(f.TcasPedestal, 0, 3) || !Bit(f.SpoilersArmed) || !Bit(f.Gear)) return null;
-        return new(f.Beacon > .5, f.Seatbelts >= 2, Strobe: f.Strobe >= 1, Nav: f.Nav > .5, TcasPedestal: f.TcasPedestal >= 2, SpoilersArmed: f.SpoilersArmed > .5, Gear: f.Gear > .5);
+        return new(f.Beacon > .5, f.Seatbelts >= 2, StrobeLightOn: f.Strobe >= 1, NavLightOn: f.Nav > .5, TransponderOn: f.TcasPedestal >= 2, SpoilersArmed: f.SpoilersArmed > .5, GearDown: f.Gear > .5);
     }
 }
 
@@ -88,6 +88,6 @@ public sealed class IniBuildsA350SwitchProvider : CustomSimVarSwitchProvider<Ini
     internal static AuthenticSwitchState? DecodeFrame(Frame f)
     {
         if (!Whole(f.Strobe, 0, 2) || !Bit(f.Beacon) || !Whole(f.Nav, 0, 2) || !Bit(f.Landing) || !Whole(f.Nose, 0, 2) || !Whole(f.Seatbelts, 0, 2) || !Whole(f.TcasPedestal, 0, 3) || !Bit(f.SpoilersArmed) || !Bit(f.Gear)) return null;
-        return new(f.Beacon > .5, f.Seatbelts >= 2, Strobe: f.Strobe >= 1, Nose: f.Nose > .5, Nav: f.Nav > .5, Landing: f.Landing > .5, SpoilersArmed: f.SpoilersArmed > .5, Gear: f.Gear > .5, TcasPedestal: f.TcasPedestal >= 2);
+        return new(f.Beacon > .5, f.Seatbelts >= 2, StrobeLightOn: f.Strobe >= 1, TaxiLightOn: f.Nose > .5, NavLightOn: f.Nav > .5, LandingLightsOn: f.Landing > .5, SpoilersArmed: f.SpoilersArmed > .5, GearDown: f.Gear > .5, TransponderOn: f.TcasPedestal >= 2);
     }
 }
