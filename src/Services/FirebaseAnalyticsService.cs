@@ -367,7 +367,7 @@ public sealed class FirebaseAnalyticsService : IAnalyticsService {
 
 	private async Task<System.Text.Json.JsonElement?> GetFirestoreFieldsAsync(string documentPath, CancellationToken ct) {
 		string projectId = Uri.EscapeDataString(_config.EffectiveProjectId);
-		string url = $"https://firestore.googleapis.com/v1/projects/{projectId}/databases/(default)/documents/{documentPath}";
+		string url = $"{_config.FirestoreBaseUrl.TrimEnd('/')}/projects/{projectId}/databases/(default)/documents/{documentPath}";
 		using HttpResponseMessage resp = await SendWithAuthRetryAsync(token => new HttpRequestMessage(HttpMethod.Get, url) {
 			Headers = {
 				Authorization = new AuthenticationHeaderValue("Bearer", token)
@@ -389,7 +389,7 @@ public sealed class FirebaseAnalyticsService : IAnalyticsService {
 
 	private async Task PatchFirestoreDocumentAsync(string documentPath, Dictionary<string, object> fields, CancellationToken ct) {
 		string projectId = Uri.EscapeDataString(_config.EffectiveProjectId);
-		string url = BuildPatchUrl($"https://firestore.googleapis.com/v1/projects/{projectId}/databases/(default)/documents/{documentPath}", fields.Keys);
+		string url = BuildPatchUrl($"{_config.FirestoreBaseUrl.TrimEnd('/')}/projects/{projectId}/databases/(default)/documents/{documentPath}", fields.Keys);
 
 		string json = JsonSerializer.Serialize(new FirestoreDocument<Dictionary<string, object>>(fields), JsonOptions);
 		using HttpResponseMessage resp = await SendWithAuthRetryAsync(token => new HttpRequestMessage(HttpMethod.Patch, url) {

@@ -19,6 +19,12 @@ public class AuthConfig
 
     public string DiscordFeedbackUrl { get; set; } = "";
 
+    public string IdentityToolkitBaseUrl { get; set; } = "https://identitytoolkit.googleapis.com/v1";
+
+    public string SecureTokenBaseUrl { get; set; } = "https://securetoken.googleapis.com/v1";
+
+    public string FirestoreBaseUrl { get; set; } = "https://firestore.googleapis.com/v1";
+
     public bool HasFirebaseAuthConfig =>
         !string.IsNullOrWhiteSpace(FirebaseApiKey);
 

@@ -1,3 +1,4 @@
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Melsavio.ViewModels;
 using Melsavio.Views;
@@ -11,7 +12,11 @@ public class StartTests
     [AvaloniaFact]
     public void App_opens_main_window_bound_to_main_view_model()
     {
-        var window = Assert.IsType<MainWindow>(TestApp.Desktop.MainWindow);
+        var desktop = new ClassicDesktopStyleApplicationLifetime();
+        var app = new App { ApplicationLifetime = desktop };
+        app.OnFrameworkInitializationCompleted();
+
+        var window = Assert.IsType<MainWindow>(desktop.MainWindow);
         Assert.IsType<MainViewModel>(window.DataContext);
         window.Show();
         Assert.True(window.IsVisible);

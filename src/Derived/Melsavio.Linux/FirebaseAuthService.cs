@@ -43,8 +43,9 @@ namespace Melsavio.Services {
             string sessionPath,
             AuthSessionPersistenceHooks? persistenceHooks = null,
             bool sessionPersistenceEnabled = true,
-            string identityToolkitBaseUrl = "https://identitytoolkit.googleapis.com/v1")
+            string? identityToolkitBaseUrl = null)
         {
+            identityToolkitBaseUrl ??= config?.IdentityToolkitBaseUrl;
             _httpFactory = httpFactory ?? throw new ArgumentNullException(nameof(httpFactory));
             _config = config ?? throw new ArgumentNullException(nameof(config));
             if (string.IsNullOrWhiteSpace(sessionPath))
@@ -652,7 +653,7 @@ namespace Melsavio.Services {
         {
             var http = _httpFactory.CreateClient();
             var resp = await http.PostAsync(
-                $"https://securetoken.googleapis.com/v1/token?key={_config.FirebaseApiKey}",
+                $"{_config.SecureTokenBaseUrl.TrimEnd('/')}/token?key={_config.FirebaseApiKey}",
                 new FormUrlEncodedContent(new Dictionary<string, string>
                 {
                     ["grant_type"] = "refresh_token",

@@ -298,11 +298,13 @@ public partial class FlightMapViewModel : ViewModelBase, IDisposable
                     callbackStillOwned = HasOwnedAuthoritativeActiveFlight;
                     if (callbackStillOwned) _flightStageService.ApplyDirectTelemetry(e.FlightData);
                     _flightPerformanceService.ProcessFlightData(e.FlightData);
+                    if (callbackStillOwned) _careerAuthority.RecordFlightTelemetry(ActiveFlight, e.FlightData);
                     if (!e.FlightData.OnGround) _groundTrackingArmed = true;
                 }) && !restartMutationWon)
             {
                 _ = callbackStillOwned;
             }
+            if (callbackStillOwned && !restartMutationWon) Dispatcher.UIThread.Post(() => ApplyFlightDataSample(e.FlightData));
         }
         catch
         {
@@ -311,6 +313,36 @@ public partial class FlightMapViewModel : ViewModelBase, IDisposable
     }
 
     private static double FiniteMapNumber(double value) => double.IsFinite(value) ? value : 0;
+
+    // Per-sample map, trail, aircraft match, time to destination and live position (UI thread).
+    private void ApplyFlightDataSample(FlightData data)
+    {
+        if (!HasOwnedAuthoritativeActiveFlight) return;
+        CurrentFlightData = data;
+        _lastDataTimestamp = data.Timestamp;
+        _dataPacketsReceived++;
+        CurrentLatitude = data.Latitude;
+        CurrentLongitude = data.Longitude;
+        CurrentAltitude = data.Altitude;
+        CurrentSpeed = data.GroundSpeed;
+        CurrentHeading = data.Heading;
+        TrackAircraftMatch(data);
+        UpdateFlightPath();
+        CalculateTimeToDestination();
+        _liveService.UpdatePosition(_liveLease, data.Latitude, data.Longitude, data.Heading);
+        _firstFixApplied = true;
+        FlightMapFrame = new FlightMapRenderFrame(
+            FiniteMapNumber(data.Latitude), FiniteMapNumber(data.Longitude), FiniteMapNumber(data.Altitude),
+            FiniteMapNumber(data.GroundSpeed), FiniteMapNumber(data.Heading), FlightNumber, TimeToDestinationDisplay,
+            FiniteMapNumber(data.WindDirection), FiniteMapNumber(data.WindSpeed), FiniteMapNumber(data.AmbientTemperature),
+            FiniteMapNumber(data.VerticalSpeed), FiniteMapNumber(data.FuelPercent));
+        OnPropertyChanged(nameof(HasLiveTelemetry));
+        OnPropertyChanged(nameof(AltitudeDisplay));
+        OnPropertyChanged(nameof(SpeedDisplay));
+        OnPropertyChanged(nameof(HeadingDisplay));
+        OnPropertyChanged(nameof(CoordinatesDisplay));
+        OnPropertyChanged(nameof(FlightTimeElapsed));
+    }
 
     private void OnFlightStarted(object? sender, FlightEventArgs e)
     {

@@ -297,7 +297,7 @@ public sealed class AirportFavoritesService : IAirportFavoritesService
     private string DocumentUrl(string uid)
     {
         var project = Uri.EscapeDataString(_config.EffectiveProjectId);
-        return $"https://firestore.googleapis.com/v1/projects/{project}/databases/(default)/documents/userPreferences/{Uri.EscapeDataString(uid)}";
+        return $"{_config.FirestoreBaseUrl.TrimEnd('/')}/projects/{project}/databases/(default)/documents/userPreferences/{Uri.EscapeDataString(uid)}";
     }
 
     internal static List<string>? ParseFirestoreResponse(HttpStatusCode statusCode, string json)

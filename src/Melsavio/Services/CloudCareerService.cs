@@ -418,7 +418,7 @@ public sealed class CloudCareerService(IAuthService auth, IHttpClientFactory htt
     private string DocUrl(string documentPath)
     {
         var project = Uri.EscapeDataString(_config.EffectiveProjectId);
-        return $"https://firestore.googleapis.com/v1/projects/{project}/databases/(default)/documents/{documentPath}";
+        return $"{_config.FirestoreBaseUrl.TrimEnd('/')}/projects/{project}/databases/(default)/documents/{documentPath}";
     }
 
     // One transparent retry after EnsureFreshSessionAsync.
