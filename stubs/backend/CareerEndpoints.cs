@@ -286,12 +286,12 @@ public static class CareerEndpoints
         var own = ranked.FindIndex(p => p.Uid == caller.Uid);
         return new
         {
-            schemaVersion = 1,
-            rankingMetric = "server_timed_seconds",
+            schemaVersion = 2,
+            rankingMetric = "server_timed_qualified_seconds",
             xpIncluded = false,
             gradeIncluded = false,
-            competitiveEligible = true,
-            competitionLabel = "All-time flight time",
+            competitiveEligible = false,
+            competitionLabel = "alpha_activity_no_prizes",
             totalPilots = ranked.Count,
             entries = rows,
             currentUser = own >= 0 ? Row(store, ranked[own], own + 1, caller) : null,
@@ -320,7 +320,7 @@ public static class CareerEndpoints
         }).ToList();
         return new
         {
-            schemaVersion = 1,
+            schemaVersion = 2,
             username = store.Usernames[uid],
             level = career.Level,
             currentAirlineId = career.CurrentAirlineId ?? "",

@@ -100,18 +100,20 @@ public static class Flights
         return new { flightId = flight.Id, alreadyAdded = already };
     }
 
-    private static string[] EnabledEventIds(Store store)
+    private static string[] EnabledEventIds(Store store) => EventsOf(store)
+        .Select(e => e.Str("authorityId") ?? e.Str("AuthorityId"))
+        .OfType<string>()
+        .Distinct(StringComparer.Ordinal)
+        .ToArray();
+
+    /// <summary>The world events of the events file (each with its origin and event airport).</summary>
+    private static List<JsonObject> EventsOf(Store store)
     {
         var file = store.Options.WorldEventsFile;
         if (file is null || !File.Exists(file)) return [];
         try
         {
-            return (JsonNode.Parse(File.ReadAllText(file)) as JsonArray ?? [])
-                .OfType<JsonObject>()
-                .Select(e => e.Str("authorityId") ?? e.Str("AuthorityId"))
-                .OfType<string>()
-                .Distinct(StringComparer.Ordinal)
-                .ToArray();
+            return (JsonNode.Parse(File.ReadAllText(file)) as JsonArray ?? []).OfType<JsonObject>().ToList();
         }
         catch (System.Text.Json.JsonException)
         {
@@ -141,10 +143,13 @@ public static class Flights
             throw StubError.Backend(404, "event_not_found", "This event is not offered.");
         var existing = roster.Flights.FirstOrDefault(f => f.EventId == eventId && f.Status == "scheduled");
         if (existing is not null) return new { flightId = existing.Id, alreadyAdded = true };
+        var catalogEvent = EventsOf(store).FirstOrDefault(e => (e.Str("authorityId") ?? e.Str("AuthorityId")) == eventId);
         var flight = new RosterFlight
         {
             Id = "event_" + Ids.Hex32()[..16],
             EventId = eventId,
+            Dep = ((catalogEvent?["origin"] as JsonObject)?.Str("icao") ?? "").ToUpperInvariant(),
+            Arr = ((catalogEvent?["airport"] as JsonObject)?.Str("icao") ?? "").ToUpperInvariant(),
             AirlineId = career.CurrentAirlineId ?? "",
             Tier = career.CurrentAirlineTier ?? 1,
             DistanceNm = 10,

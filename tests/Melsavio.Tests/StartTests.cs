@@ -1,4 +1,3 @@
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Melsavio.ViewModels;
 using Melsavio.Views;
@@ -12,11 +11,7 @@ public class StartTests
     [AvaloniaFact]
     public void App_opens_main_window_bound_to_main_view_model()
     {
-        var desktop = new ClassicDesktopStyleApplicationLifetime();
-        var app = new App { ApplicationLifetime = desktop };
-        app.OnFrameworkInitializationCompleted();
-
-        var window = Assert.IsType<MainWindow>(desktop.MainWindow);
+        var window = Assert.IsType<MainWindow>(TestApp.StartMainWindow());
         Assert.IsType<MainViewModel>(window.DataContext);
         window.Show();
         Assert.True(window.IsVisible);

@@ -1,12 +1,35 @@
 using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Data.Core.Plugins;
 using Avalonia.Headless;
+using Melsavio.Views;
 
 [assembly: AvaloniaTestApplication(typeof(Melsavio.Tests.TestApp))]
+// One App for the whole run: each App start drops a binding validator (App.axaml.cs).
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace Melsavio.Tests;
 
 public static class TestApp
 {
+    // The app keeps its data under the user's config folder (AppPaths.Root): give each test run its own.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void UseOwnDataFolder() =>
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("melsavio-tests-").FullName);
+
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    // App's own start on a fresh App object: its registrations, MainViewModel and MainWindow.
+    // App drops the first binding validator at each start; put it back for the next start.
+    public static MainWindow StartMainWindow()
+    {
+        var desktop = new ClassicDesktopStyleApplicationLifetime();
+        var app = new App { ApplicationLifetime = desktop };
+        var validators = BindingPlugins.DataValidators.Count;
+        app.OnFrameworkInitializationCompleted();
+        while (BindingPlugins.DataValidators.Count < validators)
+            BindingPlugins.DataValidators.Insert(0, new DataAnnotationsValidationPlugin());
+        return (MainWindow)desktop.MainWindow!;
+    }
 }

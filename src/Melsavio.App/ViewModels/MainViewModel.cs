@@ -411,7 +411,6 @@ public partial class MainViewModel : ViewModelBase
                 lock (_authenticatedSessionGate)
                 {
                     if (!ReferenceEquals(_flightMapLeaseReservation, candidate)) return false;
-                    _flightMapLeaseReservation = null;
                     if (!IsFlightMapOperationCurrent(operation))
                     {
                         reservedPrevious = _flightMapViewModel;

@@ -4,7 +4,7 @@ namespace Melsavio.Services;
 public static class AppPaths
 {
     public static string Root { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Melsavio");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Melsavio");
 
     // Every data directory that may hold identity data written by this app.
     public static IReadOnlyList<string> KnownIdentityDataRoots { get; } = new[] { Root };

@@ -335,6 +335,7 @@ public partial class MainViewModel : ViewModelBase
             OnPropertyChanged(nameof(CanResendVerification));
             OnPropertyChanged(nameof(AuthSignInButtonText));
             OnPropertyChanged(nameof(AuthSignUpButtonText));
+            OnPropertyChanged(nameof(AuthPrimaryButtonText));
         }
     }
 

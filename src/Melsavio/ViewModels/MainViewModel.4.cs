@@ -32,7 +32,14 @@ public partial class MainViewModel : ViewModelBase
     private void OpenFeedback()
     {
         var discordUrl = AuthConfig.Load().DiscordFeedbackUrl?.Trim();
-        if (string.IsNullOrWhiteSpace(discordUrl)) return;
+        if (string.IsNullOrWhiteSpace(discordUrl))
+        {
+            // No Discord link configured: the in-app overlay takes the report and says so.
+            FeedbackPage = FeedbackPageFromCurrentPage();
+            FeedbackStatus = _feedbackService.ConfigurationStatus;
+            IsFeedbackOpen = true;
+            return;
+        }
         try
         {
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo

@@ -1137,8 +1137,8 @@ namespace Melsavio.ViewModels
                     : string.Empty;
                 await _userService.UpdateUserAsync(user).ConfigureAwait(true);
                 EnsureAuthenticatedSessionCurrent(session);
-                if (!IsAuthenticatedUserOperationCurrent(
-                    session,
+                if (!IsAuthenticatedSessionCurrent(session)
+                    || !IsCurrentAuthenticatedCareer(
                     user,
                     requireVerifiedUsername: true))
                 {

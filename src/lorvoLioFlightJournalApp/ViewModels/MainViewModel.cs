@@ -107,6 +107,7 @@ namespace Melsavio.ViewModels
                     OnPropertyChanged(nameof(CurrentUser));
                 }
                 if (!IsAuthenticatedUserOperationCurrent(session, refreshedUser)) return;
+                ShowHired(session, refreshedUser, HireInfo.ForSuccess(airline!, offer!, _airlineLogoService));
                 ShowDashboard();
                 QueueMilestone(
                     MilestoneFactory.Offer(refreshedUser, airline!, offerId),

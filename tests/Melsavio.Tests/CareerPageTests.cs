@@ -1,0 +1,202 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Melsavio.Models;
+using Melsavio.ViewModels;
+using Melsavio.Views;
+using Xunit;
+
+namespace Melsavio.Tests;
+
+// Career page, job board, "see all roles", inbox and e-mail viewer, driven through the
+// running app's own view models against the backend stand-in.
+[Collection("backend")]
+public class CareerPageTests
+{
+    private readonly BackendStandIn _backend;
+
+    public CareerPageTests(BackendStandIn backend)
+    {
+        _backend = backend;
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "firebase.config.json"),
+            JsonSerializer.Serialize(backend.AuthConfig));
+    }
+
+    // Apply from the job board → the stand-in answers with an offer → "Check inbox" opens the
+    // offer mail → accepting it hires the pilot (hired overlay, dashboard on the new airline).
+    [AvaloniaFact]
+    public async Task Applying_brings_an_offer_mail_and_accepting_it_makes_the_airline_current()
+    {
+        var (main, career) = await OpenCareerPageAsync();
+        var target = career.JobBoardAirlines.First();
+
+        await ApplyAsync(career, target, "Application submitted");
+        Assert.Contains(career.Offers, o => o.AirlineName == target.Name);
+
+        career.DismissResultCommand.Execute(null); // "Check inbox"
+        var inbox = Assert.IsType<InboxViewModel>(main.CurrentViewModel);
+        var mail = inbox.InboxMessages.First(m => m.EmailType == EmailType.JobOffer && target.MatchesId(m.AirlineId));
+        inbox.ViewEmailCommand.Execute(mail);
+        Assert.True(inbox.EmailViewer.ShowActionButtons);
+        inbox.EmailViewer.AcceptOfferCommand.Execute(null);
+
+        await WaitUntil(() => main.CurrentViewModel is DashboardViewModel && main.IsHiredVisible, "hired");
+        Assert.True(main.Hired!.Success);
+        Assert.True(target.MatchesId(main.CurrentUser!.CurrentAirlineId));
+        Assert.Empty(main.CurrentUser.Offers);
+    }
+
+    // Rejecting from the mail goes to career/offers/decline and removes the offer.
+    [AvaloniaFact]
+    public async Task Rejecting_the_offer_mail_removes_the_offer()
+    {
+        var (main, career) = await OpenCareerPageAsync();
+        var target = career.JobBoardAirlines.First();
+        await ApplyAsync(career, target, "Application submitted");
+        var employer = main.CurrentUser!.CurrentAirlineId;
+
+        career.DismissResultCommand.Execute(null);
+        var inbox = Assert.IsType<InboxViewModel>(main.CurrentViewModel);
+        inbox.ViewEmailCommand.Execute(inbox.InboxMessages.First(m => m.EmailType == EmailType.JobOffer));
+        inbox.EmailViewer.RejectOfferCommand.Execute(null);
+
+        await WaitUntil(() => inbox.EmailViewer.OfferActionStatus == "rejected", "offer rejected");
+        Assert.Empty(main.CurrentUser!.Offers);
+        Assert.Equal(employer, main.CurrentUser.CurrentAirlineId);
+    }
+
+    // A new hire is held by the 3-day employer cooldown (nothing is sent); once eligible, very
+    // low odds ask first, and a turn-down starts that airline's reapply cooldown.
+    [AvaloniaFact]
+    public async Task Cooldowns_refuse_applications_and_low_odds_ask_for_confirmation()
+    {
+        var (main, career) = await OpenCareerPageAsync();
+        var oneStar = career.JobBoardAirlines.First();
+        career.ApplyToAirlineCommand.Execute(oneStar);
+        Assert.Equal("Employer cooldown", career.ResultModal.Title);
+        Assert.True(career.ResultModal.ShowSkipCooldown);
+        Assert.Equal("Go to store", career.ResultModal.SkipCooldownLabel);
+        Assert.Null(career.CurrentUser.LastJobApplicationDate);
+        career.DismissResultCommand.Execute(null);
+
+        PassNewHireHold(career);
+        Assert.Null(AirlineApplicationWarnings.Create(career.CurrentUser, oneStar, false, true));
+        var threeStar = career.AllAirlines.First(a => a.StarRating == AirlineStarRating.ThreeStar);
+        career.ApplyToAirlineCommand.Execute(threeStar);
+        Assert.Equal("Your odds are very low", career.ResultModal.Title);
+        Assert.True(career.ResultModal.IsLowOddsConfirmation);
+        Assert.Contains($"wait {User.ReapplyCooldownDays} days", career.ResultModal.Message);
+
+        career.ConfirmLowOddsApplicationCommand.Execute(null);
+        await WaitUntil(() => career.ResultModal.IsVisible, "application answer");
+        Assert.True(career.CurrentUser.IsInReapplyCooldownFor(threeStar));
+        Assert.DoesNotContain(career.Offers, o => o.AirlineName == threeStar.Name);
+        career.DismissResultCommand.Execute(null);
+
+        PassNewHireHold(career);
+        career.ApplyToAirlineCommand.Execute(threeStar);
+        Assert.Equal("Application cooldown", career.ResultModal.Title);
+        Assert.Contains("was turned down", career.ResultModal.Message);
+    }
+
+    // "See all roles": the country filter narrows the directory; "Routes" opens that airline's routes.
+    [AvaloniaFact]
+    public async Task See_all_roles_filters_by_country_and_opens_an_airlines_routes()
+    {
+        var (_, career) = await OpenCareerPageAsync();
+        career.SeeAllRolesCommand.Execute(null);
+        var roles = career.SeeAllRolesViewModel;
+        Assert.True(roles.IsVisible);
+        roles.SelectedRating = "All";
+
+        roles.CountryOptions.First(c => c.Name == "North Korea").IsSelected = true;
+        Assert.NotEmpty(roles.FilteredAirlines);
+        Assert.All(roles.FilteredAirlines, a => Assert.Equal("North Korea", a.CountryName));
+
+        roles.ShowAirlineRoutesCommand.Execute(roles.FilteredAirlines[0]);
+        await WaitUntil(() => career.RoutesModal.IsVisible, "routes modal");
+        Assert.NotEmpty(career.RoutesModal.CurrentAirlineRoutes);
+        Assert.All(career.RoutesModal.CurrentAirlineRoutes,
+            r => Assert.True(r.DepartureAirport.StartsWith("ZK") || r.ArrivalAirport.StartsWith("ZK")));
+    }
+
+    // ── helpers ───────────────────────────────────────────────────────────
+
+    // Backdates the employment past the 3-day new-hire hold, on the page's user and on the
+    // stored career the application re-reads.
+    private static void PassNewHireHold(CareerViewModel career)
+    {
+        var stored = new UserService(null!, null!, null!).GetUserAsync(career.CurrentUser.Id).Result!;
+        foreach (var user in new[] { career.CurrentUser, stored })
+            user.EmploymentStartDate = DateTime.UtcNow.AddDays(-4);
+    }
+
+    private static async Task ApplyAsync(CareerViewModel career, Airline airline, string expectedTitle)
+    {
+        PassNewHireHold(career);
+        career.ApplyToAirlineCommand.Execute(airline);
+        await WaitUntil(() => career.ResultModal.IsVisible, "application answer");
+        Assert.Equal(expectedTitle, career.ResultModal.Title);
+    }
+
+    // A pilot with a username signs in, signs a starter airline's offer letter and opens the
+    // career page.
+    private async Task<(MainViewModel, CareerViewModel)> OpenCareerPageAsync()
+    {
+        var email = $"careerpage-{Guid.NewGuid():N}@example.com";
+        const string password = "Runway-27L!";
+        (await _backend.Http.PostAsJsonAsync("identitytoolkit/v1/accounts:signUp?key=melsavio-local-api-key",
+            new { email, password, returnSecureToken = true })).EnsureSuccessStatusCode();
+        _backend.VerifyEmail(email);
+        var signIn = await _backend.Http.PostAsJsonAsync(
+            "identitytoolkit/v1/accounts:signInWithPassword?key=melsavio-local-api-key",
+            new { email, password, returnSecureToken = true });
+        var account = (await signIn.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonObject>())!;
+        var claim = new HttpRequestMessage(HttpMethod.Post, "payments/profile/username/claim")
+        {
+            Content = JsonContent.Create(new { uid = (string)account["localId"]!, username = "Pilot" + Guid.NewGuid().ToString("N")[..8] }),
+        };
+        claim.Headers.Authorization = new("Bearer", (string)account["idToken"]!);
+        claim.Headers.Add("X-Melsavio-Client-Key", BackendStandIn.ClientKey);
+        (await _backend.Http.SendAsync(claim)).EnsureSuccessStatusCode();
+
+        var window = TestApp.StartMainWindow();
+        window.Show();
+        var main = Assert.IsType<MainViewModel>(window.DataContext);
+        await WaitUntil(() => main.IsAuthReady, "auth ready");
+        main.AuthEmail = email;
+        main.AuthPassword = password;
+        main.SignInCommand.Execute(null);
+        await WaitUntil(() => main.CurrentViewModel is CareerCreationViewModel, "career creation");
+        var creation = (CareerCreationViewModel)main.CurrentViewModel;
+        creation.SelectAirlineCommand.Execute(creation.StarterAirlines.First(o => o.HasRoutes));
+        creation.SignCommand.Execute(null);
+        try { await WaitUntil(() => main.CurrentViewModel is DashboardViewModel, "dashboard", seconds: 10); }
+        catch (TimeoutException)
+        {
+            // The career is on the server; signing in again opens it on the dashboard.
+            main.SignOutCommand.Execute(null);
+            await WaitUntil(() => main.CurrentViewModel is not CareerCreationViewModel && main.IsAuthReady && !main.IsAuthBusy, "signed out");
+            main.AuthEmail = email;
+            main.AuthPassword = password;
+            main.SignInCommand.Execute(null);
+            await WaitUntil(() => main.CurrentViewModel is DashboardViewModel, "dashboard");
+        }
+        main.ShowAirlinesCommand.Execute(null);
+        await WaitUntil(() => main.CurrentViewModel is CareerViewModel { CurrentUser: not null, HasJobBoard: true }, "career page");
+        return (main, (CareerViewModel)main.CurrentViewModel);
+    }
+
+    private static async Task WaitUntil(Func<bool> condition, string what, int seconds = 30)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("Timed out waiting for " + what);
+            await Task.Delay(50);
+            Dispatcher.UIThread.RunJobs();
+        }
+    }
+}

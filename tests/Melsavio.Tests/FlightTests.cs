@@ -1,0 +1,114 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Melsavio.ViewModels;
+using Melsavio.Views;
+using Xunit;
+
+namespace Melsavio.Tests;
+
+// The flight map as the pilot reaches it: from the sidebar and from the dashboard's next leg.
+[Collection("backend")]
+public class FlightTests
+{
+    private readonly BackendStandIn _backend;
+
+    public FlightTests(BackendStandIn backend)
+    {
+        _backend = backend;
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "firebase.config.json"),
+            JsonSerializer.Serialize(backend.AuthConfig));
+    }
+
+    // The sidebar's Flight map entry reserves the map lease, commits the new map and shows its page:
+    // with no active flight and no roster yet it is the board's empty-roster state.
+    [AvaloniaFact]
+    public async Task Sidebar_flight_map_opens_the_board_page()
+    {
+        var (window, main) = await SignInToDashboardAsync();
+        main.ShowFlightMapCommand.Execute(null);
+        await WaitUntil(() => main.CurrentViewModel is FlightMapViewModel, "flight map view model");
+        await WaitUntil(() => window.GetVisualDescendants().Any(v => v is FlightMapView && v.IsEffectivelyVisible), "flight map view");
+        var map = (FlightMapViewModel)main.CurrentViewModel!;
+        Assert.Equal("FlightMap", main.CurrentPage);
+        Assert.True(map.ShowRosterEmptyState);
+    }
+
+    // Starting the dashboard's next (scheduled) leg commits a new map under that leg's launch
+    // boundary and opens its preflight map with the leg as the route; the flight has not started.
+    [AvaloniaFact]
+    public async Task Starting_the_next_leg_from_the_dashboard_opens_its_preflight_map()
+    {
+        var (window, main) = await SignInToDashboardAsync();
+        await WaitUntil(() => main.CurrentViewModel is DashboardViewModel { CurrentAirline: not null }, "dashboard airline");
+        var dashboard = (DashboardViewModel)main.CurrentViewModel!;
+        dashboard.RequestRosterCommand.Execute(null);
+        var builder = dashboard.BuildRosterViewModel;
+        builder.SelectTypeCommand.Execute("Connected");
+        builder.NumberOfLegs = 2;
+        builder.GenerateRosterCommand.Execute(null);
+        await WaitUntil(() => builder.GenerateRosterCommand.CanExecute(null) && builder.GeneratedFlights.Count == 2, "roster");
+        builder.AcceptRosterCommand.Execute(null);
+        await WaitUntil(() => dashboard.NextFlight != null, "next flight");
+        var leg = dashboard.NextFlight!;
+
+        // What the dashboard's Start runs for a scheduled leg (it finds the shell through the desktop
+        // lifetime of Application.Current, which the headless test application does not have).
+        Assert.True(await main.ConfirmPmdgSetupBeforeFlightAsync(leg));
+        _ = main.ShowFlightBoardAsync(leg);
+        await WaitUntil(() => main.CurrentViewModel is FlightMapViewModel { IsPreflightMapOpen: true }, "preflight map");
+        await WaitUntil(() => window.GetVisualDescendants().Any(v => v is FlightMapView && v.IsEffectivelyVisible), "flight map view");
+        var map = (FlightMapViewModel)main.CurrentViewModel!;
+        Assert.Same(leg, map.MapRouteFlight);
+        Assert.False(map.HasActiveRoute);
+    }
+
+    // A verified account with a claimed username signs in and signs a starter airline's offer letter.
+    private async Task<(MainWindow, MainViewModel)> SignInToDashboardAsync()
+    {
+        var email = $"flight-{Guid.NewGuid():N}@example.com";
+        const string password = "Runway-27L!";
+        (await _backend.Http.PostAsJsonAsync("identitytoolkit/v1/accounts:signUp?key=melsavio-local-api-key",
+            new { email, password, returnSecureToken = true })).EnsureSuccessStatusCode();
+        _backend.VerifyEmail(email);
+        var signIn = await _backend.Http.PostAsJsonAsync("identitytoolkit/v1/accounts:signInWithPassword?key=melsavio-local-api-key",
+            new { email, password, returnSecureToken = true });
+        var account = (await signIn.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonObject>())!;
+        var claim = new HttpRequestMessage(HttpMethod.Post, "payments/profile/username/claim")
+        {
+            Content = JsonContent.Create(new { uid = (string)account["localId"]!, username = "Pilot" + Guid.NewGuid().ToString("N")[..8] }),
+        };
+        claim.Headers.Authorization = new("Bearer", (string)account["idToken"]!);
+        claim.Headers.Add("X-Melsavio-Client-Key", BackendStandIn.ClientKey);
+        (await _backend.Http.SendAsync(claim)).EnsureSuccessStatusCode();
+
+        var window = TestApp.StartMainWindow();
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var main = Assert.IsType<MainViewModel>(window.DataContext);
+        await WaitUntil(() => main.IsAuthReady, "auth ready");
+        main.AuthEmail = email;
+        main.AuthPassword = password;
+        main.SignInCommand.Execute(null);
+        await WaitUntil(() => main.CurrentViewModel is CareerCreationViewModel, "career creation");
+        var creation = (CareerCreationViewModel)main.CurrentViewModel;
+        creation.SelectAirlineCommand.Execute(creation.StarterAirlines.First(o => o.HasRoutes));
+        creation.SignCommand.Execute(null);
+        await WaitUntil(() => main.CurrentViewModel is DashboardViewModel, "dashboard");
+        return (window, main);
+    }
+
+    private static async Task WaitUntil(Func<bool> condition, string what)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("Timed out waiting for " + what);
+            await Task.Delay(50);
+            Dispatcher.UIThread.RunJobs();
+        }
+    }
+}

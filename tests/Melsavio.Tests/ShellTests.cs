@@ -1,0 +1,203 @@
+using System.Net.Http.Json;
+using System.Reflection;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Logging;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Melsavio.Services;
+using Melsavio.ViewModels;
+using Melsavio.Views;
+using Xunit;
+
+namespace Melsavio.Tests;
+
+// The main window as the shell: sidebar navigation into each page, the overlays, the language switch.
+[Collection("backend")]
+public class ShellTests
+{
+    private readonly BackendStandIn _backend;
+
+    public ShellTests(BackendStandIn backend)
+    {
+        _backend = backend;
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "firebase.config.json"),
+            JsonSerializer.Serialize(backend.AuthConfig));
+    }
+
+    // Each sidebar entry's command puts its page view model in CurrentViewModel, the window's page
+    // host renders that page's view with no binding error in the shell, and leaving a page disposes it.
+    [AvaloniaFact]
+    public async Task Sidebar_entries_open_their_pages_and_the_window_renders_each_view()
+    {
+        var (window, main) = await SignInToDashboardAsync();
+        var firstDashboard = Assert.IsType<DashboardViewModel>(main.CurrentViewModel);
+        var pages = new (System.Windows.Input.ICommand Command, Type ViewModel, Type View)[]
+        {
+            (main.ShowAirlinesCommand, typeof(CareerViewModel), typeof(CareerView)),
+            (main.ShowScheduleCommand, typeof(ScheduleViewModel), typeof(ScheduleView)),
+            (main.ShowWorldEventsCommand, typeof(WorldEventsViewModel), typeof(WorldEventsView)),
+            (main.ShowLeaderboardCommand, typeof(LeaderboardViewModel), typeof(LeaderboardView)),
+            (main.ShowInboxCommand, typeof(InboxViewModel), typeof(InboxView)),
+            (main.ShowStoreCommand, typeof(StoreViewModel), typeof(StoreView)),
+            (main.ShowProfileCommand, typeof(ProfileViewModel), typeof(ProfileView)),
+            (main.ShowSettingsCommand, typeof(SettingsViewModel), typeof(SettingsView)),
+            (main.ShowDashboardCommand, typeof(DashboardViewModel), typeof(DashboardView)),
+        };
+
+        var errors = new BindingErrorSink();
+        var previousSink = Logger.Sink;
+        Logger.Sink = errors;
+        try
+        {
+            foreach (var (command, viewModel, view) in pages)
+            {
+                Assert.True(command.CanExecute(null), viewModel.Name);
+                command.Execute(null);
+                await WaitUntil(() => viewModel.IsInstanceOfType(main.CurrentViewModel), viewModel.Name);
+                await WaitUntil(() => window.GetVisualDescendants().Any(v => view.IsInstanceOfType(v) && v.IsEffectivelyVisible), view.Name);
+            }
+        }
+        finally
+        {
+            Logger.Sink = previousSink;
+        }
+
+        Assert.True((bool)typeof(DashboardViewModel).GetField("_disposed", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(firstDashboard)!);
+        Assert.True(errors.Messages.Count == 0, string.Join("\n", errors.Messages.Distinct()));
+    }
+
+    // The overlays of the shell show and hide with the view-model state their commands set.
+    [AvaloniaFact]
+    public void Overlays_open_and_close_with_their_view_model_state()
+    {
+        var (window, main) = OpenWindow();
+        bool Shown(string name) => window.FindControl<Control>(name)!.IsEffectivelyVisible;
+
+        main.OpenFeedbackCommand.Execute(null);
+        main.OpenTermsCommand.Execute(null);
+        main.ToggleUpdatePanelCommand.Execute(null);
+        main.IsLevelUpVisible = true;
+        main.IsHiredVisible = true;
+        main.IsContractGigCompletionVisible = true;
+        Dispatcher.UIThread.RunJobs();
+        foreach (var name in new[] { "FeedbackOverlay", "LegalDocOverlay", "UpdatePanelOverlay", "LevelUpOverlay", "HiredOverlay", "ContractGigCompletionOverlay" })
+            Assert.True(Shown(name), name);
+        Assert.False(Shown("PmdgPreflightOverlay"));
+        Assert.False(Shown("CareerNoticeOverlay"));
+
+        main.CloseFeedbackCommand.Execute(null);
+        main.CloseLegalDocCommand.Execute(null);
+        main.ToggleUpdatePanelCommand.Execute(null);
+        main.DismissLevelUpCommand.Execute(null);
+        main.DismissHiredCommand.Execute(null);
+        main.IsContractGigCompletionVisible = false;
+        Dispatcher.UIThread.RunJobs();
+        foreach (var name in new[] { "FeedbackOverlay", "LegalDocOverlay", "UpdatePanelOverlay", "LevelUpOverlay", "HiredOverlay", "ContractGigCompletionOverlay" })
+            Assert.False(Shown(name), name);
+    }
+
+    // Switching the interface language to Korean re-translates the shell's bound texts in place.
+    [AvaloniaFact]
+    public void Switching_to_korean_translates_the_sign_in_panel()
+    {
+        var (window, main) = OpenWindow();
+        var localization = LocalizationService.Instance;
+        var before = localization.Preference;
+        string Title() => window.FindControl<Border>("LoginInputPanel")!.GetVisualDescendants().OfType<TextBlock>().First().Text!;
+        try
+        {
+            localization.SetPreference("en");
+            Dispatcher.UIThread.RunJobs();
+            // A session an earlier test left behind is restored at start: sign out to the form.
+            for (var i = 0; i < 100 && Title() != "Welcome back"; i++)
+            {
+                if (i == 0) main.SignOutCommand.Execute(null);
+                Thread.Sleep(100);
+                Dispatcher.UIThread.RunJobs();
+            }
+            Assert.Equal("Welcome back", Title());
+            localization.SetPreference("ko");
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal("다시 오신 것을 환영합니다", Title());
+        }
+        finally
+        {
+            localization.SetPreference(before);
+        }
+    }
+
+    private static (MainWindow, MainViewModel) OpenWindow()
+    {
+        var window = TestApp.StartMainWindow();
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return (window, Assert.IsType<MainViewModel>(window.DataContext));
+    }
+
+    // A verified account with a claimed username signs in on the window's form and signs a
+    // starter airline's offer letter, which lands on the dashboard.
+    private async Task<(MainWindow, MainViewModel)> SignInToDashboardAsync()
+    {
+        var email = $"shell-{Guid.NewGuid():N}@example.com";
+        const string password = "Runway-27L!";
+        var signUp = await _backend.Http.PostAsJsonAsync(
+            "identitytoolkit/v1/accounts:signUp?key=melsavio-local-api-key",
+            new { email, password, returnSecureToken = true });
+        signUp.EnsureSuccessStatusCode();
+        _backend.VerifyEmail(email);
+        var signIn = await _backend.Http.PostAsJsonAsync(
+            "identitytoolkit/v1/accounts:signInWithPassword?key=melsavio-local-api-key",
+            new { email, password, returnSecureToken = true });
+        var account = (await signIn.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonObject>())!;
+        var claim = new HttpRequestMessage(HttpMethod.Post, "payments/profile/username/claim")
+        {
+            Content = JsonContent.Create(new { uid = (string)account["localId"]!, username = "Pilot" + Guid.NewGuid().ToString("N")[..8] }),
+        };
+        claim.Headers.Authorization = new("Bearer", (string)account["idToken"]!);
+        claim.Headers.Add("X-Melsavio-Client-Key", BackendStandIn.ClientKey);
+        (await _backend.Http.SendAsync(claim)).EnsureSuccessStatusCode();
+
+        var (window, main) = OpenWindow();
+        await WaitUntil(() => main.IsAuthReady, "auth ready");
+        main.AuthEmail = email;
+        main.AuthPassword = password;
+        main.SignInCommand.Execute(null);
+        await WaitUntil(() => main.CurrentViewModel is CareerCreationViewModel, "career creation");
+        var creation = (CareerCreationViewModel)main.CurrentViewModel;
+        creation.SelectAirlineCommand.Execute(creation.StarterAirlines.First(o => o.HasRoutes));
+        creation.SignCommand.Execute(null);
+        await WaitUntil(() => main.CurrentViewModel is DashboardViewModel, "dashboard");
+        return (window, main);
+    }
+
+    private static async Task WaitUntil(Func<bool> condition, string what)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("Timed out waiting for " + what);
+            await Task.Delay(50);
+            Dispatcher.UIThread.RunJobs();
+        }
+    }
+
+    private sealed class BindingErrorSink : ILogSink
+    {
+        public List<string> Messages { get; } = new();
+        public bool IsEnabled(LogEventLevel level, string area) => level >= LogEventLevel.Warning && area == LogArea.Binding;
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate) =>
+            Log(level, area, source, messageTemplate, Array.Empty<object?>());
+
+        // The shell's own markup: a control outside every page view (the sidebar is part of the shell).
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues)
+        {
+            for (var element = source as StyledElement; element is not null; element = element.Parent)
+                if (element is UserControl and not SidebarNavigationView) return;
+            Messages.Add($"{source}: {string.Join(" | ", propertyValues)}");
+        }
+    }
+}
