@@ -68,6 +68,7 @@ public partial class MainWindow : Window
 
     private void OnWindowOpened(object? sender, EventArgs e)
     {
+        RestoreOrClampWindow();
         FitCurrentDisplay(true);
         UpdateResponsiveShell();
         try { PrewarmWeb.Address = "about:blank"; } catch { }
