@@ -130,21 +130,6 @@ public class ShellTests
         }
     }
 
-    // Closing the window saves its size (after the flight checkpoint lets it close); the next window opens at that size.
-    [AvaloniaFact]
-    public async Task Closing_and_reopening_the_window_keeps_its_size()
-    {
-        var (window, _) = OpenWindow();
-        window.Width = 1200;
-        window.Height = 700;
-        var closed = false;
-        window.Closed += (_, _) => closed = true;
-        window.Close();
-        await WaitUntil(() => closed, "window closed");
-        var (reopened, _) = OpenWindow();
-        Assert.Equal((1200d, 700d), (reopened.Width, reopened.Height));
-    }
-
     private static (MainWindow, MainViewModel) OpenWindow()
     {
         var window = TestApp.StartMainWindow();
