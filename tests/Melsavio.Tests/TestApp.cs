@@ -13,9 +13,17 @@ namespace Melsavio.Tests;
 public static class TestApp
 {
     // The app keeps its data under the user's config folder (AppPaths.Root): give each test run its own.
+    // Tests point firebase.config.json beside the test assembly at their stand-in: start each run
+    // from the packaged one again, as a fresh build has it.
     [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void UseOwnDataFolder() =>
+    internal static void UseOwnDataFolder()
+    {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("melsavio-tests-").FullName);
+        File.Copy(PackagedConfig(), Path.Combine(AppContext.BaseDirectory, "firebase.config.json"), overwrite: true);
+    }
+
+    private static string PackagedConfig([System.Runtime.CompilerServices.CallerFilePath] string source = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "src", "firebase.config.json"));
 
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
