@@ -37,7 +37,7 @@ public static class Flights
         {
             ContextKey = contextKey,
             ContextId = "ctx_" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(caller.Uid + "|" + contextKey)))[..24].ToLowerInvariant(),
-            RosterId = "roster_" + Ids.Hex32(),
+            RosterId = body.Str("scheduleId") ?? "roster_" + Ids.Hex32(),
             ScheduleId = body.Str("scheduleId") ?? "",
             Revision = (previous?.Revision ?? 0) + 1,
             RosterResetVersion = career.RosterResetVersion

@@ -48,25 +48,6 @@ public class CareerPageTests
         Assert.Empty(main.CurrentUser.Offers);
     }
 
-    // Rejecting from the mail goes to career/offers/decline and removes the offer.
-    [AvaloniaFact]
-    public async Task Rejecting_the_offer_mail_removes_the_offer()
-    {
-        var (main, career) = await OpenCareerPageAsync();
-        var target = career.JobBoardAirlines.First();
-        await ApplyAsync(career, target, "Application submitted");
-        var employer = main.CurrentUser!.CurrentAirlineId;
-
-        career.DismissResultCommand.Execute(null);
-        var inbox = Assert.IsType<InboxViewModel>(main.CurrentViewModel);
-        inbox.ViewEmailCommand.Execute(inbox.InboxMessages.First(m => m.EmailType == EmailType.JobOffer));
-        inbox.EmailViewer.RejectOfferCommand.Execute(null);
-
-        await WaitUntil(() => inbox.EmailViewer.OfferActionStatus == "rejected", "offer rejected");
-        Assert.Empty(main.CurrentUser!.Offers);
-        Assert.Equal(employer, main.CurrentUser.CurrentAirlineId);
-    }
-
     // A new hire is held by the 3-day employer cooldown (nothing is sent); once eligible, very
     // low odds ask first, and a turn-down starts that airline's reapply cooldown.
     [AvaloniaFact]

@@ -5,8 +5,6 @@ using Avalonia.Headless;
 using Melsavio.Views;
 
 [assembly: AvaloniaTestApplication(typeof(Melsavio.Tests.TestApp))]
-// One App for the whole run: each App start drops a binding validator (App.axaml.cs).
-[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace Melsavio.Tests;
 
@@ -25,8 +23,15 @@ public static class TestApp
     private static string PackagedConfig([System.Runtime.CompilerServices.CallerFilePath] string source = "") =>
         Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "src", "firebase.config.json"));
 
+    // Each test gets its own App; each App start drops a binding validator (App.axaml.cs),
+    // so put one back for the next test's start.
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions())
+            .AfterSetup(_ =>
+            {
+                while (BindingPlugins.DataValidators.Count < 3)
+                    BindingPlugins.DataValidators.Insert(0, new DataAnnotationsValidationPlugin());
+            });
 
     // App's own start on a fresh App object: its registrations, MainViewModel and MainWindow.
     // App drops the first binding validator at each start; put it back for the next start.

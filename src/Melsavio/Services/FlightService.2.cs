@@ -151,6 +151,14 @@ public partial class FlightService : IFlightService
                 throw new InvalidOperationException("A cancel-only recovery record cannot be resumed or scored.");
             if (flight.Status != FlightStatus.InProgress)
             {
+                if (!flight.AuthorityStartConfirmed)
+                {
+                    if (string.IsNullOrWhiteSpace(flight.AuthorityFlightAttemptId))
+                        flight.AuthorityFlightAttemptId = Guid.NewGuid().ToString("N");
+                    PersistFlight(flight);
+                    if (!(flight.AuthorityStartConfirmed = await _careerAuthority.RegisterFlightStartAsync(flight)))
+                        return;
+                }
                 flight.Status = FlightStatus.Active;
                 if (!string.IsNullOrWhiteSpace(lifecycleOwnerToken))
                 {
