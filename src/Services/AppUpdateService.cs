@@ -222,11 +222,19 @@ public sealed class AppUpdateService : IAppUpdateService
     {
         DownloadProgress = 0;
         SetStatus("Downloading the app update...");
-        await _manager!.DownloadUpdatesAsync(_update!, progress =>
+        try
         {
-            DownloadProgress = Math.Clamp(progress, 0, 100);
-            UpdateChanged?.Invoke();
-        }, ct);
+            await _manager!.DownloadUpdatesAsync(_update!, progress =>
+            {
+                DownloadProgress = Math.Clamp(progress, 0, 100);
+                UpdateChanged?.Invoke();
+            }, ct);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            SetStatus("The update could not be downloaded: " + exception.Message);
+            throw;
+        }
         _staged = _update!.TargetFullRelease;
         DownloadProgress = 100;
         if (PendingUpdate != null) PendingUpdate.IsReadyToRestart = true;

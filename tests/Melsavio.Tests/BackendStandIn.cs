@@ -16,6 +16,10 @@ public sealed class BackendStandIn : IDisposable
     private readonly Process _process;
     private static readonly string Root = FindRoot();
 
+    // The stand-in offers the routes.db at this path as a route catalog update (its CatalogDb
+    // option); there is none unless a test writes one.
+    public static readonly string CatalogDbPath = Path.Combine(Path.GetTempPath(), $"melsavio-catalog-{Environment.ProcessId}.db");
+
     public Uri BaseUri { get; }
     public HttpClient Http { get; }
 
@@ -24,7 +28,7 @@ public sealed class BackendStandIn : IDisposable
         var port = FreePort();
         BaseUri = new Uri($"http://127.0.0.1:{port}/");
         _process = Process.Start(new ProcessStartInfo("dotnet",
-            $"run --project \"{Path.Combine(Root, "stubs", "backend")}\" -- --urls {BaseUri.AbsoluteUri.TrimEnd('/')}")
+            $"run --project \"{Path.Combine(Root, "stubs", "backend")}\" -- --urls {BaseUri.AbsoluteUri.TrimEnd('/')} --CatalogDb \"{CatalogDbPath}\"")
         {
             RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
         })!;

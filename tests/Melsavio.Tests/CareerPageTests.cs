@@ -1,12 +1,10 @@
-using System.Net.Http.Json;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Melsavio.Models;
 using Melsavio.ViewModels;
 using Melsavio.Views;
 using Xunit;
+using static Melsavio.Tests.TestPilot;
 
 namespace Melsavio.Tests;
 
@@ -20,8 +18,7 @@ public class CareerPageTests
     public CareerPageTests(BackendStandIn backend)
     {
         _backend = backend;
-        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "firebase.config.json"),
-            JsonSerializer.Serialize(backend.AuthConfig));
+        TestPilot.PointAppAt(backend);
     }
 
     // Apply from the job board → the stand-in answers with an offer → "Check inbox" opens the
@@ -126,58 +123,9 @@ public class CareerPageTests
     // career page.
     private async Task<(MainViewModel, CareerViewModel)> OpenCareerPageAsync()
     {
-        var email = $"careerpage-{Guid.NewGuid():N}@example.com";
-        const string password = "Runway-27L!";
-        (await _backend.Http.PostAsJsonAsync("identitytoolkit/v1/accounts:signUp?key=melsavio-local-api-key",
-            new { email, password, returnSecureToken = true })).EnsureSuccessStatusCode();
-        _backend.VerifyEmail(email);
-        var signIn = await _backend.Http.PostAsJsonAsync(
-            "identitytoolkit/v1/accounts:signInWithPassword?key=melsavio-local-api-key",
-            new { email, password, returnSecureToken = true });
-        var account = (await signIn.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonObject>())!;
-        var claim = new HttpRequestMessage(HttpMethod.Post, "payments/profile/username/claim")
-        {
-            Content = JsonContent.Create(new { uid = (string)account["localId"]!, username = "Pilot" + Guid.NewGuid().ToString("N")[..8] }),
-        };
-        claim.Headers.Authorization = new("Bearer", (string)account["idToken"]!);
-        claim.Headers.Add("X-Melsavio-Client-Key", BackendStandIn.ClientKey);
-        (await _backend.Http.SendAsync(claim)).EnsureSuccessStatusCode();
-
-        var window = TestApp.StartMainWindow();
-        window.Show();
-        var main = Assert.IsType<MainViewModel>(window.DataContext);
-        await WaitUntil(() => main.IsAuthReady, "auth ready");
-        main.AuthEmail = email;
-        main.AuthPassword = password;
-        main.SignInCommand.Execute(null);
-        await WaitUntil(() => main.CurrentViewModel is CareerCreationViewModel, "career creation");
-        var creation = (CareerCreationViewModel)main.CurrentViewModel;
-        creation.SelectAirlineCommand.Execute(creation.StarterAirlines.First(o => o.HasRoutes));
-        creation.SignCommand.Execute(null);
-        try { await WaitUntil(() => main.CurrentViewModel is DashboardViewModel, "dashboard", seconds: 10); }
-        catch (TimeoutException)
-        {
-            // The career is on the server; signing in again opens it on the dashboard.
-            main.SignOutCommand.Execute(null);
-            await WaitUntil(() => main.CurrentViewModel is not CareerCreationViewModel && main.IsAuthReady && !main.IsAuthBusy, "signed out");
-            main.AuthEmail = email;
-            main.AuthPassword = password;
-            main.SignInCommand.Execute(null);
-            await WaitUntil(() => main.CurrentViewModel is DashboardViewModel, "dashboard");
-        }
+        var (_, main) = await SignInToDashboardAsync(_backend);
         main.ShowAirlinesCommand.Execute(null);
         await WaitUntil(() => main.CurrentViewModel is CareerViewModel { CurrentUser: not null, HasJobBoard: true }, "career page");
         return (main, (CareerViewModel)main.CurrentViewModel);
-    }
-
-    private static async Task WaitUntil(Func<bool> condition, string what, int seconds = 30)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Timed out waiting for " + what);
-            await Task.Delay(50);
-            Dispatcher.UIThread.RunJobs();
-        }
     }
 }

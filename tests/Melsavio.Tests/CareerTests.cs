@@ -217,6 +217,7 @@ public class CareerTests
         typeof(App).GetMethod("ConfigureServices", BindingFlags.NonPublic | BindingFlags.Instance)!
             .Invoke(Application.Current, [services]);
         _services = services.BuildServiceProvider();
+        TestApp.ForgetSavedSession();
         var main = _services.GetRequiredService<MainViewModel>();
         var window = new MainWindow { DataContext = main };
         window.Show();

@@ -4,6 +4,8 @@ using System.Text.Json.Nodes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Melsavio.Data;
+using Melsavio.Models;
 using Melsavio.ViewModels;
 using Melsavio.Views;
 using Xunit;
@@ -19,6 +21,9 @@ public class FlightTests
     public FlightTests(BackendStandIn backend)
     {
         _backend = backend;
+        // The SimConnect stand-in flies the script this file holds; no file: no simulator.
+        Environment.SetEnvironmentVariable("MELSAVIO_SIM_SCRIPT", ScriptPath);
+        File.Delete(ScriptPath);
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "firebase.config.json"),
             JsonSerializer.Serialize(backend.AuthConfig));
     }
@@ -42,6 +47,26 @@ public class FlightTests
     [AvaloniaFact]
     public async Task Starting_the_next_leg_from_the_dashboard_opens_its_preflight_map()
     {
+        var (map, leg) = await OpenPreflightMapAsync();
+        Assert.Same(leg, map.MapRouteFlight);
+        Assert.False(map.HasActiveRoute);
+    }
+
+    // The simulator parked 30 nm from the leg's departure: the preflight check refuses the start.
+    [AvaloniaFact]
+    public async Task Departure_check_refuses_an_aircraft_away_from_the_departure()
+    {
+        var (map, leg) = await OpenPreflightMapAsync(nmFromDeparture: 30);
+        await WaitUntil(() => map.IsFreshStartBlockedVisible, "departure check");
+        Assert.Equal(leg.DepartureAirport, map.FreshStartExpected);
+        await Task.Delay(2000);
+        Assert.False(map.HasActiveRoute);
+    }
+
+    // Signs in, accepts a two-leg roster and opens the next leg's preflight map the way the
+    // dashboard's Start does; with nmFromDeparture the simulator sits that far north of its departure.
+    private async Task<(FlightMapViewModel Map, Flight Leg)> OpenPreflightMapAsync(double? nmFromDeparture = null)
+    {
         var (window, main) = await SignInToDashboardAsync();
         await WaitUntil(() => main.CurrentViewModel is DashboardViewModel { CurrentAirline: not null }, "dashboard airline");
         var dashboard = (DashboardViewModel)main.CurrentViewModel!;
@@ -54,6 +79,11 @@ public class FlightTests
         builder.AcceptRosterCommand.Execute(null);
         await WaitUntil(() => dashboard.NextFlight != null, "next flight");
         var leg = dashboard.NextFlight!;
+        if (nmFromDeparture is { } nm)
+        {
+            var departure = ReviewedAirportCatalog.Current.GetByIcao(leg.DepartureAirport)!;
+            WriteScript(departure.Latitude + nm / 60, departure.Longitude, departure.Elevation);
+        }
 
         // What the dashboard's Start runs for a scheduled leg (it finds the shell through the desktop
         // lifetime of Application.Current, which the headless test application does not have).
@@ -61,9 +91,28 @@ public class FlightTests
         _ = main.ShowFlightBoardAsync(leg);
         await WaitUntil(() => main.CurrentViewModel is FlightMapViewModel { IsPreflightMapOpen: true }, "preflight map");
         await WaitUntil(() => window.GetVisualDescendants().Any(v => v is FlightMapView && v.IsEffectivelyVisible), "flight map view");
-        var map = (FlightMapViewModel)main.CurrentViewModel!;
-        Assert.Same(leg, map.MapRouteFlight);
-        Assert.False(map.HasActiveRoute);
+        return ((FlightMapViewModel)main.CurrentViewModel!, leg);
+    }
+
+    private static readonly string ScriptPath = Path.Combine(Path.GetTempPath(), $"melsavio-flight-{Environment.ProcessId}.json");
+
+    // A flight script (stubs/Microsoft.FlightSimulator.SimConnect/FlightScript.cs) parked on the ground, cold and dark.
+    private static void WriteScript(double latitude, double longitude, double elevation)
+    {
+        var frame = new Dictionary<string, object>
+        {
+            ["t"] = 0, ["PLANE LATITUDE"] = latitude, ["PLANE LONGITUDE"] = longitude, ["PLANE ALTITUDE"] = elevation,
+            ["INDICATED ALTITUDE"] = elevation, ["PLANE ALT ABOVE GROUND"] = 0, ["PLANE HEADING DEGREES TRUE"] = 90,
+            ["SIM ON GROUND"] = 1, ["CAMERA STATE"] = 2, ["SIMULATION RATE"] = 1, ["IS SLEW ACTIVE"] = 0,
+            ["NUMBER OF ENGINES"] = 2, ["FUEL TOTAL QUANTITY"] = 2400, ["FUEL TOTAL CAPACITY"] = 2700, ["G FORCE"] = 1,
+            ["GEAR HANDLE POSITION"] = 1, ["GEAR TOTAL PCT EXTENDED"] = 100, ["IS GEAR RETRACTABLE"] = 1, ["LIGHT NAV ON"] = 1,
+            ["TRANSPONDER AVAILABLE"] = 1, ["AMBIENT PRESSURE"] = 1013, ["AMBIENT TEMPERATURE"] = 15,
+        };
+        File.WriteAllText(ScriptPath, JsonSerializer.Serialize(new
+        {
+            title = "Bombardier CRJ900",
+            frames = new[] { frame, new Dictionary<string, object> { ["t"] = 3600 } },
+        }));
     }
 
     // A verified account with a claimed username signs in and signs a starter airline's offer letter.

@@ -107,6 +107,29 @@ public class ProfileTests(BackendStandIn server)
             user, new DateTimeOffset(2026, 12, 10, 9, 0, 0, TimeSpan.Zero), F1EventCatalog.Events, []));
     }
 
+    // Level-up job: UserService.LeveledUp (raised when a settlement crosses a rank threshold) reaches
+    // MainViewModel, which shows the promotion card with old → new rank; its action opens the profile.
+    [AvaloniaFact]
+    public async Task Level_up_shows_the_promotion_card_and_opens_the_profile()
+    {
+        TestPilot.PointAppAt(server);
+        var (_, main) = await TestPilot.SignInToDashboardAsync(server);
+        var users = (UserService)typeof(MainViewModel).GetField("_userService",
+            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(main)!;
+        var leveledUp = (EventHandler<LevelUpEventArgs>)typeof(UserService).GetField("LeveledUp",
+            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(users)!;
+
+        await TestPilot.WaitUntil(() => main.IsFtuxVisible, "first-run tour");
+        main.IsFtuxVisible = false; // the pilot closes the tour; a card waits behind it
+        leveledUp(users, new LevelUpEventArgs(main.CurrentUser!.Id, PilotLevel.JuniorFirstOfficer, PilotLevel.FirstOfficer));
+
+        await TestPilot.WaitUntil(() => main.MilestoneReveal is { Scene: "promotion" }, "promotion card");
+        Assert.Equal(("Junior First Officer → First Officer", "First Officer"), (main.MilestoneReveal!.Subtitle, main.MilestoneReveal.Rank));
+        main.ActivateMilestoneCommand.Execute(main.MilestoneReveal.Id);
+        await TestPilot.WaitUntil(() => main.CurrentViewModel is ProfileViewModel, "profile page");
+        Assert.False(main.IsMilestoneRevealVisible);
+    }
+
     private static string[] Codes(CountryPassportViewModel passport) =>
         passport.VisibleRows.SelectMany(r => r.Stamps).Select(s => s.CountryCode).ToArray();
 

@@ -6,7 +6,11 @@ using Avalonia.Headless.XUnit;
 using Melsavio.Models;
 using Melsavio.Services;
 using Melsavio.ViewModels;
+using Melsavio.Views;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
+using Velopack;
+using Velopack.Locators;
 using Xunit;
 
 namespace Melsavio.Tests;
@@ -119,6 +123,11 @@ public class SettingsTests
 
             vm.PreviewCabinMusicTrack(vm.CabinMusicTracks[0].Path);
             Assert.Null(sp.GetRequiredService<IAnnouncementService>().PlayingStage);
+
+            // The page's volume sliders show the stored volumes and leave them as they are.
+            var volumes = (PaStore.Volume, PaStore.MusicVolume);
+            new Avalonia.Controls.Window { Content = new SettingsView { DataContext = vm } }.Show();
+            Assert.Equal(volumes, (PaStore.Volume, PaStore.MusicVolume));
         }
         finally
         {
@@ -250,4 +259,95 @@ public class SettingsTests
         Assert.False(RequiredAppUpdatePolicy.IsRequiredAtLaunch(policy, "unknown", null));
         Assert.False(RequiredAppUpdatePolicy.IsRequiredAtLaunch(AppUpdatePolicy.None, "0.1.0", null));
     }
+
+    // App updates: with Velopack's test locator standing for an install of 1.0.0, the check
+    // against a local feed folder holding 1.2.0 reports it, and the feed's policy then requires it.
+    [Fact]
+    public async Task App_update_check_reports_newer_release_in_local_feed()
+    {
+        var feed = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(feed, "releases.test.json"), """
+            {"Assets":[{"PackageId":"Melsavio","Version":"1.2.0","Type":"Full","FileName":"Melsavio-1.2.0-full.nupkg",
+              "SHA1":"00","SHA256":"00","Size":3145728,"NotesMarkdown":"Faster rosters"}]}
+            """);
+        File.WriteAllText(Path.Combine(feed, "update-policy.json"), """{"minimumVersion":"1.1.0"}""");
+        var packages = Directory.CreateTempSubdirectory().FullName;
+        VelopackApp.Build().SetArgs(Array.Empty<string>())
+            .SetLocator(new TestVelopackLocator("Melsavio", "1.0.0", packages, null, null, null, "test")).Run();
+
+        var updates = new AppUpdateService(feed, httpClientFactory: null);
+        await updates.CheckNowAsync();
+        Assert.Equal("Version 1.2.0 is available.", updates.Status);
+        Assert.Equal(("1.2.0", "1.0.0", "Faster rosters"),
+            (updates.PendingUpdate!.Version, updates.PendingUpdate.CurrentVersion, updates.PendingUpdate.Summary));
+        Assert.True(RequiredAppUpdatePolicy.IsRequiredAtLaunch(await updates.GetPolicyAsync(), updates.CurrentVersion, null));
+
+        // The feed lists a package it does not hold: staging fails and says so.
+        await Assert.ThrowsAnyAsync<Exception>(() => updates.DownloadInBackgroundAsync());
+        Assert.StartsWith("The update could not be downloaded", updates.Status);
+    }
+
+    // Route catalog update: a catalog the backend offers (the stand-in's CatalogDb) is announced;
+    // applying it changes the routes a roster is built from. The previous catalog is restored after.
+    [AvaloniaFact]
+    public async Task Applied_route_update_changes_the_routes_a_roster_uses()
+    {
+        var (sp, _) = await SignedInCareerAsync();
+        var routeUpdates = sp.GetRequiredService<IRouteUpdateService>();
+        var airlines = sp.GetRequiredService<IAirlineService>();
+        bool FliesToJeju(Airline a) => a.Routes.Any(r => (r.DepartureAirport, r.ArrivalAirport) == ("RKSI", "RKPC"));
+        Assert.False(FliesToJeju(await airlines.GetAirlineWithRoutesAsync("ASV")));
+
+        var pointer = DbRouteSource.CaptureActiveUpdateDbPointer();
+        var statePath = Path.Combine(AppPaths.Root, "route-update-state.json");
+        var state = File.Exists(statePath) ? File.ReadAllBytes(statePath) : null;
+        RouteCatalogUpdate? offered = null;
+        try
+        {
+            File.Copy(DbRouteSource.ResolveDbPath(), BackendStandIn.CatalogDbPath, overwrite: true);
+            using (var db = new SqliteConnection($"Data Source={BackendStandIn.CatalogDbPath};Pooling=False"))
+            {
+                db.Open();
+                using var command = db.CreateCommand();
+                command.CommandText = CatalogOffer.FullSizeCatalogSql + $"""
+                    INSERT INTO routes(airline_icao,origin,dest,block_time_min,flight_icao) VALUES ('ASV','RKSI','RKPC',70,'ASV{Random.Shared.Next(1000, 9999)}');
+                    """;
+                command.ExecuteNonQuery();
+            }
+            File.SetLastWriteTimeUtc(BackendStandIn.CatalogDbPath, DateTime.UtcNow.AddYears(5));
+
+            await routeUpdates.CheckNowAsync();
+            offered = routeUpdates.PendingUpdate;
+            Assert.NotNull(offered);
+            await routeUpdates.ApplyPendingUpdateAsync(offered);
+            Assert.Null(routeUpdates.PendingUpdate);
+            Assert.True(FliesToJeju(await airlines.GetAirlineWithRoutesAsync("ASV")));
+        }
+        finally
+        {
+            File.Delete(BackendStandIn.CatalogDbPath);
+            DbRouteSource.RestoreActiveUpdateDbPointer(pointer);
+            if (state == null) File.Delete(statePath); else File.WriteAllBytes(statePath, state);
+            if (offered != null)
+                foreach (var file in Directory.GetFiles(DbRouteSource.AdminDbDirectory, $"*{offered.Version}*", SearchOption.AllDirectories))
+                    File.Delete(file);
+        }
+    }
+}
+
+internal static class CatalogOffer
+{
+    // An update must look like a whole catalog (RouteUpdateService.ValidateRoutesDb: 300 airlines,
+    // 20,000 routes, 100 aircraft types, 1,000 fleet rows): filler rows on top of the shipped one.
+    public const string FullSizeCatalogSql = """
+        WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i+1 FROM n WHERE i<300)
+        INSERT INTO airlines(icao,name,star_rating) SELECT printf('Z%03d',i), printf('Filler %d',i), 5 FROM n;
+        WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i+1 FROM n WHERE i<100)
+        INSERT INTO aircraft_types SELECT printf('Y%03d',i), printf('Type %d',i), 'filler', 1, 3000 FROM n;
+        INSERT INTO airline_fleet(airline_icao,icao_type,aircraft_count)
+          SELECT a.icao, t.icao_type, 1 FROM airlines a, aircraft_types t WHERE a.icao LIKE 'Z%' AND t.icao_type BETWEEN 'Y001' AND 'Y004';
+        INSERT INTO routes(airline_icao,origin,dest,block_time_min)
+          SELECT a.icao, o.icao, d.icao, 60 FROM airlines a, airports o, airports d
+          WHERE a.icao LIKE 'Z%' AND o.icao<>d.icao AND o.rowid<=10 AND d.rowid<=9;
+        """;
 }

@@ -1,7 +1,4 @@
-using System.Net.Http.Json;
 using System.Reflection;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -24,8 +21,7 @@ public class ShellTests
     public ShellTests(BackendStandIn backend)
     {
         _backend = backend;
-        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "firebase.config.json"),
-            JsonSerializer.Serialize(backend.AuthConfig));
+        TestPilot.PointAppAt(backend);
     }
 
     // Each sidebar entry's command puts its page view model in CurrentViewModel, the window's page
@@ -33,7 +29,7 @@ public class ShellTests
     [AvaloniaFact]
     public async Task Sidebar_entries_open_their_pages_and_the_window_renders_each_view()
     {
-        var (window, main) = await SignInToDashboardAsync();
+        var (window, main) = await TestPilot.SignInToDashboardAsync(_backend);
         var firstDashboard = Assert.IsType<DashboardViewModel>(main.CurrentViewModel);
         var pages = new (System.Windows.Input.ICommand Command, Type ViewModel, Type View)[]
         {
@@ -57,8 +53,8 @@ public class ShellTests
             {
                 Assert.True(command.CanExecute(null), viewModel.Name);
                 command.Execute(null);
-                await WaitUntil(() => viewModel.IsInstanceOfType(main.CurrentViewModel), viewModel.Name);
-                await WaitUntil(() => window.GetVisualDescendants().Any(v => view.IsInstanceOfType(v) && v.IsEffectivelyVisible), view.Name);
+                await TestPilot.WaitUntil(() => viewModel.IsInstanceOfType(main.CurrentViewModel), viewModel.Name);
+                await TestPilot.WaitUntil(() => window.GetVisualDescendants().Any(v => view.IsInstanceOfType(v) && v.IsEffectivelyVisible), view.Name);
             }
         }
         finally
@@ -74,7 +70,7 @@ public class ShellTests
     [AvaloniaFact]
     public void Overlays_open_and_close_with_their_view_model_state()
     {
-        var (window, main) = OpenWindow();
+        var (window, main) = TestPilot.OpenWindow();
         bool Shown(string name) => window.FindControl<Control>(name)!.IsEffectivelyVisible;
 
         main.OpenFeedbackCommand.Execute(null);
@@ -104,7 +100,7 @@ public class ShellTests
     [AvaloniaFact]
     public void Switching_to_korean_translates_the_sign_in_panel()
     {
-        var (window, main) = OpenWindow();
+        var (window, main) = TestPilot.OpenWindow();
         var localization = LocalizationService.Instance;
         var before = localization.Preference;
         string Title() => window.FindControl<Border>("LoginInputPanel")!.GetVisualDescendants().OfType<TextBlock>().First().Text!;
@@ -127,61 +123,6 @@ public class ShellTests
         finally
         {
             localization.SetPreference(before);
-        }
-    }
-
-    private static (MainWindow, MainViewModel) OpenWindow()
-    {
-        var window = TestApp.StartMainWindow();
-        window.Show();
-        Dispatcher.UIThread.RunJobs();
-        return (window, Assert.IsType<MainViewModel>(window.DataContext));
-    }
-
-    // A verified account with a claimed username signs in on the window's form and signs a
-    // starter airline's offer letter, which lands on the dashboard.
-    private async Task<(MainWindow, MainViewModel)> SignInToDashboardAsync()
-    {
-        var email = $"shell-{Guid.NewGuid():N}@example.com";
-        const string password = "Runway-27L!";
-        var signUp = await _backend.Http.PostAsJsonAsync(
-            "identitytoolkit/v1/accounts:signUp?key=melsavio-local-api-key",
-            new { email, password, returnSecureToken = true });
-        signUp.EnsureSuccessStatusCode();
-        _backend.VerifyEmail(email);
-        var signIn = await _backend.Http.PostAsJsonAsync(
-            "identitytoolkit/v1/accounts:signInWithPassword?key=melsavio-local-api-key",
-            new { email, password, returnSecureToken = true });
-        var account = (await signIn.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonObject>())!;
-        var claim = new HttpRequestMessage(HttpMethod.Post, "payments/profile/username/claim")
-        {
-            Content = JsonContent.Create(new { uid = (string)account["localId"]!, username = "Pilot" + Guid.NewGuid().ToString("N")[..8] }),
-        };
-        claim.Headers.Authorization = new("Bearer", (string)account["idToken"]!);
-        claim.Headers.Add("X-Melsavio-Client-Key", BackendStandIn.ClientKey);
-        (await _backend.Http.SendAsync(claim)).EnsureSuccessStatusCode();
-
-        var (window, main) = OpenWindow();
-        await WaitUntil(() => main.IsAuthReady, "auth ready");
-        main.AuthEmail = email;
-        main.AuthPassword = password;
-        main.SignInCommand.Execute(null);
-        await WaitUntil(() => main.CurrentViewModel is CareerCreationViewModel, "career creation");
-        var creation = (CareerCreationViewModel)main.CurrentViewModel;
-        creation.SelectAirlineCommand.Execute(creation.StarterAirlines.First(o => o.HasRoutes));
-        creation.SignCommand.Execute(null);
-        await WaitUntil(() => main.CurrentViewModel is DashboardViewModel, "dashboard");
-        return (window, main);
-    }
-
-    private static async Task WaitUntil(Func<bool> condition, string what)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Timed out waiting for " + what);
-            await Task.Delay(50);
-            Dispatcher.UIThread.RunJobs();
         }
     }
 

@@ -15,7 +15,8 @@ namespace Melsavio.Tests;
 [Collection("backend")]
 public class StoreTests(BackendStandIn backend)
 {
-    private sealed record Shop(StoreViewModel Store, StripePaymentService Payments, IUserService Users, string Uid, List<string> Opened);
+    private sealed record Shop(StoreViewModel Store, StripePaymentService Payments, IUserService Users, string Uid, List<string> Opened,
+        AirlineService Airlines, EmailService Mail, CareerAuthorityService Authority);
 
     private async Task<Shop> OpenStoreAsync()
     {
@@ -30,7 +31,8 @@ public class StoreTests(BackendStandIn backend)
         var account = await auth.SignInWithEmailPasswordAsync(email, "Passw0rd!23");
 
         var airlines = new AirlineService();
-        var users = new UserService(airlines, new EmailService(airlines), new ServiceCollection().BuildServiceProvider());
+        var mail = new EmailService(airlines);
+        var users = new UserService(airlines, mail, new ServiceCollection().BuildServiceProvider());
         var client = new MelsavioBackendClient(http, auth);
         var authority = new CareerAuthorityService(client, airlines);
         var opened = new List<string>();
@@ -43,7 +45,7 @@ public class StoreTests(BackendStandIn backend)
         var store = new StoreViewModel(new StoreService(users, authority), users, payments, authority);
         store.SetCurrentUser(user);
         store.Open();
-        return new Shop(store, payments, users, user.Id, opened);
+        return new Shop(store, payments, users, user.Id, opened, airlines, mail, authority);
     }
 
     private static async Task Until(Func<bool> condition, int seconds = 30)
@@ -152,7 +154,9 @@ public class StoreTests(BackendStandIn backend)
         Assert.True(item.Count == 1 && item.CanActivate);
 
         shop.Store.ActivateXpBoostCommand.Execute(item);
-        await Until(() => shop.Store.ActiveXpBoostDisplay != "No active XP boost");
+        // The command runs on (off the UI thread here) until it has rebuilt XpBoostInventory; it is disabled until then.
+        await Until(() => shop.Store.ActivateXpBoostCommand.CanExecute(item));
+        Assert.NotEqual("No active XP boost", shop.Store.ActiveXpBoostDisplay);
         var user = (await shop.Users.GetUserAsync(shop.Uid))!;
         Assert.True(user.HasActiveXpBoost);
         Assert.Equal(0, user.GetXpBoostCount(1));
@@ -175,5 +179,50 @@ public class StoreTests(BackendStandIn backend)
         (await MarkPaid(CheckoutId(shop))).EnsureSuccessStatusCode();
         await Until(() => !shop.Store.IsCheckingOut);
         Assert.True((await shop.Users.GetUserAsync(shop.Uid))!.OwnsArchiveRoutePack("archive_concorde"));
+    }
+
+    [Fact]
+    public async Task A_bought_networking_credit_is_spent_once_on_an_application_that_brings_an_offer()
+    {
+        var shop = await OpenStoreAsync();
+        await BuyAsync(shop, shop.Store.JobNetworkingPills.Single(p => p.ConnectionQty == 1));
+        var user = (await shop.Users.GetUserAsync(shop.Uid))!;
+        Assert.Equal(1, user.EmploymentConnections);
+        Assert.Equal(5, shop.Store.JobNetworkingPills[0].NetworkingOdds!.Rows.Count);
+
+        // The career page's "Use networking" (CareerViewModel → CareerService, as App registers it).
+        var careers = new CareerService(shop.Users, shop.Airlines, shop.Mail, shop.Authority);
+        var airline = (await shop.Airlines.GetAirlineByIdAsync("EOK"))!;
+        var used = await careers.NetworkingRetryAsync(user, airline);
+        Assert.True(used.Performed);
+        Assert.Equal("EOK", used.NewOffer!.AirlineId);
+        Assert.Equal(0, used.RemainingCredits);
+        Assert.False((await careers.NetworkingRetryAsync(user, (await shop.Airlines.GetAirlineByIdAsync("PTA"))!)).Performed);
+    }
+
+    [Fact]
+    public async Task A_bought_contract_gig_flies_its_leg_and_then_waits_for_the_completion_overlay()
+    {
+        var shop = await OpenStoreAsync();
+        await BuyAsync(shop, shop.Store.ContractGigPills.Single(p => p.ContractGigLegs == 1));
+        var user = (await shop.Users.GetUserAsync(shop.Uid))!;
+        Assert.Equal("1 contract leg available", shop.Store.ContractGigInventoryDisplay);
+
+        // See all roles → Contract gig (SeeAllRolesViewModel), then a career sync keeps the leg on the contract.
+        var airline = (await shop.Airlines.GetAirlineByIdAsync("PTA"))!;
+        Assert.True(user.TryActivateContractGig(airline, 1, out _));
+        var server = (await shop.Authority.SynchronizeAsync(user))!;
+        server.ApplyTo(user);
+        Assert.True(user.IsActiveContractGigFor(airline.StableKey));
+        Assert.Equal(0, user.TotalContractGigLegs);
+
+        // The leg's settlement: the server spends the leg, the projection keeps it for the
+        // completing flight, and consuming it leaves the completion the main window shows.
+        server.ContractGigLegBalance--;
+        server.ApplyTo(user, completingContractLegs: 1);
+        Assert.True(user.ConsumeContractGigLeg(airline.StableKey));
+        Assert.False(user.HasActiveContractGig);
+        Assert.True(user.HasPendingContractGigCompletion);
+        Assert.Equal(1, user.PendingContractGigCompletionLegs);
     }
 }

@@ -33,10 +33,20 @@ public static class TestApp
                     BindingPlugins.DataValidators.Insert(0, new DataAnnotationsValidationPlugin());
             });
 
+    // A sign-in keeps its session in AppPaths.Root and MainViewModel restores a kept session when it
+    // starts: an earlier test's pilot would be loaded (and reach career creation) while this test signs
+    // in its own. Each test's app starts signed out, as on a fresh install.
+    public static void ForgetSavedSession()
+    {
+        var session = Path.Combine(Melsavio.Services.AppPaths.Root, "auth-session.json");
+        if (File.Exists(session)) File.Delete(session);
+    }
+
     // App's own start on a fresh App object: its registrations, MainViewModel and MainWindow.
     // App drops the first binding validator at each start; put it back for the next start.
     public static MainWindow StartMainWindow()
     {
+        ForgetSavedSession();
         var desktop = new ClassicDesktopStyleApplicationLifetime();
         var app = new App { ApplicationLifetime = desktop };
         var validators = BindingPlugins.DataValidators.Count;

@@ -342,6 +342,7 @@ public partial class FlightMapViewModel : ViewModelBase, IDisposable
         OnPropertyChanged(nameof(HeadingDisplay));
         OnPropertyChanged(nameof(CoordinatesDisplay));
         OnPropertyChanged(nameof(FlightTimeElapsed));
+        OnPropertyChanged(nameof(FlightBannerStatus));
     }
 
     private void OnFlightStarted(object? sender, FlightEventArgs e)

@@ -191,13 +191,17 @@ namespace Melsavio
             await UpdateFlightAsync(flight);
         }
 
-        // The settlement projection already counted the contract leg; mark the flight so
-        // it is never counted again.
+        // The settlement projection kept the completing leg on the active contract
+        // (ApplyTo completingContractLegs); consume it there, which marks the contract's
+        // completion after its last leg, and mark the flight so it is never counted again.
         private async Task ConsumeGuestContractLegIfNeededAsync(Flight flight, string userId)
         {
             if (!flight.IsGuestContractFlight || flight.IsGuestLegConsumed
                 || !flight.IsAwarded || flight.RewardCreditPending || flight.UserId != userId)
                 return;
+            var user = await _userService.GetUserAsync(userId);
+            if (user != null && user.ConsumeContractGigLeg(flight.AirlineId))
+                await _userService.UpdateUserAsync(user);
             flight.IsGuestLegConsumed = true;
             await UpdateFlightAsync(flight);
         }

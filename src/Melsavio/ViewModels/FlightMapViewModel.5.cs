@@ -30,6 +30,10 @@ namespace Melsavio.ViewModels
             try
             {
                 await _simConnectService.ConnectAsync();
+                // A simulator that connected before this map owned the services raised its
+                // ConnectionChanged while the map was not listening: take its state now.
+                if (_simConnectService.IsConnected != IsConnected)
+                    OnConnectionChanged(_simConnectService, EventArgs.Empty);
             }
             catch (Exception ex)
             {
@@ -123,8 +127,36 @@ namespace Melsavio.ViewModels
                     _flightPerformanceService.StartGrading(CurrentPilotRank(), flight.Id);
             });
             if (activated)
+            {
                 ActivatePreparedLiveBroadcast();
+                // A map handed its flight before it owned the services (the app restarted
+                // mid-flight) claims the flight's tracking session and takes the simulator
+                // state it could not hear before the commit.
+                if (_activeFlightLifecycleRevision <= 0
+                    || !string.Equals(_activeFlightLifecycleId, flight.Id, StringComparison.OrdinalIgnoreCase))
+                    _ = ClaimCommittedFlightLifecycleAsync(flight, _liveLease);
+                if (_simConnectService.IsConnected != IsConnected && !HasOwnedAuthoritativeActiveFlight)
+                    OnConnectionChanged(_simConnectService, EventArgs.Empty);
+            }
             return activated;
+        }
+
+        private async Task ClaimCommittedFlightLifecycleAsync(Flight flight, LiveFlightLease lease)
+        {
+            var user = CurrentUser;
+            if (user == null || string.IsNullOrWhiteSpace(_lifecycleOwnerToken)) return;
+            long? revision;
+            try
+            {
+                revision = await _flightService.ClaimFlightLifecycleAsync(user.Id, flight.Id, _lifecycleOwnerToken);
+            }
+            catch
+            {
+                return;
+            }
+            if (!revision.HasValue || !OwnsLiveLease(lease) || !ReferenceEquals(ActiveFlight, flight)) return;
+            _activeFlightLifecycleRevision = revision.Value;
+            _activeFlightLifecycleId = flight.Id;
         }
 
         /// <summary>

@@ -89,6 +89,9 @@ public partial class MainViewModel : ViewModelBase
                 CurrentUser = user;
                 OnPropertyChanged(nameof(JobNetworkingCountDisplay));
                 OnPropertyChanged(nameof(ContractGigCountDisplay));
+                // The same career object comes back, so the setter above skips this refresh.
+                if (IsContractGigCompletionVisible)
+                    RefreshContractGigCompletionInventory();
             }
         };
         StorePage.ViewHistoricRolesRequested += ShowHistoricRoles;

@@ -1,0 +1,89 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Avalonia.Threading;
+using Melsavio.ViewModels;
+using Melsavio.Views;
+using Xunit;
+
+namespace Melsavio.Tests;
+
+// Where the career tests start: a verified account with a claimed username on the backend
+// stand-in, signed in on the app's own window, and a starter airline's offer letter signed.
+public static class TestPilot
+{
+    public const string Password = "Runway-27L!";
+
+    // The app reads its hosts from firebase.config.json beside the executable.
+    public static void PointAppAt(BackendStandIn backend) =>
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "firebase.config.json"),
+            JsonSerializer.Serialize(backend.AuthConfig));
+
+    // Signs up, verifies the address and claims a username; returns the e-mail.
+    public static async Task<string> CreateAccountAsync(BackendStandIn backend)
+    {
+        var email = $"pilot-{Guid.NewGuid():N}@example.com";
+        (await backend.Http.PostAsJsonAsync("identitytoolkit/v1/accounts:signUp?key=melsavio-local-api-key",
+            new { email, password = Password, returnSecureToken = true })).EnsureSuccessStatusCode();
+        backend.VerifyEmail(email);
+        var signIn = await backend.Http.PostAsJsonAsync("identitytoolkit/v1/accounts:signInWithPassword?key=melsavio-local-api-key",
+            new { email, password = Password, returnSecureToken = true });
+        var account = (await signIn.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonObject>())!;
+        var claim = new HttpRequestMessage(HttpMethod.Post, "payments/profile/username/claim")
+        {
+            Content = JsonContent.Create(new { uid = (string)account["localId"]!, username = "Pilot" + Guid.NewGuid().ToString("N")[..8] }),
+        };
+        claim.Headers.Authorization = new("Bearer", (string)account["idToken"]!);
+        claim.Headers.Add("X-Melsavio-Client-Key", BackendStandIn.ClientKey);
+        (await backend.Http.SendAsync(claim)).EnsureSuccessStatusCode();
+        return email;
+    }
+
+    public static (MainWindow Window, MainViewModel Main) OpenWindow()
+    {
+        var window = TestApp.StartMainWindow();
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return (window, Assert.IsType<MainViewModel>(window.DataContext));
+    }
+
+    // The sign-in form of the window: a pilot with a username but no career lands on career creation.
+    public static async Task SignInAsync(MainViewModel main, string email)
+    {
+        await WaitUntil(() => main.IsAuthReady, "auth ready");
+        main.AuthEmail = email;
+        main.AuthPassword = Password;
+        main.SignInCommand.Execute(null);
+        await WaitUntil(() => main.CurrentViewModel is CareerCreationViewModel, "career creation");
+    }
+
+    // Signs the offer letter of a starter airline that has routes, which opens the dashboard.
+    public static async Task<DashboardViewModel> SignOfferLetterAsync(MainViewModel main)
+    {
+        var creation = (CareerCreationViewModel)main.CurrentViewModel!;
+        creation.SelectAirlineCommand.Execute(creation.StarterAirlines.First(o => o.HasRoutes));
+        creation.SignCommand.Execute(null);
+        await WaitUntil(() => main.CurrentViewModel is DashboardViewModel { CurrentAirline: not null }, "dashboard");
+        return (DashboardViewModel)main.CurrentViewModel!;
+    }
+
+    public static async Task<(MainWindow Window, MainViewModel Main)> SignInToDashboardAsync(BackendStandIn backend)
+    {
+        var email = await CreateAccountAsync(backend);
+        var (window, main) = OpenWindow();
+        await SignInAsync(main, email);
+        await SignOfferLetterAsync(main);
+        return (window, main);
+    }
+
+    public static async Task WaitUntil(Func<bool> condition, string what, int seconds = 30, Func<string>? describe = null)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("Timed out waiting for " + what + describe?.Invoke());
+            await Task.Delay(50);
+            Dispatcher.UIThread.RunJobs();
+        }
+    }
+}
