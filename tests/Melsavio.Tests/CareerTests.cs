@@ -28,9 +28,7 @@ public class CareerTests
         // Each headless test starts App once, which drops a binding validator; put it back.
         while (BindingPlugins.DataValidators.Count < 3)
             BindingPlugins.DataValidators.Insert(0, new DataAnnotationsValidationPlugin());
-        // The app reads its hosts from firebase.config.json beside the executable.
-        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "firebase.config.json"),
-            JsonSerializer.Serialize(backend.AuthConfig));
+        TestPilot.PointAppAt(backend);
     }
 
     // Career creation: a signed-in pilot with a username picks a 1★ starter and signs the offer.
@@ -47,7 +45,7 @@ public class CareerTests
         Assert.True(creation.IsContractStep);
         creation.SignCommand.Execute(null);
 
-        await WaitUntil(() => main.CurrentViewModel is DashboardViewModel, () => "dashboard " + main.CurrentPage + " user=" + (main.CurrentUser?.Id ?? "null") + " status=" + main.AuthStatus);
+        await WaitUntil(() => main.CurrentViewModel is DashboardViewModel, "dashboard");
         Assert.Equal(starter.StableKey, main.CurrentUser!.CurrentAirlineId);
     }
 
@@ -196,21 +194,7 @@ public class CareerTests
 
     private async Task<MainViewModel> SignInToCareerCreationAsync()
     {
-        var email = $"pilot-{Guid.NewGuid():N}@example.com";
-        const string password = "Runway-27L!";
-        (await _backend.Http.PostAsJsonAsync("identitytoolkit/v1/accounts:signUp?key=melsavio-local-api-key",
-            new { email, password, returnSecureToken = true })).EnsureSuccessStatusCode();
-        _backend.VerifyEmail(email);
-        var signIn = await _backend.Http.PostAsJsonAsync("identitytoolkit/v1/accounts:signInWithPassword?key=melsavio-local-api-key",
-            new { email, password, returnSecureToken = true });
-        var account = (await signIn.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonObject>())!;
-        var claim = new HttpRequestMessage(HttpMethod.Post, "payments/profile/username/claim")
-        {
-            Content = JsonContent.Create(new { uid = (string)account["localId"]!, username = "Pilot" + Guid.NewGuid().ToString("N")[..8] }),
-        };
-        claim.Headers.Authorization = new("Bearer", (string)account["idToken"]!);
-        claim.Headers.Add("X-Melsavio-Client-Key", BackendStandIn.ClientKey);
-        (await _backend.Http.SendAsync(claim)).EnsureSuccessStatusCode();
+        var account = await TestPilot.CreateAccountAsync(_backend);
 
         // App's own registrations and main window (OnFrameworkInitializationCompleted runs once per process).
         var services = new ServiceCollection();
@@ -221,11 +205,7 @@ public class CareerTests
         var main = _services.GetRequiredService<MainViewModel>();
         var window = new MainWindow { DataContext = main };
         window.Show();
-        await WaitUntil(() => main.IsAuthReady, "auth ready");
-        main.AuthEmail = email;
-        main.AuthPassword = password;
-        main.SignInCommand.Execute(null);
-        await WaitUntil(() => main.CurrentViewModel is CareerCreationViewModel, "career creation");
+        await TestPilot.SignInAsync(main, account.Email);
         return main;
     }
 
@@ -236,15 +216,5 @@ public class CareerTests
         await WaitUntil(() => command.CanExecute(parameter), "command");
     }
 
-    private static async Task WaitUntil(Func<bool> condition, Func<string> what) => await WaitUntil(condition, "", what);
-    private static async Task WaitUntil(Func<bool> condition, string what, Func<string>? describe = null)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Timed out waiting for " + what + describe?.Invoke());
-            await Task.Delay(50);
-            Dispatcher.UIThread.RunJobs();
-        }
-    }
+    private static Task WaitUntil(Func<bool> condition, string what) => TestPilot.WaitUntil(condition, what);
 }

@@ -9,6 +9,7 @@ using Melsavio.Models;
 using Melsavio.ViewModels;
 using Melsavio.Views;
 using Xunit;
+using static Melsavio.Tests.TestPilot;
 
 namespace Melsavio.Tests;
 
@@ -24,8 +25,7 @@ public class FlightTests
         // The SimConnect stand-in flies the script this file holds; no file: no simulator.
         Environment.SetEnvironmentVariable("MELSAVIO_SIM_SCRIPT", ScriptPath);
         File.Delete(ScriptPath);
-        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "firebase.config.json"),
-            JsonSerializer.Serialize(backend.AuthConfig));
+        TestPilot.PointAppAt(backend);
     }
 
     // The sidebar's Flight map entry reserves the map lease, commits the new map and shows its page:
@@ -61,6 +61,52 @@ public class FlightTests
         Assert.Equal(leg.DepartureAirport, map.FreshStartExpected);
         await Task.Delay(2000);
         Assert.False(map.HasActiveRoute);
+    }
+
+    // Free flight from the dashboard: pin two airports (favorites sort first and reach the server's
+    // preferences), pick them as origin and destination; Create charges the fee and the flight becomes
+    // the dashboard's next flight. The fee is paid from credits whose checkout the test marks paid.
+    [AvaloniaFact]
+    public async Task Custom_flight_between_two_favorites_becomes_the_next_flight()
+    {
+        var (_, main) = await SignInToDashboardAsync();
+        await WaitUntil(() => main.CurrentViewModel is DashboardViewModel { CurrentAirline: not null }, "dashboard airline");
+        var checkout = await SendAsUser(HttpMethod.Post, "payments/checkout/create", new { productKeys = new[] { "credits_15000" } });
+        (await _backend.Http.PostAsJsonAsync("_stub/checkout/mark-paid", new { checkoutId = (string)checkout["checkoutId"]! })).EnsureSuccessStatusCode();
+        main.ShowStoreCommand.Execute(null); // the store reconciles the paid checkout into the career
+        await WaitUntil(() => main.CurrentUser?.TotalEarnings >= 15000, "credits");
+        main.ShowDashboardCommand.Execute(null);
+        await WaitUntil(() => main.CurrentViewModel is DashboardViewModel { CurrentAirline: not null }, "dashboard again");
+        var dashboard = (DashboardViewModel)main.CurrentViewModel!;
+
+        dashboard.StartFreeFlight.Execute(null);
+        var custom = dashboard.CustomFlightViewModel;
+        custom.ToggleOriginPickerCommand.Execute(null);
+        foreach (var code in new[] { "RJTT", "RJAA" })
+            custom.OriginAirportOptions.First(a => a.IcaoCode == code).ToggleFavoriteCommand.Execute(null);
+        Assert.Equal(new[] { "RJAA", "RJTT" }, custom.OriginAirportOptions.Take(2).Select(a => a.IcaoCode).ToArray());
+        custom.SelectedOriginAirportItem = custom.OriginAirportOptions[0];
+        custom.ToggleDestinationPickerCommand.Execute(null);
+        custom.SelectedDestinationAirportItem = custom.DestinationAirportOptions[1];
+        Assert.True(custom.CanCreate);
+        custom.CreateCommand.Execute(null);
+
+        await WaitUntil(() => dashboard.NextFlight is { IsCustomFlight: true }, "custom next flight");
+        Assert.Equal(("RJAA", "RJTT"), (dashboard.NextFlight!.DepartureAirport, dashboard.NextFlight.ArrivalAirport));
+        Assert.False(custom.IsVisible);
+        var prefs = await SendAsUser(HttpMethod.Get, $"firestore/v1/projects/melsavio-local/databases/(default)/documents/userPreferences/{_uid}", null);
+        Assert.Contains("RJAA", prefs.ToJsonString());
+        Assert.Contains("RJTT", prefs.ToJsonString());
+    }
+
+    private string _uid = "", _idToken = "";
+
+    private async Task<JsonObject> SendAsUser(HttpMethod method, string path, object? body)
+    {
+        var request = new HttpRequestMessage(method, path) { Content = body == null ? null : JsonContent.Create(body) };
+        request.Headers.Authorization = new("Bearer", _idToken);
+        request.Headers.Add("X-Melsavio-Client-Key", BackendStandIn.ClientKey);
+        return (await (await _backend.Http.SendAsync(request)).EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonObject>())!;
     }
 
     // Signs in, accepts a two-leg roster and opens the next leg's preflight map the way the
@@ -115,49 +161,13 @@ public class FlightTests
         }));
     }
 
-    // A verified account with a claimed username signs in and signs a starter airline's offer letter.
     private async Task<(MainWindow, MainViewModel)> SignInToDashboardAsync()
     {
-        var email = $"flight-{Guid.NewGuid():N}@example.com";
-        const string password = "Runway-27L!";
-        (await _backend.Http.PostAsJsonAsync("identitytoolkit/v1/accounts:signUp?key=melsavio-local-api-key",
-            new { email, password, returnSecureToken = true })).EnsureSuccessStatusCode();
-        _backend.VerifyEmail(email);
-        var signIn = await _backend.Http.PostAsJsonAsync("identitytoolkit/v1/accounts:signInWithPassword?key=melsavio-local-api-key",
-            new { email, password, returnSecureToken = true });
-        var account = (await signIn.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonObject>())!;
-        var claim = new HttpRequestMessage(HttpMethod.Post, "payments/profile/username/claim")
-        {
-            Content = JsonContent.Create(new { uid = (string)account["localId"]!, username = "Pilot" + Guid.NewGuid().ToString("N")[..8] }),
-        };
-        claim.Headers.Authorization = new("Bearer", (string)account["idToken"]!);
-        claim.Headers.Add("X-Melsavio-Client-Key", BackendStandIn.ClientKey);
-        (await _backend.Http.SendAsync(claim)).EnsureSuccessStatusCode();
-
-        var window = TestApp.StartMainWindow();
-        window.Show();
-        Dispatcher.UIThread.RunJobs();
-        var main = Assert.IsType<MainViewModel>(window.DataContext);
-        await WaitUntil(() => main.IsAuthReady, "auth ready");
-        main.AuthEmail = email;
-        main.AuthPassword = password;
-        main.SignInCommand.Execute(null);
-        await WaitUntil(() => main.CurrentViewModel is CareerCreationViewModel, "career creation");
-        var creation = (CareerCreationViewModel)main.CurrentViewModel;
-        creation.SelectAirlineCommand.Execute(creation.StarterAirlines.First(o => o.HasRoutes));
-        creation.SignCommand.Execute(null);
-        await WaitUntil(() => main.CurrentViewModel is DashboardViewModel, "dashboard");
+        var account = await CreateAccountAsync(_backend);
+        (_uid, _idToken) = (account.Uid, account.IdToken);
+        var (window, main) = OpenWindow();
+        await SignInAsync(main, account.Email);
+        await SignOfferLetterAsync(main);
         return (window, main);
-    }
-
-    private static async Task WaitUntil(Func<bool> condition, string what)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Timed out waiting for " + what);
-            await Task.Delay(50);
-            Dispatcher.UIThread.RunJobs();
-        }
     }
 }

@@ -19,8 +19,10 @@ public static class TestPilot
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "firebase.config.json"),
             JsonSerializer.Serialize(backend.AuthConfig));
 
-    // Signs up, verifies the address and claims a username; returns the e-mail.
-    public static async Task<string> CreateAccountAsync(BackendStandIn backend)
+    public sealed record Account(string Email, string Uid, string IdToken);
+
+    // Signs up, verifies the address and claims a username.
+    public static async Task<Account> CreateAccountAsync(BackendStandIn backend)
     {
         var email = $"pilot-{Guid.NewGuid():N}@example.com";
         (await backend.Http.PostAsJsonAsync("identitytoolkit/v1/accounts:signUp?key=melsavio-local-api-key",
@@ -36,7 +38,7 @@ public static class TestPilot
         claim.Headers.Authorization = new("Bearer", (string)account["idToken"]!);
         claim.Headers.Add("X-Melsavio-Client-Key", BackendStandIn.ClientKey);
         (await backend.Http.SendAsync(claim)).EnsureSuccessStatusCode();
-        return email;
+        return new Account(email, (string)account["localId"]!, (string)account["idToken"]!);
     }
 
     public static (MainWindow Window, MainViewModel Main) OpenWindow()
@@ -69,19 +71,19 @@ public static class TestPilot
 
     public static async Task<(MainWindow Window, MainViewModel Main)> SignInToDashboardAsync(BackendStandIn backend)
     {
-        var email = await CreateAccountAsync(backend);
+        var account = await CreateAccountAsync(backend);
         var (window, main) = OpenWindow();
-        await SignInAsync(main, email);
+        await SignInAsync(main, account.Email);
         await SignOfferLetterAsync(main);
         return (window, main);
     }
 
-    public static async Task WaitUntil(Func<bool> condition, string what, int seconds = 30, Func<string>? describe = null)
+    public static async Task WaitUntil(Func<bool> condition, string what, int seconds = 30)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())
         {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Timed out waiting for " + what + describe?.Invoke());
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("Timed out waiting for " + what);
             await Task.Delay(50);
             Dispatcher.UIThread.RunJobs();
         }

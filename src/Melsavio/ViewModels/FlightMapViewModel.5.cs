@@ -135,7 +135,10 @@ namespace Melsavio.ViewModels
                 if (_activeFlightLifecycleRevision <= 0
                     || !string.Equals(_activeFlightLifecycleId, flight.Id, StringComparison.OrdinalIgnoreCase))
                     _ = ClaimCommittedFlightLifecycleAsync(flight, _liveLease);
-                if (_simConnectService.IsConnected != IsConnected && !HasOwnedAuthoritativeActiveFlight)
+                // An owned flight's recovery is begun by whoever resumed it: only take the link state.
+                if (HasOwnedAuthoritativeActiveFlight)
+                    IsConnected = _simConnectService.IsConnected;
+                else if (_simConnectService.IsConnected != IsConnected)
                     OnConnectionChanged(_simConnectService, EventArgs.Empty);
             }
             return activated;
