@@ -33,15 +33,7 @@ public class FlightLegTests
     {
         var (_, main) = await SignInToDashboardAsync(_backend);
         var dashboard = (DashboardViewModel)main.CurrentViewModel!;
-        dashboard.RequestRosterCommand.Execute(null);
-        var builder = dashboard.BuildRosterViewModel;
-        builder.SelectTypeCommand.Execute("Connected");
-        builder.NumberOfLegs = 2;
-        builder.GenerateRosterCommand.Execute(null);
-        await WaitUntil(() => builder.GenerateRosterCommand.CanExecute(null) && builder.GeneratedFlights.Count == 2, "roster");
-        builder.AcceptRosterCommand.Execute(null);
-        await WaitUntil(() => dashboard.NextFlight != null, "next flight");
-        var leg = dashboard.NextFlight!;
+        var leg = await AcceptConnectedRosterAsync(dashboard, legs: 2);
         var from = ReviewedAirportCatalog.Current.GetByIcao(leg.DepartureAirport)!;
         var to = ReviewedAirportCatalog.Current.GetByIcao(leg.ArrivalAirport)!;
         // Parked at the departure while the start is confirmed (40 s), then take-off roll, climb,

@@ -70,7 +70,6 @@ public class FlightTests
     public async Task Custom_flight_between_two_favorites_becomes_the_next_flight()
     {
         var (_, main) = await SignInToDashboardAsync();
-        await WaitUntil(() => main.CurrentViewModel is DashboardViewModel { CurrentAirline: not null }, "dashboard airline");
         var checkout = await SendAsUser(HttpMethod.Post, "payments/checkout/create", new { productKeys = new[] { "credits_15000" } });
         (await _backend.Http.PostAsJsonAsync("_stub/checkout/mark-paid", new { checkoutId = (string)checkout["checkoutId"]! })).EnsureSuccessStatusCode();
         main.ShowStoreCommand.Execute(null); // the store reconciles the paid checkout into the career
@@ -114,17 +113,8 @@ public class FlightTests
     private async Task<(FlightMapViewModel Map, Flight Leg)> OpenPreflightMapAsync(double? nmFromDeparture = null)
     {
         var (window, main) = await SignInToDashboardAsync();
-        await WaitUntil(() => main.CurrentViewModel is DashboardViewModel { CurrentAirline: not null }, "dashboard airline");
         var dashboard = (DashboardViewModel)main.CurrentViewModel!;
-        dashboard.RequestRosterCommand.Execute(null);
-        var builder = dashboard.BuildRosterViewModel;
-        builder.SelectTypeCommand.Execute("Connected");
-        builder.NumberOfLegs = 2;
-        builder.GenerateRosterCommand.Execute(null);
-        await WaitUntil(() => builder.GenerateRosterCommand.CanExecute(null) && builder.GeneratedFlights.Count == 2, "roster");
-        builder.AcceptRosterCommand.Execute(null);
-        await WaitUntil(() => dashboard.NextFlight != null, "next flight");
-        var leg = dashboard.NextFlight!;
+        var leg = await AcceptConnectedRosterAsync(dashboard, legs: 2);
         if (nmFromDeparture is { } nm)
         {
             var departure = ReviewedAirportCatalog.Current.GetByIcao(leg.DepartureAirport)!;

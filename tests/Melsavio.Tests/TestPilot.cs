@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Avalonia.Threading;
+using Melsavio.Models;
 using Melsavio.ViewModels;
 using Melsavio.Views;
 using Xunit;
@@ -67,6 +68,20 @@ public static class TestPilot
         creation.SignCommand.Execute(null);
         await WaitUntil(() => main.CurrentViewModel is DashboardViewModel { CurrentAirline: not null }, "dashboard");
         return (DashboardViewModel)main.CurrentViewModel!;
+    }
+
+    // The dashboard's roster builder: a connected roster of that many legs, generated and accepted.
+    public static async Task<Flight> AcceptConnectedRosterAsync(DashboardViewModel dashboard, int legs)
+    {
+        dashboard.RequestRosterCommand.Execute(null);
+        var builder = dashboard.BuildRosterViewModel;
+        builder.SelectTypeCommand.Execute("Connected");
+        builder.NumberOfLegs = legs;
+        builder.GenerateRosterCommand.Execute(null);
+        await WaitUntil(() => builder.GenerateRosterCommand.CanExecute(null) && builder.GeneratedFlights.Count == legs, "roster");
+        builder.AcceptRosterCommand.Execute(null);
+        await WaitUntil(() => dashboard.NextFlight != null, "next flight");
+        return dashboard.NextFlight!;
     }
 
     public static async Task<(MainWindow Window, MainViewModel Main)> SignInToDashboardAsync(BackendStandIn backend)
