@@ -25,6 +25,10 @@ public class AuthConfig
 
     public string FirestoreBaseUrl { get; set; } = "https://firestore.googleapis.com/v1";
 
+    public string GoogleAuthorizationUrl { get; set; } = "https://accounts.google.com/o/oauth2/v2/auth";
+
+    public string GoogleTokenUrl { get; set; } = "https://oauth2.googleapis.com/token";
+
     public bool HasFirebaseAuthConfig =>
         !string.IsNullOrWhiteSpace(FirebaseApiKey);
 

@@ -51,7 +51,7 @@ public static class IdentityEndpoints
                     "accounts:update" => Update(store, body),
                     "accounts:resetPassword" => ResetPassword(store, body),
                     "accounts:delete" => Delete(store, body),
-                    "accounts:signInWithIdp" => throw StubError.Firebase("INVALID_IDP_RESPONSE : Google sign-in is not available on the local stand-in."),
+                    "accounts:signInWithIdp" => SignInWithIdp(store, body),
                     _ => throw StubError.Firebase("UNSUPPORTED_OPERATION", 404)
                 };
             }
@@ -121,6 +121,28 @@ public static class IdentityEndpoints
             throw StubError.Firebase("INVALID_LOGIN_CREDENTIALS");
         account.LastSignInSeconds = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         return SessionReply(store, account, "identitytoolkit#VerifyPasswordResponse");
+    }
+
+    // Firebase's exchange of a Google id_token (postBody "id_token=...&providerId=google.com") for a
+    // session: the account of that Google e-mail, created at its first sign-in.
+    private static IResult SignInWithIdp(Store store, JsonObject body)
+    {
+        var post = System.Web.HttpUtility.ParseQueryString(body.Str("postBody") ?? string.Empty);
+        var claims = post["providerId"] == "google.com" ? store.Tokens.Verify(post["id_token"]) : null;
+        if (claims?.Str("iss") != GoogleEndpoints.Issuer || claims.Str("aud") != store.Options.GoogleClientId
+            || claims.Str("email") is not { } email)
+            throw StubError.Firebase("INVALID_IDP_RESPONSE : The supplied auth credential is malformed or has expired.");
+        var account = store.FindAccount(email);
+        if (account is null)
+        {
+            account = new Account { Uid = Ids.Uid(), Email = email };
+            store.Accounts[account.Uid] = account;
+            store.Log("account created with Google: {0} ({1})", email, account.Uid);
+        }
+        account.EmailVerified = true;
+        account.LastSignInSeconds = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        store.Log("signed in with Google: {0} ({1})", email, account.Uid);
+        return SessionReply(store, account, "identitytoolkit#VerifyAssertionResponse");
     }
 
     private static IResult SessionReply(Store store, Account account, string kind)

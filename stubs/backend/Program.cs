@@ -6,6 +6,8 @@
 //   /payments/...                    Melsavio's own backend, base of MelsavioBackendClient (PaymentApiUrl):
 //                                    career authority, username, country, payments, backup, catalog, analytics
 //   /livePresence/...                Melsavio's live-presence API (LivePresenceApiUrl)
+//   /google/...                      Google sign-in: authorization page and token endpoint
+//                                    (GoogleAuthorizationUrl, GoogleTokenUrl), see Google.cs
 //   /_stub/...                       calls for a run or a test: mail links (verify e-mail, reset
 //                                    password), GET /_stub/mail, POST /_stub/verify-email {email},
 //                                    POST /_stub/checkout/mark-paid {checkoutId}
@@ -17,6 +19,8 @@
 // Options (command line --Name value, or environment variable MELSAVIO_STUB_Name):
 //   ClientKey        X-Melsavio-Client-Key the app must send   (default melsavio-local-client-key)
 //   FirebaseApiKey   ?key= the app must send to Firebase Auth   (default melsavio-local-api-key)
+//   GoogleClientId, GoogleClientSecret   the app's Google OAuth client
+//                    (default melsavio-local-google-client, melsavio-local-google-secret)
 //   ProjectId        Firebase project id in Firestore paths     (default melsavio-local)
 //   CatalogDb        a routes.db offered as a route catalog update (none: no update offered)
 //   WorldEventsFile  WorldEvents.json whose authorityIds are the enabled world events
@@ -47,6 +51,7 @@ IdentityEndpoints.Map(app, store);
 BackendEndpoints.Map(app, store);
 DataHostEndpoints.Map(app, store);
 StubControlEndpoints.Map(app, store);
+GoogleEndpoints.Map(app, store);
 
 app.Lifetime.ApplicationStarted.Register(() =>
     app.Logger.LogInformation("Melsavio backend stand-in listening on {Urls}", string.Join(", ", app.Urls)));

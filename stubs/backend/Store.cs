@@ -36,6 +36,8 @@ public sealed class Store
     /// <summary>scheme://host of the request being handled, for links the reply carries.</summary>
     public string RequestBaseUrl { get; set; } = "";
     public Dictionary<string, int> AnalyticsEvents { get; } = new(StringComparer.Ordinal);
+    /// <summary>Google authorization codes not yet exchanged at the token endpoint.</summary>
+    public Dictionary<string, GoogleGrant> GoogleCodes { get; } = new(StringComparer.Ordinal);
 
     public void Log(string format, params object[] args) =>
         _logger.LogInformation("{Message}", string.Format(format, args));

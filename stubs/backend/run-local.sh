@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Starts the backend stand-in on 127.0.0.1 and the Melsavio app pointed at it (every host:
-# Firebase Auth, secure token, Firestore, Realtime DB, the Melsavio backend). The app runs
+# Firebase Auth, secure token, Firestore, Realtime DB, the Melsavio backend, Google sign-in). The app runs
 # from a copy of its build output, so the packaged config files there keep their placeholders.
 # Under Xvfb when there is no display. PORT (default 5199) picks the stand-in's port.
 set -euo pipefail
@@ -14,7 +14,9 @@ cp -r "$root/src/bin/Debug/net10.0/." "$run/"
 cat > "$run/firebase.config.json" <<JSON
 { "FirebaseApiKey": "melsavio-local-api-key", "ProjectId": "melsavio-local", "RtdbUrl": "$base/rtdb",
   "IdentityToolkitBaseUrl": "$base/identitytoolkit/v1", "SecureTokenBaseUrl": "$base/securetoken/v1",
-  "FirestoreBaseUrl": "$base/firestore/v1" }
+  "FirestoreBaseUrl": "$base/firestore/v1",
+  "GoogleClientId": "melsavio-local-google-client", "GoogleClientSecret": "melsavio-local-google-secret",
+  "GoogleAuthorizationUrl": "$base/google/o/oauth2/v2/auth", "GoogleTokenUrl": "$base/google/token" }
 JSON
 cat > "$run/backend.config.json" <<JSON
 { "PaymentApiUrl": "$base/payments/", "LivePresenceApiUrl": "$base/livePresence/",

@@ -77,6 +77,33 @@ public sealed class AccountsTests : IDisposable
         Assert.Equal(user.Uid, auth.CurrentUser!.Uid);
     }
 
+    // "Continue with Google" on the window's sign-in card: the browser (an xdg-open first on PATH)
+    // hands the URL over and the test answers the stand-in's authorization page as a user would.
+    [AvaloniaFact]
+    public async Task Google_sign_in_of_a_new_account_reaches_the_username_page()
+    {
+        TestPilot.PointAppAt(_backend);
+        var (_, main) = TestPilot.OpenWindow();
+        await TestPilot.WaitUntil(() => main.IsAuthReady, "auth ready");
+        var browser = Directory.CreateDirectory(Path.Combine(_dir, "browser")).FullName;
+        var opened = Path.Combine(browser, "url");
+        File.WriteAllText(Path.Combine(browser, "xdg-open"), $"#!/bin/sh\necho \"$1\" > {opened}.tmp && mv {opened}.tmp {opened}\n");
+        File.SetUnixFileMode(Path.Combine(browser, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", browser + ":" + path);
+        main.GoogleSignInCommand.Execute(null);
+        Environment.SetEnvironmentVariable("PATH", path);
+        await TestPilot.WaitUntil(() => File.Exists(opened), "the browser");
+
+        var url = File.ReadAllText(opened).Trim();
+        using var http = new HttpClient();
+        Assert.Contains("Sign in with Google", await http.GetStringAsync(url));
+        var returned = await http.GetStringAsync(url + "&email=" + Uri.EscapeDataString(NewEmail()) + "&action=continue");
+
+        Assert.Contains("Your Google account is connected.", returned);
+        await TestPilot.WaitUntil(() => main.CurrentViewModel is UsernameSetupViewModel, "username page");
+    }
+
     [Fact]
     public async Task Resend_verification_mails_a_new_link()
     {

@@ -56,6 +56,10 @@ public sealed class BackendStandIn : IDisposable
         IdentityToolkitBaseUrl = new Uri(BaseUri, "identitytoolkit/v1").AbsoluteUri,
         SecureTokenBaseUrl = new Uri(BaseUri, "securetoken/v1").AbsoluteUri,
         FirestoreBaseUrl = new Uri(BaseUri, "firestore/v1").AbsoluteUri,
+        GoogleClientId = "melsavio-local-google-client",
+        GoogleClientSecret = "melsavio-local-google-secret",
+        GoogleAuthorizationUrl = new Uri(BaseUri, "google/o/oauth2/v2/auth").AbsoluteUri,
+        GoogleTokenUrl = new Uri(BaseUri, "google/token").AbsoluteUri,
     };
 
     public static IHttpClientFactory HttpFactory() =>

@@ -114,7 +114,7 @@ namespace Melsavio.Services {
             listener.Start();
 
             string authUrl =
-                "https://accounts.google.com/o/oauth2/v2/auth?" +
+                _config.GoogleAuthorizationUrl + "?" +
                 "client_id=" + Uri.EscapeDataString(_config.GoogleClientId) +
                 "&redirect_uri=" + Uri.EscapeDataString(redirectUri) +
                 "&response_type=code" +
@@ -193,7 +193,7 @@ namespace Melsavio.Services {
                 var body = CreateGoogleTokenRequest(_config, code!, redirectUri, verifier);
 
                 using var resp = await http.PostAsync(
-                    "https://oauth2.googleapis.com/token",
+                    _config.GoogleTokenUrl,
                     new FormUrlEncodedContent(body), token);
 
                 string json = await resp.Content.ReadAsStringAsync(token);
