@@ -6,7 +6,8 @@ namespace Melsavio.BackendStandIn;
 public static class CareerEndpoints
 {
     private static readonly TimeSpan OfferLifetime = TimeSpan.FromDays(7);
-    private static readonly TimeSpan RejectionCooldown = TimeSpan.FromDays(30);
+    // The app's User.ReapplyCooldownDays, counted from the rejection time stored per airline.
+    private static readonly TimeSpan RejectionCooldown = TimeSpan.FromDays(7);
 
     public static Career Existing(Store store, Caller caller)
     {
@@ -42,7 +43,7 @@ public static class CareerEndpoints
         return career.Envelope();
     }
 
-    /// <summary>Hired when the airline's tier is within the pilot's level, or through a networking credit.</summary>
+    /// <summary>Hired when the airline's tier is within the pilot's level, or through a networking credit (also during a cooldown).</summary>
     public static object Apply(Store store, Caller caller, JsonObject body)
     {
         var career = Existing(store, caller);
@@ -53,10 +54,11 @@ public static class CareerEndpoints
         var now = DateTime.UtcNow;
         if (string.Equals(career.CurrentAirlineId, airlineId, StringComparison.OrdinalIgnoreCase))
             throw StubError.Backend(409, "already_employed", "You already fly for this airline.");
-        if (career.RejectionCooldownsByAirlineUtc.TryGetValue(airlineId, out var until) && until > now)
-            throw StubError.Backend(409, "application_cooldown", "This airline is not taking your application yet.",
-                new { cooldownUntilUtc = until });
         var networking = body.Bool("networking");
+        if (!networking && career.RejectionCooldownsByAirlineUtc.TryGetValue(airlineId, out var rejectedAt)
+            && rejectedAt + RejectionCooldown > now)
+            throw StubError.Backend(409, "application_cooldown", "This airline is not taking your application yet.",
+                new { cooldownUntilUtc = rejectedAt + RejectionCooldown });
         if (networking && career.EmploymentConnections <= 0)
             throw StubError.Backend(409, "networking_unavailable", "You have no networking credits.");
 
@@ -81,7 +83,7 @@ public static class CareerEndpoints
         else
         {
             career.LastRejectionUtc = now;
-            career.RejectionCooldownsByAirlineUtc[airlineId] = now + RejectionCooldown;
+            career.RejectionCooldownsByAirlineUtc[airlineId] = now;
         }
         career.Touch();
         return new

@@ -79,6 +79,36 @@ public class CareerPageTests
         Assert.Contains("was turned down", career.ResultModal.Message);
     }
 
+    // A turn-down holds the airline for the app's 7 days; "Use networking" applies anyway: the
+    // stand-in takes it, spends the one credit (bought in the store) and offers the job.
+    [AvaloniaFact]
+    public async Task Networking_applies_during_a_reapply_cooldown_and_spends_one_credit()
+    {
+        var account = await CreateAccountAsync(_backend);
+        var (_, main) = OpenWindow();
+        await SignInAsync(main, account.Email);
+        await SignOfferLetterAsync(main);
+        await BuyAsync(_backend, account.IdToken, "networking_1");
+        main.ShowStoreCommand.Execute(null);
+        await WaitUntil(() => main.CurrentUser?.EmploymentConnections == 1, "networking credit");
+        var career = await ShowCareerPageAsync(main);
+        var threeStar = career.AllAirlines.First(a => a.StarRating == AirlineStarRating.ThreeStar);
+        await ApplyAsync(career, threeStar, "Your odds are very low");
+        career.ConfirmLowOddsApplicationCommand.Execute(null);
+        await WaitUntil(() => career.ResultModal.IsVisible, "application answer");
+        career.CloseResultCommand.Execute(null);
+
+        PassNewHireHold(career);
+        career.ApplyToAirlineCommand.Execute(threeStar);
+        Assert.Equal("Application cooldown", career.ResultModal.Title);
+        Assert.Contains($"wait {User.ReapplyCooldownDays} days", career.ResultModal.Message);
+        career.SkipCooldownCommand.Execute(null); // "Use networking"
+        await WaitUntil(() => career.ResultModal.IsVisible, "networking answer");
+        Assert.Equal("Application submitted", career.ResultModal.Title);
+        Assert.Contains(career.Offers, o => o.AirlineName == threeStar.Name);
+        Assert.Equal(0, career.CurrentUser.EmploymentConnections);
+    }
+
     // "See all roles": the country filter narrows the directory; "Routes" opens that airline's routes.
     [AvaloniaFact]
     public async Task See_all_roles_filters_by_country_and_opens_an_airlines_routes()
@@ -124,8 +154,13 @@ public class CareerPageTests
     private async Task<(MainViewModel, CareerViewModel)> OpenCareerPageAsync()
     {
         var (_, main) = await SignInToDashboardAsync(_backend);
+        return (main, await ShowCareerPageAsync(main));
+    }
+
+    private static async Task<CareerViewModel> ShowCareerPageAsync(MainViewModel main)
+    {
         main.ShowAirlinesCommand.Execute(null);
         await WaitUntil(() => main.CurrentViewModel is CareerViewModel { CurrentUser: not null, HasJobBoard: true }, "career page");
-        return (main, (CareerViewModel)main.CurrentViewModel);
+        return (CareerViewModel)main.CurrentViewModel;
     }
 }

@@ -98,6 +98,25 @@ public class FlightTests
         Assert.Contains("RJTT", prefs.ToJsonString());
     }
 
+    // A paid Pan Am pack puts Pan Am in the dashboard's airline switcher; its roster is built from
+    // Pan Am's historic routes (airline_routes.json through RouteDataLoader) and accepted.
+    [AvaloniaFact]
+    public async Task A_bought_archive_airline_builds_and_accepts_a_roster_of_its_historic_routes()
+    {
+        var (_, main) = await SignInToDashboardAsync();
+        await BuyAsync(_backend, _idToken, "archive_pan_am_clipper");
+        main.ShowStoreCommand.Execute(null);
+        await WaitUntil(() => main.CurrentUser?.OwnsArchiveRoutePack("archive_pan_am_clipper") == true, "archive pack");
+        main.ShowDashboardCommand.Execute(null);
+        await WaitUntil(() => main.CurrentViewModel is DashboardViewModel d && d.FlyableAirlines.Any(o => o.Key == "PAA"), "Pan Am in the switcher");
+        var dashboard = (DashboardViewModel)main.CurrentViewModel!;
+
+        dashboard.SelectedFlyable = dashboard.FlyableAirlines.First(o => o.Key == "PAA");
+        await WaitUntil(() => dashboard.AirlineDisplay.StartsWith("Pan Am"), "switched to Pan Am");
+        await AcceptConnectedRosterAsync(dashboard, legs: 2);
+        Assert.All(dashboard.CurrentSchedule!.Flights, f => Assert.Equal(("PAA", "archive_pan_am_clipper"), (f.AirlineId, f.ArchiveRoutePackId)));
+    }
+
     private string _uid = "", _idToken = "";
 
     private async Task<JsonObject> SendAsUser(HttpMethod method, string path, object? body)

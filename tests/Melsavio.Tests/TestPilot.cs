@@ -42,6 +42,17 @@ public static class TestPilot
         return new Account(email, (string)account["localId"]!, (string)account["idToken"]!);
     }
 
+    // A store checkout created as the pilot and marked paid by the test's own call; the app's store
+    // page reconciles it into the career when it opens.
+    public static async Task BuyAsync(BackendStandIn backend, string idToken, string productKey)
+    {
+        var create = new HttpRequestMessage(HttpMethod.Post, "payments/checkout/create") { Content = JsonContent.Create(new { productKeys = new[] { productKey } }) };
+        create.Headers.Authorization = new("Bearer", idToken);
+        create.Headers.Add("X-Melsavio-Client-Key", BackendStandIn.ClientKey);
+        var checkout = (await (await backend.Http.SendAsync(create)).EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonObject>())!;
+        (await backend.Http.PostAsJsonAsync("_stub/checkout/mark-paid", new { checkoutId = (string)checkout["checkoutId"]! })).EnsureSuccessStatusCode();
+    }
+
     public static (MainWindow Window, MainViewModel Main) OpenWindow()
     {
         var window = TestApp.StartMainWindow();
