@@ -651,6 +651,7 @@ namespace Melsavio.ViewModels
                 if (!IsSettingsOwnerCurrent(owner)) return;
                 _countryProfile = updated;
                 owner.HomeCountryCode = updated.HomeCountryCode;
+                owner.CountryRanksCountryCode = updated.HomeCountryCode;
                 RestoreCountrySelection();
                 CountryStatus = "Country saved.";
                 await SaveUserSettingsAsync(owner);

@@ -287,6 +287,27 @@ public class SettingsTests
         Assert.StartsWith("The update could not be downloaded", updates.Status);
     }
 
+    // Home country changed in Settings: the next start restores the session onto the dashboard
+    // with the new country.
+    [AvaloniaFact]
+    public async Task Country_change_in_settings_is_kept_by_the_restored_session()
+    {
+        TestPilot.PointAppAt(_backend);
+        var (_, main) = await TestPilot.SignInToDashboardAsync(_backend);
+        main.ShowSettingsCommand.Execute(null);
+        var settings = Assert.IsType<SettingsViewModel>(main.CurrentViewModel);
+        await TestPilot.WaitUntil(() => settings.CanChangeCountry, "country profile");
+        var other = settings.Countries.First(c => c.Code != main.CurrentUser!.HomeCountryCode);
+        settings.SelectedCountry = other;
+        await TestPilot.WaitUntil(() => settings is { CountryStatus: "Country saved.", SettingsSaveStatus: "Saved automatically" }, "country saved");
+
+        var restarted = TestApp.StartMainWindow(restart: true);
+        restarted.Show();
+        var next = Assert.IsType<MainViewModel>(restarted.DataContext);
+        await TestPilot.WaitUntil(() => next.CurrentViewModel is DashboardViewModel, "restored dashboard");
+        Assert.Equal(other.Code, next.CurrentUser!.HomeCountryCode);
+    }
+
     // Route catalog update: a catalog the backend offers (the stand-in's CatalogDb) is announced;
     // applying it changes the routes a roster is built from. The previous catalog is restored after.
     [AvaloniaFact]

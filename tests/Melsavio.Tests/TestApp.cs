@@ -44,9 +44,10 @@ public static class TestApp
 
     // App's own start on a fresh App object: its registrations, MainViewModel and MainWindow.
     // App drops the first binding validator at each start; put it back for the next start.
-    public static MainWindow StartMainWindow()
+    // A restart keeps the saved session, as the next start of the program does.
+    public static MainWindow StartMainWindow(bool restart = false)
     {
-        ForgetSavedSession();
+        if (!restart) ForgetSavedSession();
         var desktop = new ClassicDesktopStyleApplicationLifetime();
         var app = new App { ApplicationLifetime = desktop };
         var validators = BindingPlugins.DataValidators.Count;
