@@ -499,6 +499,7 @@ namespace Melsavio.Views
             {
                 if (interaction != _weeklyEventsInteractionVersion || host is null)
                     return;
+                _ = host.TryShowWeeklyEventsAsync(() => interaction == _weeklyEventsInteractionVersion);
                 host.ShowWeeklyEventsPreview();
             }, DispatcherPriority.Background);
         }

@@ -5,6 +5,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Logging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Melsavio.Models;
 using Melsavio.Services;
 using Melsavio.ViewModels;
 using Melsavio.Views;
@@ -123,6 +124,37 @@ public class ShellTests
         finally
         {
             localization.SetPreference(before);
+        }
+    }
+
+    // The window's hook reaches the weekly rule: at the next start after the guide was seen, the
+    // restored dashboard shows the weekly events pop-up while an event's flying window holds today.
+    [AvaloniaFact]
+    public async Task Window_shows_the_weekly_events_pop_up_while_an_event_window_is_open()
+    {
+        var catalog = (WorldEvent[])F1EventCatalog.Events;
+        var original = catalog[0];
+        catalog[0] = original with { End = DateOnly.FromDateTime(DateTime.UtcNow).AddDays(1) };
+        try
+        {
+            var account = await TestPilot.CreateAccountAsync(_backend, homeCountry: "gb");
+            var (_, main) = TestPilot.OpenWindow();
+            await TestPilot.SignInAsync(main, account.Email);
+            await TestPilot.SignOfferLetterAsync(main);
+            await TestPilot.WaitUntil(() => main.IsFtuxVisible, "first-run guide");
+            main.Ftux!.SkipCommand.Execute(null);
+            await TestPilot.WaitUntil(() => main.CurrentUser!.HasSeenFtux, "guide seen");
+
+            var restarted = TestApp.StartMainWindow(restart: true);
+            restarted.Show();
+            var next = Assert.IsType<MainViewModel>(restarted.DataContext);
+            await TestPilot.WaitUntil(() => next.IsWeeklyEventsVisible, "weekly events pop-up");
+            Assert.False(next.WeeklyEvents!.IsPreview);
+            Assert.Equal(original.AuthorityId, Assert.Single(next.WeeklyEvents.Events).Event.AuthorityId);
+        }
+        finally
+        {
+            catalog[0] = original;
         }
     }
 

@@ -22,8 +22,8 @@ public static class TestPilot
 
     public sealed record Account(string Email, string Uid, string IdToken);
 
-    // Signs up, verifies the address and claims a username.
-    public static async Task<Account> CreateAccountAsync(BackendStandIn backend)
+    // Signs up, verifies the address and claims a username (and sets a home country, as the setup page does).
+    public static async Task<Account> CreateAccountAsync(BackendStandIn backend, string? homeCountry = null)
     {
         var email = $"pilot-{Guid.NewGuid():N}@example.com";
         (await backend.Http.PostAsJsonAsync("identitytoolkit/v1/accounts:signUp?key=melsavio-local-api-key",
@@ -39,6 +39,16 @@ public static class TestPilot
         claim.Headers.Authorization = new("Bearer", (string)account["idToken"]!);
         claim.Headers.Add("X-Melsavio-Client-Key", BackendStandIn.ClientKey);
         (await backend.Http.SendAsync(claim)).EnsureSuccessStatusCode();
+        if (homeCountry != null)
+        {
+            var country = new HttpRequestMessage(HttpMethod.Post, "payments/profile/country/set")
+            {
+                Content = JsonContent.Create(new { uid = (string)account["localId"]!, homeCountryCode = homeCountry }),
+            };
+            country.Headers.Authorization = claim.Headers.Authorization;
+            country.Headers.Add("X-Melsavio-Client-Key", BackendStandIn.ClientKey);
+            (await backend.Http.SendAsync(country)).EnsureSuccessStatusCode();
+        }
         return new Account(email, (string)account["localId"]!, (string)account["idToken"]!);
     }
 
