@@ -52,7 +52,7 @@ public partial class FlightMapViewModel : ViewModelBase, IDisposable
                     _simConnectService.PauseFlightTrackingForRestart();
                     _flightPerformanceService.AbandonGrading(flight.Id);
                     _flightStageService.Restart();
-                    resetTask = _simConnectService.ResetActiveFlightSessionAsync();
+                    resetTask = _flightService.ResetFlightToScheduledAsync(flight.Id, _lifecycleOwnerToken, _activeFlightLifecycleRevision);
                 }) || resetTask == null)
                 {
                     throw new InvalidOperationException("Melsavio no longer owns this active flight.");

@@ -305,7 +305,7 @@ public static class Flights
         if (flight.EventId is { Length: > 0 } eventId && !career.CompletedEventIds.Contains(eventId))
             career.CompletedEventIds.Add(eventId);
         if (flight.Guest && career.ContractGigLegBalance > 0) career.ContractGigLegBalance--;
-        flight.Status = "completed";
+        flight.Status = "settled";
         career.Active = null;
         career.Touch();
 

@@ -1,5 +1,13 @@
+using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Nodes;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Melsavio.Data;
 using Melsavio.Models;
 using Melsavio.Services;
@@ -63,6 +71,44 @@ public class FlightLegTests
         await WaitUntil(() => map.CanEndFlightManually && map.CurrentSpeed < 1,
             "landed at the arrival", 120);
         Assert.Equal("Airborne", map.FlightBannerStatus);
+    }
+
+    // The map's ••• menu on a started leg: its Cancel flight asks first; confirmed, the stand-in drops
+    // the attempt and the leg is back on the board, ready to fly again.
+    [AvaloniaFact]
+    public async Task Cancel_flight_from_the_map_menu_abandons_the_started_leg()
+    {
+        var account = await CreateAccountAsync(_backend);
+        var (window, main) = OpenWindow();
+        await SignInAsync(main, account.Email);
+        var leg = await AcceptConnectedRosterAsync(await SignOfferLetterAsync(main), legs: 2);
+        var from = ReviewedAirportCatalog.Current.GetByIcao(leg.DepartureAirport)!;
+        WriteScript(1, Frame(0, from.Latitude, from.Longitude, from.Elevation, ground: true, engines: false));
+        Assert.True(await main.ConfirmPmdgSetupBeforeFlightAsync(leg));
+        _ = main.ShowFlightBoardAsync(leg);
+        await WaitUntil(() => main.CurrentViewModel is FlightMapViewModel { HasActiveRoute: true, IsConnected: true }, "server-confirmed start", 40);
+        var map = (FlightMapViewModel)main.CurrentViewModel!;
+
+        var more = window.GetVisualDescendants().OfType<Button>().First(b => b.Name == "FlightMoreButton");
+        Click(more);
+        Click(((Panel)((Flyout)more.Flyout!).Content!).Children.OfType<Button>().First(b => b.Command == map.CancelFlightCommand));
+        Assert.True(map.IsFlightActionConfirmationVisible);
+        map.ConfirmFlightActionCommand.Execute(null);
+        await WaitUntil(() => !map.HasActiveRoute && map.MapRouteFlight?.Id == leg.Id, "leg back on the board");
+        var active = new HttpRequestMessage(HttpMethod.Post, "payments/career/flights/active") { Content = JsonContent.Create(new { }) };
+        active.Headers.Authorization = new("Bearer", account.IdToken);
+        active.Headers.Add("X-Melsavio-Client-Key", BackendStandIn.ClientKey);
+        Assert.False((bool)(await (await _backend.Http.SendAsync(active)).Content.ReadFromJsonAsync<JsonObject>())!["found"]!);
+    }
+
+    // A left click at the middle of a control, on the window or popup that shows it.
+    private static void Click(Control control)
+    {
+        var top = TopLevel.GetTopLevel(control)!;
+        var point = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), top)!.Value;
+        top.MouseDown(point, MouseButton.Left);
+        top.MouseUp(point, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
     }
 
     // Take-off: a roll at take-off power must hold for 8 samples, so an engine spool-up excursion

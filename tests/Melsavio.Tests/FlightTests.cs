@@ -98,6 +98,40 @@ public class FlightTests
         Assert.Contains("RJTT", prefs.ToJsonString());
     }
 
+    // A free flight after a settled leg: the leg's pay covers the fee, the flight joins the server's
+    // roster (which now lists the leg as settled) and, the roster's leg being done, is the next flight.
+    [AvaloniaFact]
+    public async Task Free_flight_after_a_settled_leg_becomes_the_next_flight()
+    {
+        var (_, main) = await SignInToDashboardAsync();
+        var leg = await AcceptConnectedRosterAsync((DashboardViewModel)main.CurrentViewModel!, legs: 1);
+        var schedule = ((DashboardViewModel)main.CurrentViewModel!).CurrentSchedule!;
+        var attempt = "attempt_" + Guid.NewGuid().ToString("N");
+        var start = await SendAsUser(HttpMethod.Post, "payments/career/flights/start", new { flightAttemptId = attempt,
+            contract = "authoritative-telemetry-v2", rosterContextKey = schedule.AuthorityContextKey, rosterId = schedule.Id, dispatchFlightNumber = leg.Id });
+        await SendAsUser(HttpMethod.Post, "payments/career/flights/settle", new { flightId = attempt, requestId = "settle_" + attempt,
+            telemetryGeneration = (string)start["flight"]!["telemetryGeneration"]!, gradePercent = 90, requestedXp = 300, requestedMoneyCents = 127500 });
+        // The dashboard reads the server's roster (and the career with it) at most every 30 s.
+        var readAgain = DateTime.UtcNow.AddSeconds(31);
+        await WaitUntil(() => DateTime.UtcNow > readAgain, "next roster read", 40);
+        main.ShowDashboardCommand.Execute(null);
+        await WaitUntil(() => main.CurrentViewModel is DashboardViewModel { CurrentAirline: not null, NextFlight: null }
+            && main.CurrentUser?.TotalEarnings >= 1275, "leg settled and paid");
+        var dashboard = (DashboardViewModel)main.CurrentViewModel!;
+
+        dashboard.StartFreeFlight.Execute(null);
+        var custom = dashboard.CustomFlightViewModel;
+        custom.ToggleOriginPickerCommand.Execute(null);
+        custom.SelectedOriginAirportItem = custom.OriginAirportOptions.First(a => a.IcaoCode == leg.ArrivalAirport);
+        custom.ToggleDestinationPickerCommand.Execute(null);
+        custom.SelectedDestinationAirportItem = custom.DestinationAirportOptions.First(a => a.IcaoCode == leg.DepartureAirport);
+        custom.CreateCommand.Execute(null);
+
+        await WaitUntil(() => dashboard.NextFlight is { IsCustomFlight: true }, "free flight next");
+        Assert.Equal((leg.ArrivalAirport, leg.DepartureAirport), (dashboard.NextFlight!.DepartureAirport, dashboard.NextFlight.ArrivalAirport));
+        Assert.Equal(275m, main.CurrentUser!.TotalEarnings);
+    }
+
     private string _uid = "", _idToken = "";
 
     private async Task<JsonObject> SendAsUser(HttpMethod method, string path, object? body)

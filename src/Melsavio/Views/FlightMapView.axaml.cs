@@ -92,7 +92,8 @@ namespace Melsavio.Views
 
         private void OnFlightMenuActionClick(object? sender, RoutedEventArgs e)
         {
-            this.FindControl<Button>("FlightMoreButton")?.Flyout?.Hide();
+            // After the button's Command ran: a hidden flyout drops its content's DataContext, and the Command with it.
+            Dispatcher.UIThread.Post(() => this.FindControl<Button>("FlightMoreButton")?.Flyout?.Hide());
         }
 
         private void OnDataContextChanged(object? sender, EventArgs e)
