@@ -65,12 +65,6 @@ public interface ISimConnectService : INotifyPropertyChanged
     {
     }
 
-    public Task<bool> ResetActiveFlightSessionAsync()
-    {
-        StopFlightTracking();
-        return Task.FromResult(true);
-    }
-
     bool IsConnected { get; }
 
     bool IsPaused { get; }
