@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Avalonia;
@@ -95,10 +94,8 @@ public class FlightLegTests
         Assert.True(map.IsFlightActionConfirmationVisible);
         map.ConfirmFlightActionCommand.Execute(null);
         await WaitUntil(() => !map.HasActiveRoute && map.MapRouteFlight?.Id == leg.Id, "leg back on the board");
-        var active = new HttpRequestMessage(HttpMethod.Post, "payments/career/flights/active") { Content = JsonContent.Create(new { }) };
-        active.Headers.Authorization = new("Bearer", account.IdToken);
-        active.Headers.Add("X-Melsavio-Client-Key", BackendStandIn.ClientKey);
-        Assert.False((bool)(await (await _backend.Http.SendAsync(active)).Content.ReadFromJsonAsync<JsonObject>())!["found"]!);
+        var active = await SendAsPilotAsync(_backend, account.IdToken, HttpMethod.Post, "payments/career/flights/active", new { });
+        Assert.False((bool)active["found"]!);
     }
 
     // A left click at the middle of a control, on the window or popup that shows it.

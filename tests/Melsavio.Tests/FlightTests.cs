@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Avalonia.Headless.XUnit;
@@ -70,8 +69,7 @@ public class FlightTests
     public async Task Custom_flight_between_two_favorites_becomes_the_next_flight()
     {
         var (_, main) = await SignInToDashboardAsync();
-        var checkout = await SendAsUser(HttpMethod.Post, "payments/checkout/create", new { productKeys = new[] { "credits_15000" } });
-        (await _backend.Http.PostAsJsonAsync("_stub/checkout/mark-paid", new { checkoutId = (string)checkout["checkoutId"]! })).EnsureSuccessStatusCode();
+        await BuyAsync(_backend, _idToken, "credits_15000");
         main.ShowStoreCommand.Execute(null); // the store reconciles the paid checkout into the career
         await WaitUntil(() => main.CurrentUser?.TotalEarnings >= 15000, "credits");
         main.ShowDashboardCommand.Execute(null);
@@ -153,13 +151,8 @@ public class FlightTests
 
     private string _uid = "", _idToken = "";
 
-    private async Task<JsonObject> SendAsUser(HttpMethod method, string path, object? body)
-    {
-        var request = new HttpRequestMessage(method, path) { Content = body == null ? null : JsonContent.Create(body) };
-        request.Headers.Authorization = new("Bearer", _idToken);
-        request.Headers.Add("X-Melsavio-Client-Key", BackendStandIn.ClientKey);
-        return (await (await _backend.Http.SendAsync(request)).EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonObject>())!;
-    }
+    private Task<JsonObject> SendAsUser(HttpMethod method, string path, object? body) =>
+        SendAsPilotAsync(_backend, _idToken, method, path, body);
 
     // Signs in, accepts a two-leg roster and opens the next leg's preflight map the way the
     // dashboard's Start does; with nmFromDeparture the simulator sits that far north of its departure.

@@ -32,34 +32,28 @@ public static class TestPilot
         var signIn = await backend.Http.PostAsJsonAsync("identitytoolkit/v1/accounts:signInWithPassword?key=melsavio-local-api-key",
             new { email, password = Password, returnSecureToken = true });
         var account = (await signIn.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonObject>())!;
-        var claim = new HttpRequestMessage(HttpMethod.Post, "payments/profile/username/claim")
-        {
-            Content = JsonContent.Create(new { uid = (string)account["localId"]!, username = "Pilot" + Guid.NewGuid().ToString("N")[..8] }),
-        };
-        claim.Headers.Authorization = new("Bearer", (string)account["idToken"]!);
-        claim.Headers.Add("X-Melsavio-Client-Key", BackendStandIn.ClientKey);
-        (await backend.Http.SendAsync(claim)).EnsureSuccessStatusCode();
+        var (uid, idToken) = ((string)account["localId"]!, (string)account["idToken"]!);
+        await SendAsPilotAsync(backend, idToken, HttpMethod.Post, "payments/profile/username/claim",
+            new { uid, username = "Pilot" + Guid.NewGuid().ToString("N")[..8] });
         if (homeCountry != null)
-        {
-            var country = new HttpRequestMessage(HttpMethod.Post, "payments/profile/country/set")
-            {
-                Content = JsonContent.Create(new { uid = (string)account["localId"]!, homeCountryCode = homeCountry }),
-            };
-            country.Headers.Authorization = claim.Headers.Authorization;
-            country.Headers.Add("X-Melsavio-Client-Key", BackendStandIn.ClientKey);
-            (await backend.Http.SendAsync(country)).EnsureSuccessStatusCode();
-        }
-        return new Account(email, (string)account["localId"]!, (string)account["idToken"]!);
+            await SendAsPilotAsync(backend, idToken, HttpMethod.Post, "payments/profile/country/set", new { uid, homeCountryCode = homeCountry });
+        return new Account(email, uid, idToken);
+    }
+
+    // A call as the pilot, with the ID token and client key the app's backend client sends.
+    public static async Task<JsonObject> SendAsPilotAsync(BackendStandIn backend, string idToken, HttpMethod method, string path, object? body)
+    {
+        using var request = new HttpRequestMessage(method, path) { Content = body == null ? null : JsonContent.Create(body) };
+        request.Headers.Authorization = new("Bearer", idToken);
+        request.Headers.Add("X-Melsavio-Client-Key", BackendStandIn.ClientKey);
+        return (await (await backend.Http.SendAsync(request)).EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonObject>())!;
     }
 
     // A store checkout created as the pilot and marked paid by the test's own call; the app's store
     // page reconciles it into the career when it opens.
     public static async Task BuyAsync(BackendStandIn backend, string idToken, string productKey)
     {
-        var create = new HttpRequestMessage(HttpMethod.Post, "payments/checkout/create") { Content = JsonContent.Create(new { productKeys = new[] { productKey } }) };
-        create.Headers.Authorization = new("Bearer", idToken);
-        create.Headers.Add("X-Melsavio-Client-Key", BackendStandIn.ClientKey);
-        var checkout = (await (await backend.Http.SendAsync(create)).EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonObject>())!;
+        var checkout = await SendAsPilotAsync(backend, idToken, HttpMethod.Post, "payments/checkout/create", new { productKeys = new[] { productKey } });
         (await backend.Http.PostAsJsonAsync("_stub/checkout/mark-paid", new { checkoutId = (string)checkout["checkoutId"]! })).EnsureSuccessStatusCode();
     }
 
