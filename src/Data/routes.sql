@@ -44,7 +44,8 @@ CREATE TABLE routes(
     last_checked_utc TEXT,
     source TEXT,
     confidence TEXT,
-    UNIQUE(airline_icao, origin, dest)
+    archive_pack_id TEXT,               -- store route pack that unlocks a historic route (DbRouteSource)
+    UNIQUE(airline_icao, origin, dest, archive_pack_id)
 );
 
 CREATE TABLE aircraft_types(
@@ -117,6 +118,7 @@ INSERT INTO airports VALUES
   ('CYYZ', 'YYZ', 'Toronto Pearson International Airport', 'America/Toronto'),
   ('CYVR', 'YVR', 'Vancouver International Airport', 'America/Vancouver'),
   ('EGLL', 'LHR', 'London Heathrow Airport', 'Europe/London'),
+  ('TBPB', 'BGI', 'Grantley Adams International Airport', 'America/Barbados'),
   ('EDDF', 'FRA', 'Frankfurt am Main Airport', 'Europe/Berlin'),
   ('LFPG', 'CDG', 'Charles de Gaulle International Airport', 'Europe/Paris'),
   ('EHAM', 'AMS', 'Amsterdam Airport Schiphol', 'Europe/Amsterdam'),
@@ -437,3 +439,11 @@ INSERT INTO routes(airline_icao, origin, dest, weekly_freq, block_time_min, flig
   ('JAL', 'RJTT', 'VHHH', 7, 239, 'JL107', 'JAL107', 'seed', 'seed'),  -- 1567 nm
   ('JAL', 'RJAA', 'RKSI', 7, 124, 'JL109', 'JAL109', 'seed', 'seed'),  -- 679 nm
   ('JAL', 'RJTT', 'WSSS', 7, 408, 'JL111', 'JAL111', 'seed', 'seed');  -- 2862 nm
+
+-- Concorde Archive (store pack archive_concorde): British Airways' London Concorde routes,
+-- beside its current ones; block times are the ones FlightService keeps for Concorde legs.
+INSERT INTO routes(airline_icao, origin, dest, weekly_freq, block_time_min, flight_iata, flight_icao, source, confidence, archive_pack_id) VALUES
+  ('BAW', 'EGLL', 'KJFK', 7, 215, 'BA1', 'BAW1', 'seed', 'seed', 'archive_concorde'),
+  ('BAW', 'KJFK', 'EGLL', 7, 200, 'BA2', 'BAW2', 'seed', 'seed', 'archive_concorde'),
+  ('BAW', 'EGLL', 'TBPB', 1, 260, 'BA271', 'BAW271', 'seed', 'seed', 'archive_concorde'),
+  ('BAW', 'TBPB', 'EGLL', 1, 250, 'BA272', 'BAW272', 'seed', 'seed', 'archive_concorde');

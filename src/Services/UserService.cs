@@ -150,7 +150,7 @@ public class UserService : IUserService
                 }
                 else
                 {
-                    var seatRank = user.CurrentLevel.ToString().Replace("_", " ");
+                    var seatRank = user.CurrentLevel.DisplayName();
                     await _emailService.SendJobApplicationResultAsync(user.Id, airline.Name, false, seatRank, airline.StableKey);
                 }
             }

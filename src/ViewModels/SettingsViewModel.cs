@@ -815,7 +815,7 @@ namespace Melsavio.ViewModels
         public double CabinAnnouncementVolume
         {
             get => Math.Round(PaStore.Volume * 100);
-            set { PaStore.Volume = value / 100.0; _announce.Volume = PaStore.Volume; OnPropertyChanged(nameof(CabinAnnouncementVolume)); }
+            set { PaStore.Volume = value / 100.0; _announce.Volume = PaStore.Volume; OnPropertyChanged(nameof(CabinAnnouncementVolume)); RefreshCabinAudioHealth(); }
         }
 
         // ---------- Music ----------

@@ -115,6 +115,26 @@ public class FlightTests
         Assert.All(dashboard.CurrentSchedule!.Flights, f => Assert.Equal(("PAA", "archive_pan_am_clipper"), (f.AirlineId, f.ArchiveRoutePackId)));
     }
 
+    // The Concorde Archive is a set of British Airways routes (routes.db) beside its current ones:
+    // its "· Concorde" entry rosters those and nothing else.
+    [AvaloniaFact]
+    public async Task The_Concorde_Archive_gives_British_Airways_a_roster_of_Concorde_legs()
+    {
+        var (_, main) = await SignInToDashboardAsync();
+        await BuyAsync(_backend, _idToken, "archive_concorde");
+        main.ShowStoreCommand.Execute(null);
+        await WaitUntil(() => main.CurrentUser?.OwnsArchiveRoutePack("archive_concorde") == true, "archive pack");
+        main.ShowDashboardCommand.Execute(null);
+        await WaitUntil(() => main.CurrentViewModel is DashboardViewModel d && d.FlyableAirlines.Any(o => o.Kind == FlyableKind.Concorde), "Concorde in the switcher");
+        var dashboard = (DashboardViewModel)main.CurrentViewModel!;
+
+        dashboard.SelectedFlyable = dashboard.FlyableAirlines.First(o => o.Kind == FlyableKind.Concorde && o.Key == "BAW");
+        await WaitUntil(() => dashboard.AirlineDisplay.StartsWith("British Airways"), "switched to British Airways");
+        await AcceptConnectedRosterAsync(dashboard, legs: 2);
+        Assert.All(dashboard.CurrentSchedule!.Flights, f => Assert.Equal(("BAW", "archive_concorde"), (f.AirlineId, f.ArchiveRoutePackId)));
+        Assert.All(dashboard.CurrentSchedule.Flights, f => Assert.Contains("EGLL", new[] { f.DepartureAirport, f.ArrivalAirport }));
+    }
+
     // A free flight after a settled leg: the leg's pay covers the fee, the flight joins the server's
     // roster (which now lists the leg as settled) and, the roster's leg being done, is the next flight.
     [AvaloniaFact]

@@ -322,7 +322,7 @@ public sealed class DbRouteSource
         Dictionary<string, List<Route>> byIata,
         Dictionary<string, string> icaoToIata)
     {
-        var bestByShape = new Dictionary<string, (string Icao, string Origin, string Dest, int BlockMin, string FlightIata, string FlightIcao, int Weekly, (string ServiceType, string MissionType))>(StringComparer.OrdinalIgnoreCase);
+        var bestByShape = new Dictionary<string, (string Icao, string Origin, string Dest, int BlockMin, string FlightIata, string FlightIcao, int Weekly, (string ServiceType, string MissionType, string ArchivePackId))>(StringComparer.OrdinalIgnoreCase);
         var iataVotes = new Dictionary<string, Dictionary<string, int>>(StringComparer.OrdinalIgnoreCase);
         using (var conn = new SqliteConnection($"Data Source={dbPath};Mode=ReadOnly"))
         {
@@ -339,9 +339,10 @@ public sealed class DbRouteSource
             var serviceSelect = columns.Contains("service_type") ? "r.service_type" : "NULL";
             var missionSelect = columns.Contains("mission_type") ? "r.mission_type" : "NULL";
             var sourceSelect = columns.Contains("source") ? "r.source" : "NULL";
+            var archiveSelect = columns.Contains("archive_pack_id") ? "r.archive_pack_id" : "NULL";
             using var cmd = conn.CreateCommand();
             cmd.CommandText = $@"
-SELECT r.airline_icao, r.origin, r.dest, r.block_time_min, r.flight_iata, r.flight_icao, r.weekly_freq, o.iata, d.iata, {serviceSelect}, {missionSelect}, {sourceSelect}
+SELECT r.airline_icao, r.origin, r.dest, r.block_time_min, r.flight_iata, r.flight_icao, r.weekly_freq, o.iata, d.iata, {serviceSelect}, {missionSelect}, {sourceSelect}, {archiveSelect}
 FROM routes r
 LEFT JOIN airports o ON o.icao = r.origin
 LEFT JOIN airports d ON d.icao = r.dest";
@@ -372,11 +373,11 @@ LEFT JOIN airports d ON d.icao = r.dest";
                 var weeklyFreq = reader.IsDBNull(6) ? 0 : (int)reader.GetInt64(6);
                 if (HasMismatchedStoredOperator(icao, flightIcao))
                     continue;
-                var key = $"{icao}|{origin}|{destination}";
+                var key = $"{icao}|{origin}|{destination}|{(reader.IsDBNull(12) ? "" : reader.GetString(12))}";
                 if (!bestByShape.TryGetValue(key, out var existing) ||
                     Score(flightIata, flightIcao, blockMin) > Score(existing.FlightIata, existing.FlightIcao, existing.BlockMin))
                     bestByShape[key] = (icao, origin, destination, blockMin, flightIata, flightIcao, weeklyFreq,
-                        (reader.IsDBNull(9) ? null! : reader.GetString(9), reader.IsDBNull(10) ? null! : reader.GetString(10)));
+                        (reader.IsDBNull(9) ? null! : reader.GetString(9), reader.IsDBNull(10) ? null! : reader.GetString(10), reader.IsDBNull(12) ? null! : reader.GetString(12)));
             }
         }
 
@@ -424,6 +425,7 @@ LEFT JOIN airports d ON d.icao = r.dest";
                 OperatorCode = r.Icao,
                 ServiceType = r.Item8.ServiceType,
                 MissionType = r.Item8.MissionType,
+                ArchiveRoutePackId = r.Item8.ArchivePackId,
                 AllowSyntheticReturn = string.IsNullOrWhiteSpace(r.Item8.MissionType),
                 DepartureAirport = r.Origin,
                 ArrivalAirport = r.Dest,
