@@ -133,6 +133,7 @@ public class FlightTests
         await AcceptConnectedRosterAsync(dashboard, legs: 2);
         Assert.All(dashboard.CurrentSchedule!.Flights, f => Assert.Equal(("BAW", "archive_concorde"), (f.AirlineId, f.ArchiveRoutePackId)));
         Assert.All(dashboard.CurrentSchedule.Flights, f => Assert.Contains("EGLL", new[] { f.DepartureAirport, f.ArrivalAirport }));
+        Assert.All(dashboard.CurrentSchedule.Flights, f => Assert.Equal(("Concorde", true), (f.AircraftType, f.ScheduledDuration <= TimeSpan.FromMinutes(260))));
     }
 
     // A free flight after a settled leg: the leg's pay covers the fee, the flight joins the server's

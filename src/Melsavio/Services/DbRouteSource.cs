@@ -407,7 +407,9 @@ LEFT JOIN airports d ON d.icao = r.dest";
                 continue;
             var iata = icaoToIata.GetValueOrDefault(r.Icao, string.Empty);
             var distNm = RouteDataLoader.GreatCircleNm(r.Origin, r.Dest);
-            var time = r.BlockMin > 0 && !RouteDataLoader.IsImplausibleBlockTime(distNm, r.BlockMin)
+            // Concorde archive routes keep the Concorde and its supersonic block times (as FlightService does for their flights).
+            var concorde = string.Equals(r.Item8.ArchivePackId, "archive_concorde", StringComparison.OrdinalIgnoreCase);
+            var time = r.BlockMin > 0 && (concorde || !RouteDataLoader.IsImplausibleBlockTime(distNm, r.BlockMin))
                 ? TimeSpan.FromMinutes(r.BlockMin)
                 : RouteDataLoader.EstimateBlockTime(distNm);
             var opCode = string.IsNullOrWhiteSpace(iata) ? r.Icao : iata;
@@ -433,7 +435,7 @@ LEFT JOIN airports d ON d.icao = r.dest";
                 ArrivalCity = Melsavio.Models.AirportDirectory.Instance.Get(r.Dest)?.City ?? string.Empty,
                 FlightDuration = time,
                 Distance = distNm,
-                AircraftType = AirlineFleets.Pick(r.Icao, iata, distNm, (int)time.TotalMinutes, itemIndex, r.Origin, r.Dest),
+                AircraftType = concorde ? "Concorde" : AirlineFleets.Pick(r.Icao, iata, distNm, (int)time.TotalMinutes, itemIndex, r.Origin, r.Dest),
                 OperatingDays = OperatingDaysFor(r.Weekly)
             };
 
