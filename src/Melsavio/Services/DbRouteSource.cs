@@ -373,11 +373,12 @@ LEFT JOIN airports d ON d.icao = r.dest";
                 var weeklyFreq = reader.IsDBNull(6) ? 0 : (int)reader.GetInt64(6);
                 if (HasMismatchedStoredOperator(icao, flightIcao))
                     continue;
-                var key = $"{icao}|{origin}|{destination}|{(reader.IsDBNull(12) ? "" : reader.GetString(12))}";
+                var archivePackId = reader.IsDBNull(12) ? null! : reader.GetString(12);
+                var key = $"{icao}|{origin}|{destination}|{archivePackId}";
                 if (!bestByShape.TryGetValue(key, out var existing) ||
                     Score(flightIata, flightIcao, blockMin) > Score(existing.FlightIata, existing.FlightIcao, existing.BlockMin))
                     bestByShape[key] = (icao, origin, destination, blockMin, flightIata, flightIcao, weeklyFreq,
-                        (reader.IsDBNull(9) ? null! : reader.GetString(9), reader.IsDBNull(10) ? null! : reader.GetString(10), reader.IsDBNull(12) ? null! : reader.GetString(12)));
+                        (reader.IsDBNull(9) ? null! : reader.GetString(9), reader.IsDBNull(10) ? null! : reader.GetString(10), archivePackId));
             }
         }
 
