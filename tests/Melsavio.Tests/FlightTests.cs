@@ -101,18 +101,8 @@ public class FlightTests
     [AvaloniaFact]
     public async Task A_bought_archive_airline_builds_and_accepts_a_roster_of_its_historic_routes()
     {
-        var (_, main) = await SignInToDashboardAsync();
-        await BuyAsync(_backend, _idToken, "archive_pan_am_clipper");
-        main.ShowStoreCommand.Execute(null);
-        await WaitUntil(() => main.CurrentUser?.OwnsArchiveRoutePack("archive_pan_am_clipper") == true, "archive pack");
-        main.ShowDashboardCommand.Execute(null);
-        await WaitUntil(() => main.CurrentViewModel is DashboardViewModel d && d.FlyableAirlines.Any(o => o.Key == "PAA"), "Pan Am in the switcher");
-        var dashboard = (DashboardViewModel)main.CurrentViewModel!;
-
-        dashboard.SelectedFlyable = dashboard.FlyableAirlines.First(o => o.Key == "PAA");
-        await WaitUntil(() => dashboard.AirlineDisplay.StartsWith("Pan Am"), "switched to Pan Am");
-        await AcceptConnectedRosterAsync(dashboard, legs: 2);
-        Assert.All(dashboard.CurrentSchedule!.Flights, f => Assert.Equal(("PAA", "archive_pan_am_clipper"), (f.AirlineId, f.ArchiveRoutePackId)));
+        var flights = await AcceptArchiveRosterAsync("archive_pan_am_clipper", o => o.Key == "PAA", "Pan Am");
+        Assert.All(flights, f => Assert.Equal(("PAA", "archive_pan_am_clipper"), (f.AirlineId, f.ArchiveRoutePackId)));
     }
 
     // The Concorde Archive is a set of British Airways routes (routes.db) beside its current ones:
@@ -120,20 +110,28 @@ public class FlightTests
     [AvaloniaFact]
     public async Task The_Concorde_Archive_gives_British_Airways_a_roster_of_Concorde_legs()
     {
+        var flights = await AcceptArchiveRosterAsync("archive_concorde", o => o.Kind == FlyableKind.Concorde && o.Key == "BAW", "British Airways");
+        Assert.All(flights, f => Assert.Equal(("BAW", "archive_concorde"), (f.AirlineId, f.ArchiveRoutePackId)));
+        Assert.All(flights, f => Assert.Contains("EGLL", new[] { f.DepartureAirport, f.ArrivalAirport }));
+        Assert.All(flights, f => Assert.Equal(("Concorde", true), (f.AircraftType, f.ScheduledDuration <= TimeSpan.FromMinutes(260))));
+    }
+
+    // Buys an archive pack, picks its entry in the dashboard's airline switcher and accepts a
+    // connected two-leg roster there; returns the roster's flights.
+    private async Task<List<Flight>> AcceptArchiveRosterAsync(string packId, Func<FlyableAirline, bool> entry, string airlineName)
+    {
         var (_, main) = await SignInToDashboardAsync();
-        await BuyAsync(_backend, _idToken, "archive_concorde");
+        await BuyAsync(_backend, _idToken, packId);
         main.ShowStoreCommand.Execute(null);
-        await WaitUntil(() => main.CurrentUser?.OwnsArchiveRoutePack("archive_concorde") == true, "archive pack");
+        await WaitUntil(() => main.CurrentUser?.OwnsArchiveRoutePack(packId) == true, "archive pack");
         main.ShowDashboardCommand.Execute(null);
-        await WaitUntil(() => main.CurrentViewModel is DashboardViewModel d && d.FlyableAirlines.Any(o => o.Kind == FlyableKind.Concorde), "Concorde in the switcher");
+        await WaitUntil(() => main.CurrentViewModel is DashboardViewModel d && d.FlyableAirlines.Any(entry), airlineName + " in the switcher");
         var dashboard = (DashboardViewModel)main.CurrentViewModel!;
 
-        dashboard.SelectedFlyable = dashboard.FlyableAirlines.First(o => o.Kind == FlyableKind.Concorde && o.Key == "BAW");
-        await WaitUntil(() => dashboard.AirlineDisplay.StartsWith("British Airways"), "switched to British Airways");
+        dashboard.SelectedFlyable = dashboard.FlyableAirlines.First(entry);
+        await WaitUntil(() => dashboard.AirlineDisplay.StartsWith(airlineName), "switched to " + airlineName);
         await AcceptConnectedRosterAsync(dashboard, legs: 2);
-        Assert.All(dashboard.CurrentSchedule!.Flights, f => Assert.Equal(("BAW", "archive_concorde"), (f.AirlineId, f.ArchiveRoutePackId)));
-        Assert.All(dashboard.CurrentSchedule.Flights, f => Assert.Contains("EGLL", new[] { f.DepartureAirport, f.ArrivalAirport }));
-        Assert.All(dashboard.CurrentSchedule.Flights, f => Assert.Equal(("Concorde", true), (f.AircraftType, f.ScheduledDuration <= TimeSpan.FromMinutes(260))));
+        return dashboard.CurrentSchedule!.Flights;
     }
 
     // A free flight after a settled leg: the leg's pay covers the fee, the flight joins the server's
