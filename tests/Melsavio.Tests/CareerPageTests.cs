@@ -21,8 +21,9 @@ public class CareerPageTests
         TestPilot.PointAppAt(backend);
     }
 
-    // Apply from the job board → the stand-in answers with an offer → "Check inbox" opens the
-    // offer mail → accepting it hires the pilot (hired overlay, dashboard on the new airline).
+    // Apply from the job board → the stand-in answers with an offer, which keeps its details
+    // through the next authority refresh → "Check inbox" opens the offer mail → accepting it
+    // hires the pilot (hired overlay, dashboard on the new airline).
     [AvaloniaFact]
     public async Task Applying_brings_an_offer_mail_and_accepting_it_makes_the_airline_current()
     {
@@ -30,7 +31,15 @@ public class CareerPageTests
         var target = career.JobBoardAirlines.First();
 
         await ApplyAsync(career, target, "Application submitted");
-        Assert.Contains(career.Offers, o => o.AirlineName == target.Name);
+        var applied = Assert.Single(career.Offers);
+        Assert.Equal(target.Name, applied.AirlineName);
+
+        // The next authority refresh (All roles type filter) keeps the offer's name, pay and hub.
+        career.SeeAllRolesViewModel.SelectedOperationType = "Passenger";
+        await WaitUntil(() => career.Offers.FirstOrDefault() is { } item && item != applied, "offers re-read");
+        var refreshed = Assert.Single(career.Offers);
+        Assert.Equal((target.Name, applied.PayDisplay, applied.HubSummary), (refreshed.AirlineName, refreshed.PayDisplay, refreshed.HubSummary));
+        Assert.NotEmpty(refreshed.PayDisplay + refreshed.HubSummary);
 
         career.DismissResultCommand.Execute(null); // "Check inbox"
         var inbox = Assert.IsType<InboxViewModel>(main.CurrentViewModel);

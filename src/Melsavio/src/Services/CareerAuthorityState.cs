@@ -194,6 +194,7 @@ public sealed class CareerAuthorityState
             user.PendingXpBoostActivationRequestId = string.Empty;
             user.PendingXpBoostActivationDays = 0;
         }
+        var heldOffers = user.Offers ?? [];
         user.Offers = (Offers ?? [])
             .Where(offer =>
                 offer != null
@@ -201,6 +202,16 @@ public sealed class CareerAuthorityState
                 && !string.IsNullOrWhiteSpace(offer.AirlineId))
             .Select(offer => offer.ToJobOffer(user.CurrentLevel))
             .ToList();
+        // An offer already held keeps the details it was given when it arrived.
+        foreach (var offer in user.Offers)
+        {
+            if (heldOffers.FirstOrDefault(held => held.Id == offer.Id) is not { } held) continue;
+            offer.AirlineName = held.AirlineName;
+            offer.CountryFlag = held.CountryFlag;
+            offer.HubAirport = held.HubAirport;
+            offer.PayDisplay = held.PayDisplay;
+            offer.SourceNote = held.SourceNote;
+        }
         if (!string.IsNullOrWhiteSpace(
                 user.PendingNetworkingRequestId)
             && (user.Offers.Any(offer =>
