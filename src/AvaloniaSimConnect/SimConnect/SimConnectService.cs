@@ -29,6 +29,14 @@ namespace AvaloniaSimConnect.SimConnect
         {
             try
             {
+                // Stop simulated data loop if running
+                _shouldRun = false;
+                if (_simulationTask != null)
+                {
+                    await _simulationTask;
+                    _simulationTask = null;
+                }
+
                 // Close existing connection if any
                 if (_simConnect != null)
                 {
