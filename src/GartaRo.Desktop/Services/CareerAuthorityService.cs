@@ -439,7 +439,9 @@ public sealed partial class CareerAuthorityService : ICareerAuthorityService
         var available = targetCount - preserved.Count;
         var compacted = candidates.Count <= available
             ? candidates.Select(CloneTelemetrySample).ToList()
-            : CompactTelemetrySamples(candidates, available);
+            : available <= 0
+                ? new List<FlightTelemetrySample>()
+                : CompactTelemetrySamples(candidates, available);
         journal.Samples = preserved.Concat(compacted).OrderBy(sample => sample.Sequence).ToList();
     }
 }
