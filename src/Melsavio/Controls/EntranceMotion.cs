@@ -106,6 +106,7 @@ public sealed class EntranceMotion : AvaloniaObject
 			if (cancellation is not null)
 			{
 				cancellation.Cancel(); _control.RenderTransform = _originalTransform;
+				_control.IsHitTestVisible = true;
 			}
 		}
 		public void Refresh()
