@@ -324,7 +324,7 @@ namespace Melsavio.Services
                 await using var stream = await resp.Content.ReadAsStreamAsync(ct);
                 return await JsonDocument.ParseAsync(stream, default, ct);
             }
-            catch { return null; }
+            catch (JsonException) { return null; }
         }
 
         /// <summary>"© Artist · CC BY-SA 4.0 · Wikimedia Commons".</summary>
