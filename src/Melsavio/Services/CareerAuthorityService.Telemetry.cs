@@ -271,12 +271,17 @@ public sealed partial class CareerAuthorityService
             if (!TryPersistTelemetryAcknowledgement(
                     snapshot,
                     response,
-                    acknowledgedJournal => PersistAcceptedLiveGradeIfMatching(
-                        acknowledgedJournal.UserId,
-                        acknowledgedJournal.FlightId,
-                        acknowledgedJournal.TelemetryGeneration,
-                        response.AcceptedThroughSequence,
-                        acknowledgedJournal.LiveGrade),
+                    acknowledgedJournal =>
+                    {
+                        _telemetryStore[key] = acknowledgedJournal;
+                        if (_telemetryStore.LastSaveFailed) return false;
+                        return PersistAcceptedLiveGradeIfMatching(
+                            acknowledgedJournal.UserId,
+                            acknowledgedJournal.FlightId,
+                            acknowledgedJournal.TelemetryGeneration,
+                            response.AcceptedThroughSequence,
+                            acknowledgedJournal.LiveGrade);
+                    },
                     out var acknowledged))
             {
                 throw new IOException("The telemetry acknowledgement could not be saved durably.");
