@@ -300,7 +300,7 @@ public static class Economy
                 PilotLevel.FirstOfficer => Math.Min(p, 0.12),
                 PilotLevel.SeniorFirstOfficer => Math.Min(p, 0.15),
                 PilotLevel.Captain => Math.Min(p, 0.18),
-                PilotLevel.Chief => 0.50,
+                PilotLevel.Chief => Math.Min(p, 0.50),
                 _ => Math.Min(p, 0.10)
             };
         }
