@@ -124,7 +124,7 @@ internal sealed class OrderedGradingPersistence
             entry.Snapshot = snapshot;
             entry.Revision = revision;
             if (snapshot == null)
-                entry.Owner = ++_owner;
+                entry.Owner = 0;
             _queueError = null;
             StartWorkerLocked();
             return true;
@@ -138,7 +138,7 @@ internal sealed class OrderedGradingPersistence
         lock (_gate)
         {
             if (_queueError != null)
-                throw new IOException("The grading checkpoint was not queued.", _queueError);
+                _queueError = null;
             targets = _entries.Where(p => IsPending(p.Value)).Select(p => new KeyValuePair<Entry, long>(p.Value, p.Value.Revision)).ToArray();
             foreach (var target in targets)
                 target.Key.FailedRevision = 0;
@@ -241,7 +241,7 @@ internal sealed class OrderedGradingPersistence
                     entry.DurableRevision = Math.Max(entry.DurableRevision, revision);
                     entry.Error = null;
                     entry.FailedRevision = 0;
-                    if (snapshot == null && entry.Revision == revision)
+                    if (snapshot == null && entry.Revision == revision && entry.Owner == 0)
                         _entries.Remove(path);
                 }
                 else
