@@ -445,7 +445,9 @@ LIMIT 10;
             if (unapproved.Count > 0)
                 throw new InvalidOperationException($"Reviewed catalog contains unapproved route additions: {string.Join(", ", unapproved)}.");
 
-            IReadOnlyList<string> changed = await QueryStringsAsync(connection, """
+            bool baselineHasEvidence = await HasRouteEvidenceColumnsAsync(connection, "consumer_baseline");
+            string BaselineColumn(string column) => baselineHasEvidence ? "baseline." + column : "NULL";
+            IReadOnlyList<string> changed = await QueryStringsAsync(connection, $"""
 SELECT candidate.airline_icao || ':' || candidate.origin || '-' || candidate.dest
 FROM routes candidate
 JOIN consumer_baseline.routes baseline
@@ -466,11 +468,11 @@ AND (
     OR candidate.arr_scheduled IS NOT baseline.arr_scheduled
     OR candidate.flight_iata IS NOT baseline.flight_iata
     OR candidate.flight_icao IS NOT baseline.flight_icao
-    OR candidate.first_seen_utc IS NOT baseline.first_seen_utc
-    OR candidate.last_seen_utc IS NOT baseline.last_seen_utc
-    OR candidate.last_checked_utc IS NOT baseline.last_checked_utc
-    OR candidate.source IS NOT baseline.source
-    OR candidate.confidence IS NOT baseline.confidence
+    OR candidate.first_seen_utc IS NOT {BaselineColumn("first_seen_utc")}
+    OR candidate.last_seen_utc IS NOT {BaselineColumn("last_seen_utc")}
+    OR candidate.last_checked_utc IS NOT {BaselineColumn("last_checked_utc")}
+    OR candidate.source IS NOT {BaselineColumn("source")}
+    OR candidate.confidence IS NOT {BaselineColumn("confidence")}
 )
 ORDER BY candidate.airline_icao, candidate.origin, candidate.dest
 LIMIT 10;
