@@ -129,6 +129,8 @@ public class CareerCreationViewModel : ViewModelBase
             if (i >= Countries.Count) Countries.Add(ordered[i]);
             else if (!string.Equals(Countries[i], ordered[i], StringComparison.Ordinal)) Countries.Insert(i, ordered[i]);
         }
+        while (Countries.Count > ordered.Count) Countries.RemoveAt(Countries.Count - 1);
+        if (!ordered.Contains(_selectedCountry, StringComparer.OrdinalIgnoreCase)) SelectedCountry = AllCountries;
     }
 
     private void RefreshStarterList()
