@@ -591,7 +591,11 @@ namespace Melsavio.ViewModels
                 }
                 if (!AirlineFleets.IsRouteAircraftAllowed(
                     flight.AirlineId, null, flight.DepartureAirport, flight.ArrivalAirport, flight.AircraftType))
+                {
+                    if (string.IsNullOrWhiteSpace(flight.CustomFlightFeeReceiptId))
+                        TryClearPendingIntent(userId);
                     throw new InvalidOperationException("The selected aircraft is not compatible with this route.");
+                }
                 var debit = await _userService.SpendEarningsAsync(
                     userId,
                     Fee,
