@@ -242,7 +242,14 @@ public class ScheduleViewModel : ViewModelBase
     public async void SetCurrentUser(User user)
     {
         CurrentUser = user;
-        await LoadScheduleAsync();
+        try
+        {
+            await LoadScheduleAsync();
+        }
+        catch (Exception)
+        {
+            // StatusMessage already describes the load error
+        }
     }
 
     private async Task LoadScheduleAsync()
@@ -299,6 +306,7 @@ public class ScheduleViewModel : ViewModelBase
         catch (Exception ex)
         {
             StatusMessage = $"❌ Error loading schedule: {ex.Message}";
+            throw;
         }
     }
 }
