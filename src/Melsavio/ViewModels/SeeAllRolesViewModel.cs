@@ -777,6 +777,7 @@ namespace Melsavio.ViewModels
             finally
             {
                 IsApplying = false;
+                ApplicationStatus = "";
             }
         }
 
