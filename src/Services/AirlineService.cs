@@ -251,6 +251,9 @@ namespace Melsavio
         {
             var airline = ResolveAirlineIdentity(
                 WithHistoricArchiveAirlines(LoadAirlinesFromDatabase()), airlineId);
+            if (airline != null) EnrichAirlineCodes(airline);
+            if (airline != null)
+                _airlineRoutesService.Value.PopulateAirlineRoutes(airline);
             return Task.FromResult(airline?.Routes ?? new List<Route>());
         }
 
