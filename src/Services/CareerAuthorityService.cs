@@ -97,9 +97,7 @@ namespace Melsavio.Services
                 return await SettleRecordedFlightAsync(flight, requestId, ct).ConfigureAwait(false);
             }
 
-            var reportedGradePercent = flight.WasDiversion
-                ? Math.Clamp((double.IsFinite(gradePercent) ? gradePercent : 0d) + TelemetryTakeoffMinimumAglFt, 0d, 100d)
-                : Math.Clamp(double.IsFinite(gradePercent) ? gradePercent : 0d, 0d, 100d);
+            var reportedGradePercent = Math.Clamp(double.IsFinite(gradePercent) ? gradePercent : 0d, 0d, 100d);
             var reportedActiveSeconds = double.IsFinite(activeSeconds)
                 ? (long)Math.Round(
                     Math.Clamp(activeSeconds, 1d, 172_800d),
