@@ -483,8 +483,8 @@ namespace Melsavio.ViewModels
         public string FlightHoursDisplay => CurrentUser?.HasAuthoritativeFlightStatistics == true
             ? FlightTimeFormat.Duration(CurrentUser.AuthoritativeTotalFlightSeconds)
             : "—";
-        public string EmployedForDisplay => CurrentUser?.EmploymentStartDate != default ? $"{(DateTime.UtcNow - CurrentUser.EmploymentStartDate).TotalDays:F0} days" : "0 days";
-        public string EmploymentStatus => CurrentUser?.EmploymentStartDate != default ? $"Employed for {(DateTime.UtcNow - CurrentUser.EmploymentStartDate).TotalDays:F0} days" : "Not employed";
+        public string EmployedForDisplay => CurrentUser != null && CurrentUser.EmploymentStartDate != default(DateTime) ? $"{(DateTime.UtcNow - CurrentUser.EmploymentStartDate).TotalDays:F0} days" : "0 days";
+        public string EmploymentStatus => CurrentUser != null && CurrentUser.EmploymentStartDate != default(DateTime) ? $"Employed for {(DateTime.UtcNow - CurrentUser.EmploymentStartDate).TotalDays:F0} days" : "Not employed";
         public string JobApplicationStatus
         {
             get
