@@ -334,6 +334,8 @@ public class EmailViewerViewModel : ViewModelBase
             if (SetProperty(ref _offerActionStatus, value))
             {
                 OnPropertyChanged(nameof(IsOfferActioned));
+                OnPropertyChanged(nameof(ShowExpiryLine));
+                OnPropertyChanged(nameof(ShowOfferExpired));
                 OnPropertyChanged(nameof(OfferActionStatusText));
                 OnPropertyChanged(nameof(ShowActionButtons));
                 OnPropertyChanged(nameof(ShowCloseButton));
