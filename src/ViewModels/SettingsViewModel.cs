@@ -843,8 +843,7 @@ namespace Melsavio.ViewModels
             foreach (var src in sourcePaths)
                 if (PaStore.AddMusic(src) != null) added++;
             BuildCabinMusicTracks();
-            StatusMessage = added > 0 ? $"✅ Added {added} track{(added == 1 ? "" : "s")}" : "❌ Couldn't add music";
-            _ = Task.Delay(2500).ContinueWith(_ => StatusMessage = "");
+            Flash(added > 0 ? $"✅ Added {added} track{(added == 1 ? "" : "s")}" : "❌ Couldn't add music");
         }
 
         public void RemoveCabinMusicTrack(string storedPath)
@@ -917,8 +916,7 @@ namespace Melsavio.ViewModels
                 _announce.Volume = PaStore.Volume;
                 _announce.Play(stored, stage);
             }
-            StatusMessage = stored == null ? "❌ Couldn't set announcement" : replacing ? "✅ Announcement replaced and restarted" : "✅ Announcement set";
-            _ = Task.Delay(2500).ContinueWith(_ => StatusMessage = "");
+            Flash(stored == null ? "❌ Couldn't set announcement" : replacing ? "✅ Announcement replaced and restarted" : "✅ Announcement set");
         }
 
         public void BulkImportCabinAnnouncements(IReadOnlyList<string> sourcePaths)
@@ -927,8 +925,7 @@ namespace Melsavio.ViewModels
             var imported = PaStore.BulkImportNamedFiles(sourcePaths);
             BuildCabinAnnouncementRows();
             BuildSetCards();
-            StatusMessage = imported.Count > 0 ? $"✅ Imported {imported.Count} of 12 announcements" : "❌ No files named PA01–PA12 found";
-            _ = Task.Delay(2500).ContinueWith(_ => StatusMessage = "");
+            Flash(imported.Count > 0 ? $"✅ Imported {imported.Count} of 12 announcements" : "❌ No files named PA01–PA12 found");
         }
 
         public void RemoveCabinAnnouncement(int stage)
@@ -1064,7 +1061,7 @@ namespace Melsavio.ViewModels
         private void Flash(string msg)
         {
             StatusMessage = msg;
-            _ = Task.Delay(2800).ContinueWith(_ => StatusMessage = "");
+            _ = Task.Delay(2800).ContinueWith(_ => Dispatcher.UIThread.Post(() => { if (_statusMessage == msg) StatusMessage = ""; }));
         }
 
         private void OnAudioSaveStateChanged(object sender, EventArgs e)
