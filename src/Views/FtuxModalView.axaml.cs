@@ -117,7 +117,7 @@ namespace Melsavio.Views
                 if (document.RootElement.ValueKind == JsonValueKind.Object &&
                     document.RootElement.TryGetProperty("type", out var m) && m.ValueKind == JsonValueKind.String && m.GetString() == "ready")
                 {
-                    _ready = true; _loadTimeout?.Stop(); RendererFallback.IsVisible = false; _web?.Focus();
+                    _ready = true; _loadTimeout?.Stop(); RendererFallback.IsVisible = false; if (_web != null) { _web.IsVisible = true; _web.Focus(); }
                 }
                 else if (_ready) await _bridge.HandleAsync(e.Body);
                 QueueSnapshot();
