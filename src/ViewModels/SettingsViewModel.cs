@@ -400,7 +400,7 @@ namespace Melsavio.ViewModels
         {
             get
             {
-                if (CurrentUser?.EmploymentStartDate != null)
+                if (CurrentUser != null && CurrentUser.EmploymentStartDate != default(DateTime))
                 {
                     var duration = DateTime.UtcNow - CurrentUser.EmploymentStartDate;
                     return $"{duration.TotalDays:F0} days";
