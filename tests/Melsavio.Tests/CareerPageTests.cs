@@ -118,7 +118,8 @@ public class CareerPageTests
         Assert.Equal(0, career.CurrentUser.EmploymentConnections);
     }
 
-    // "See all roles": the country filter narrows the directory; "Routes" opens that airline's routes.
+    // "See all roles": the country filter narrows the directory; "Routes" opens that airline's routes;
+    // an application sent from it leaves no "Submitting…" banner behind its answer.
     [AvaloniaFact]
     public async Task See_all_roles_filters_by_country_and_opens_an_airlines_routes()
     {
@@ -137,6 +138,12 @@ public class CareerPageTests
         Assert.NotEmpty(career.RoutesModal.CurrentAirlineRoutes);
         Assert.All(career.RoutesModal.CurrentAirlineRoutes,
             r => Assert.True(r.DepartureAirport.StartsWith("ZK") || r.ArrivalAirport.StartsWith("ZK")));
+
+        PassNewHireHold(career);
+        roles.ApplyToAirlineCommand.Execute(career.JobBoardAirlines.First());
+        await WaitUntil(() => roles.ResultModal.IsVisible, "application answer");
+        Assert.Equal("Application submitted", roles.ResultModal.Title);
+        Assert.False(roles.HasStatusMessage);
     }
 
     // ── helpers ───────────────────────────────────────────────────────────
