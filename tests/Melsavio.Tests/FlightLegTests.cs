@@ -191,6 +191,24 @@ public class FlightLegTests
     }
 
     // A script frame: position and the state the stage detection and grading read.
+    // Preflight lights on the iFly 737 MAX (iFlySDK.h): the position switch reads 0 steady (nav
+    // lights only), 1 off, 2 strobe and steady.
+    [Fact]
+    public void Ifly_position_light_switch_reads_steady_as_nav_lights_only()
+    {
+        var memory = new byte[Ifly737MaxSwitchProvider.SharedMemorySize];
+        memory[0] = 1; // SDK version
+        (bool Strobe, bool Nav) Lights(byte position)
+        {
+            memory[Ifly737MaxSwitchProvider.PositionLightOffset] = position;
+            var state = Ifly737MaxSwitchProvider.DecodeSnapshot(memory)!.Value;
+            return (state.StrobeLightOn == true, state.NavLightOn == true);
+        }
+        Assert.Equal((false, true), Lights(0));
+        Assert.Equal((false, false), Lights(1));
+        Assert.Equal((true, true), Lights(2));
+    }
+
     private static Dictionary<string, object> Frame(double t, double lat, double lon, double alt, bool ground, bool engines,
         double gs = 0, double vs = 0) => new()
     {
