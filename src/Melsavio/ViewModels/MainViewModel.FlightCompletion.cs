@@ -29,7 +29,7 @@ namespace Melsavio.ViewModels
             {
             using (IDisposable updateProtection = FlightUpdateSafety.Shared.EnterFlightOperation())
             {
-                fci("OnFlightCompleted: receipt " + completion.Receipt.ReceiptId +
+                LogToFile("OnFlightCompleted: receipt " + completion.Receipt.ReceiptId +
                     " registered for " + completion.FlightId);
                 FlightPerformanceCompletionSnapshot performanceSnapshot = null;
                 if (!completion.Map.TryRunCommittedServiceAction(() =>
@@ -96,7 +96,7 @@ namespace Melsavio.ViewModels
                 if (!receiptSealed) return;
                 if (IsFlightCompletionCurrent(completion))
                     completion.Map.IsFinalizing = true;
-                fci("Award start: flightId=" + completion.FlightId);
+                LogToFile("Award start: flightId=" + completion.FlightId);
                 (int awardedXP, decimal awardedSalary) = await RetrySealedFlightCompletionAsync(
                     () => _flightService.ConsumeFlightCompletionReceiptAsync(completion.Receipt),
                     null,
@@ -113,7 +113,7 @@ namespace Melsavio.ViewModels
                 xpBonus = settledFlight.AwardedXP;
                 moneyBonus = (double)settledFlight.AwardedSalary;
                 bool rewardConfirmed = true;
-                fci("Award finished");
+                LogToFile("Award finished");
                 if (!IsFlightCompletionCurrent(completion)) return;
                 completion.Map.ConfirmSettledFlight(completion.FlightId);
                 try
@@ -139,7 +139,7 @@ namespace Melsavio.ViewModels
                     completedFlight, completion.User, completion.CompletionPage);
                 await RefreshAfterFlightCompletion(completion);
                 if (!IsFlightCompletionCurrent(completion)) return;
-                fci($"Refresh finished: CurrentXP={completion.User.CurrentXP}");
+                LogToFile($"Refresh finished: CurrentXP={completion.User.CurrentXP}");
                 QueueSettlementMilestonesAsync(settledFlight, completion.Session, completion.User, completion.MasteryBefore);
                 try
                 {
