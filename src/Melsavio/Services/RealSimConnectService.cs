@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using Microsoft.FlightSimulator.SimConnect;
 using System.Timers;
 using System.ComponentModel;
-using SimConnectTimer = System.Timers.Timer;
 using Melsavio.Models;
 using Melsavio.Models.Generated;
 
@@ -712,11 +711,11 @@ namespace Melsavio.Services
             }
         }
 
-        private SimConnectTimer CreateDataRequestTimer()
+        private System.Timers.Timer CreateDataRequestTimer()
         {
             // Every request runs on the SimConnect owner. Generation bits in the
             // request id reject replies to older requests.
-            var timer = new SimConnectTimer(250);
+            var timer = new System.Timers.Timer(250);
             var requestId = (uint)(
                 0x6100_0000 |
                 (Interlocked.Increment(ref _requestGeneration) & 0x00ff_ffff));
@@ -1173,7 +1172,7 @@ namespace Melsavio.Services
 
                         Console.WriteLine($"🔄 Starting CRITICAL message processing timer...");
 
-                        var messageTimer = new SimConnectTimer(50) { AutoReset = false }; // 20Hz
+                        var messageTimer = new System.Timers.Timer(50) { AutoReset = false }; // 20Hz
                         _messageTimer = messageTimer;
                         _pumpRunning = true;
                         messageTimer.Elapsed += (s, e) =>
