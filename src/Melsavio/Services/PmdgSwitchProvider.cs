@@ -6,7 +6,7 @@ using Microsoft.FlightSimulator.SimConnect;
 namespace Melsavio.Services
 {
     /// <summary>
-    /// CASCADE PHASE 4 — the fully authentic switch provider, for genuine PMDG 737 NGX (and, same-protocol,
+    /// The fully authentic switch provider, for genuine PMDG 737 NGX (and, same-protocol,
     /// 777). PMDG has no SimConnect LVAR bridge and sim state rides LVARs, so this reads PMDG's own SDK
     /// client-data block (publicly documented by PMDG, "PMDG_NG3_SDK.h") and SimConnect serializes only
     /// the bytes WE ask for — the SDK-sanctioned way to get the data without reimplementing PMDG's simulation.

@@ -253,7 +253,7 @@ public class BuildRosterViewModel : ViewModelBase
 
     /// <summary>Routes the current airline can actually fly now: not a premium
     /// pack the player hasn't unlocked yet, AND its aircraft fit the airline's
-    /// registry (#105 — A220 mainline can't run Heathrow–Edinburgh). Shared by
+    /// registry (e.g. A220 mainline can't run Heathrow–Edinburgh). Shared by
     /// the build-roster durations and the Library's Flyable routes, so the two
     /// can never disagree about what's operable.</summary>
     public List<Route> AvailableAirlineRoutes =>
@@ -382,7 +382,7 @@ public class BuildRosterViewModel : ViewModelBase
 
     private string _rosterRoutesJson = "[]";
 
-    /// <summary>Departure→arrival pairs for the generated flights, serialized for the roster route map (#104 item 3). Refreshed whenever a roster is generated.</summary>
+    /// <summary>Departure→arrival pairs for the generated flights, serialized for the roster route map. Refreshed whenever a roster is generated.</summary>
     public string RosterRoutesJson
     {
         get => _rosterRoutesJson;
@@ -430,7 +430,7 @@ public class BuildRosterViewModel : ViewModelBase
             if (ap != null) c = (ap.Latitude, ap.Longitude);
         }
         // The coordinate service falls back to (0,0) for an unknown airport (e.g. no world.json
-        // data for it), which the map would draw as the nonexistent point 0,0 — drop it (#110).
+        // data for it), which the map would draw as the nonexistent point 0,0 — drop it.
         if (c.HasValue && c.Value.lat == 0 && c.Value.lon == 0)
             return null;
         return c;
@@ -511,7 +511,7 @@ public class BuildRosterViewModel : ViewModelBase
         if (string.IsNullOrEmpty(duration)) return;
 
         // Block selection of an unavailable duration. Each duration gets its
-        // own reason shown under its own button (#85) — never the submit CTA.
+        // own reason shown under its own button — never the submit CTA.
         if ((duration == "Short" && !HasShortRoutes) ||
             (duration == "Medium" && !HasMediumRoutes) ||
             (duration == "Long" && !HasLongRoutes))
@@ -646,7 +646,7 @@ public class BuildRosterViewModel : ViewModelBase
             HideModal();
 
             // Load the new roster on the dashboard now, inside the same sequenced pass
-            // that refreshes the clock (#91) — so the dashboard no longer flips from
+            // that refreshes the clock — so the dashboard no longer flips from
             // "No roster" to "Roster in progress / Next flight" on the next tick.
             RosterAccepted?.Invoke(savedSchedule);
         }
@@ -742,7 +742,7 @@ public class BuildRosterViewModel : ViewModelBase
 
     /// <summary>
     /// Forward legs use the route's flown number. A reciprocal has no real
-    /// return number, so it gets a fresh allocation (#239). Taken as the
+    /// return number, so it gets a fresh allocation. Taken as the
     /// distinct decision (rather than null-ing in place) to reach the test seam.
     /// </summary>
     internal static string? RosterSourceFlightNumber(Route? route, bool isReverse)
@@ -751,7 +751,7 @@ public class BuildRosterViewModel : ViewModelBase
     /// <summary>
     /// Flights are numbered on the operator's OWN flight-number block. The
     /// callsign's operating prefix (ICAO, cargo-aware) keeps a cargo carrier on
-    /// its real prefix (ABX #107/#108), while the schedule entry itself can be
+    /// its real prefix (e.g. ABX), while the schedule entry itself can be
     /// branded with the historic airline's route code (e.g. Pan Am's "PA").
     /// </summary>
     internal static string BuildCallsign(Airline? airline, string? routeFlightNumber, int fallbackNumber)
@@ -818,7 +818,7 @@ public class BuildRosterViewModel : ViewModelBase
     private static readonly IReadOnlyDictionary<string, string> LegacyCallsignPrefixes =
         new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
-            // Registry ICAOs of airlines this operator can't hold itself (#107)
+            // Registry ICAOs of airlines this operator can't hold itself
             ["AF"] = "AFR",   // Air France
             ["BA"] = "BAW",   // British Airways
             ["DL"] = "DAL",   // Delta Air Lines
