@@ -1,5 +1,5 @@
 // Stand-in for the MSFS SimConnect SDK managed assembly (not on NuGet): the SimConnect client
-// class with the members Melsavio calls (see gaps/flight.md §2). Instead of a simulator it replays
+// class with the members Melsavio calls. Instead of a simulator it replays
 // the JSON flight script named by the environment variable MELSAVIO_SIM_SCRIPT (FlightScript.cs).
 // Without a script it refuses to open, as it does when the simulator is not running. Like the real
 // client it raises events only inside ReceiveMessage(), with itself as the sender.

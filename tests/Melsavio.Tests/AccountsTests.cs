@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Melsavio.Tests;
 
-// Accounts (issue 5) and the backend client (issue 3) against the local stand-in, through the
+// Accounts and the backend client against the local stand-in, through the
 // services the app registers: FirebaseAuthService, MelsavioBackendClient, UsernameService,
 // PilotProfileService and the username/country setup page model.
 [Collection("backend")]

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Melsavio.Tests;
 
-// The store (issue 9) joined as MainViewModel joins it: StoreViewModel over UserService,
+// The store joined as MainViewModel joins it: StoreViewModel over UserService,
 // StripePaymentService → MelsavioBackendClient → the stand-in's payment endpoints, and
 // CareerAuthorityService, for a signed-in pilot whose career lives on the stand-in.
 [Collection("backend")]
