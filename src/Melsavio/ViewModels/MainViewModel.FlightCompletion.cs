@@ -143,11 +143,11 @@ namespace Melsavio.ViewModels
                 QueueSettlementMilestonesAsync(settledFlight, completion.Session, completion.User, completion.MasteryBefore);
                 try
                 {
-                    int completedC = 0;
-                    try { completedC = (await _flightService.GetFlightStatisticsAsync(completion.UserId)).CompletedFlights; }
+                    int completedFlightCount = 0;
+                    try { completedFlightCount = (await _flightService.GetFlightStatisticsAsync(completion.UserId)).CompletedFlights; }
                     catch { }
                     if (!IsFlightCompletionCurrent(completion)) return;
-                    await ShowFlightPerformanceModal(completion, gradingConfig, xpBonus, moneyBonus, completedC, rewardConfirmed);
+                    await ShowFlightPerformanceModal(completion, gradingConfig, xpBonus, moneyBonus, completedFlightCount, rewardConfirmed);
                 }
                 catch (Exception ex)
                 {
@@ -592,17 +592,17 @@ namespace Melsavio.ViewModels
                 double coverageFactor = Math.Clamp(routeProgress / coverageTarget, 0d, 1d);
                 timeFactor = Math.Max(elapsedFactor, coverageFactor);
             }
-            if (flight.WasDiversion) timeFactor = Math.Min(timeFactor, 0.50d);
+            if (flight.WasDiversion) timeFactor = Math.Min(timeFactor, Economy.DiversionRewardFactorCap);
             flight.RewardFactor = timeFactor;
 
-            var divisorMult = rewardContext.XpMultiplier;
+            var xpBoostMultiplier = rewardContext.XpMultiplier;
             var baseMatchBonus = flight.WasDiversion
                 ? AircraftMatchService.BonusForTier(AircraftMatchTier.None)
                 : AircraftMatchService.BonusForTier(flight.AircraftMatchTier);
             var xpWithoutMatch = Economy.FinalXpForFlight(
-                rewardNm, score, tier, timeFactor, divisorMult, false);
+                rewardNm, score, tier, timeFactor, xpBoostMultiplier, false);
             var xp = Economy.FinalXpForFlight(
-                rewardNm, score, tier, timeFactor, divisorMult, baseMatchBonus.HasBonus);
+                rewardNm, score, tier, timeFactor, xpBoostMultiplier, baseMatchBonus.HasBonus);
             var salaryWithoutMatch = Economy.FinalSalaryForFlight(
                 tier, rewardNm, score, currentLevel, timeFactor, false);
             var salary = Economy.FinalSalaryForFlight(

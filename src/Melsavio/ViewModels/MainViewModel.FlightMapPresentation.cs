@@ -501,7 +501,7 @@ public partial class MainViewModel : ViewModelBase
         }
 
         FlightMapViewModel? reservationToRelease = null;
-        FlightMapViewModel? oldMapToDispose2 = null;
+        FlightMapViewModel? replacedMapToDispose = null;
         ViewModelBase? oldVmToDispose = null;
         var wroteVmLocked = false;
         var navigatedLocked = false;
@@ -513,7 +513,7 @@ public partial class MainViewModel : ViewModelBase
             if (ReferenceEquals(_flightMapLeaseReservation, candidate) &&
                 IsFlightMapUploadStateCurrent(operation))
             {
-                oldMapToDispose2 = _flightMapViewModel;
+                replacedMapToDispose = _flightMapViewModel;
                 _flightMapViewModel = candidate;
                 AttachFlightMapViewModelEvents(candidate);
                 wroteVmLocked = true;
@@ -574,13 +574,13 @@ public partial class MainViewModel : ViewModelBase
             return false;
         }
 
-        if (oldMapToDispose2 != null && !ReferenceEquals(oldMapToDispose2, candidate))
+        if (replacedMapToDispose != null && !ReferenceEquals(replacedMapToDispose, candidate))
         {
-            DetachFlightMapViewModelEvents(oldMapToDispose2);
-            oldMapToDispose2.Dispose();
+            DetachFlightMapViewModelEvents(replacedMapToDispose);
+            replacedMapToDispose.Dispose();
         }
         if (oldVmToDispose is IDisposable dOld &&
-            !ReferenceEquals(oldVmToDispose, oldMapToDispose2) &&
+            !ReferenceEquals(oldVmToDispose, replacedMapToDispose) &&
             !ReferenceEquals(oldVmToDispose, candidate))
         {
             dOld.Dispose();
