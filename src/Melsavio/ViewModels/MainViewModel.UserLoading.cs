@@ -115,7 +115,7 @@ namespace Melsavio.ViewModels
                     return;
                 }
 
-                (string Al, int Qty, string Anchor, string[] Dests, string[] Types)[] masteryPlan = new[]
+                (string AirlineCode, int Qty, string Anchor, string[] Dests, string[] Types)[] masteryPlan = new[]
                 {
                     ("KE", 250, "RKSI", new[] { "KLAX","RJTT","RJAA","ZBAA","ZSPD","VHHH","RCTP","VTBS","WSSS","WMKK","VVTS","KJFK","KSFO","KSEA","YSSY","EGLL","LFPG","EDDF","PHNL","RJOO" }, new[] { "B77W","A388","B789","A333","B738" }),
                     ("YP", 120, "RKSI", new[] { "KLAX","KEWR","KSFO","RJAA","VTBS","VVTS","PHNL","WSSS" }, new[] { "B789" }),
@@ -124,9 +124,9 @@ namespace Melsavio.ViewModels
                 };
 
                 var seedNow = DateTime.UtcNow;
-                var mFlights = new List<Flight>();
+                var seedFlights = new List<Flight>();
                 var seq = 0;
-                foreach (var (Al, Qty, Anchor, Dests, Types) in masteryPlan)
+                foreach (var (AirlineCode, Qty, Anchor, Dests, Types) in masteryPlan)
                 {
                     for (var k = 0; k < Qty; k++)
                     {
@@ -141,13 +141,13 @@ namespace Melsavio.ViewModels
                         var ete = RouteDataLoader.EstimateBlockTime(nm);
                         var when = seedNow.AddDays(-seq);
 
-                        mFlights.Add(new Flight
+                        seedFlights.Add(new Flight
                         {
-                            Id = $"devseed-{userId}-{Al}-{k}",
+                            Id = $"devseed-{userId}-{AirlineCode}-{k}",
                             FlightNumber = CallsignService.Build(
-                                RouteDataLoader.Instance.ResolveAirlineIcao(Al),
-                                Al,
-                                $"{Al}{1000 + k}",
+                                RouteDataLoader.Instance.ResolveAirlineIcao(AirlineCode),
+                                AirlineCode,
+                                $"{AirlineCode}{1000 + k}",
                                 1000 + k),
                             DepartureAirport = origin,
                             ArrivalAirport = other,
@@ -159,7 +159,7 @@ namespace Melsavio.ViewModels
                             ActualDeparture = when,
                             ActualArrival = when.Add(ete),
                             UserId = userId,
-                            AirlineId = Al,
+                            AirlineId = AirlineCode,
                             IsCustomFlight = false,
                             Status = FlightStatus.Completed,
                             FailureTier = FlightFailureTier.Clean,
@@ -170,7 +170,7 @@ namespace Melsavio.ViewModels
                     }
                 }
 
-                await _flightService.SeedFlightsAsync(mFlights).ConfigureAwait(true);
+                await _flightService.SeedFlightsAsync(seedFlights).ConfigureAwait(true);
                 if (IsAuthenticatedUserOperationCurrent(
                     session,
                     operationUser,
@@ -624,8 +624,6 @@ namespace Melsavio.ViewModels
                     "Melsavio loaded your career player but not its same-career sealed archive state. " +
                     "No replacement career was created and the existing archive was preserved; retry until both reads agree.");
             }
-            var sameCareer = finalSameCareer;
-
             var context = AuthGateViewModel.ClassifyUserLoad(
                 expectedUid,
                 authoritativeCareerId,
@@ -636,7 +634,7 @@ namespace Melsavio.ViewModels
             {
                 case AuthLoadContext.SameUser:
                     _careerRecoveryBlocked = false;
-                    CurrentUser = sameCareer;
+                    CurrentUser = finalSameCareer;
                     OnPropertyChanged(nameof(ShowAuthKitNav));
                     OnPropertyChanged(nameof(ShowClassicNav));
                     OnPropertyChanged(nameof(ShowSidebarNav));
@@ -657,7 +655,7 @@ namespace Melsavio.ViewModels
                     _careerRecoveryBlocked = false;
                     IsOfflineSession = false;
 
-                    CurrentUser = sameCareer;
+                    CurrentUser = finalSameCareer;
                     OnPropertyChanged(nameof(ShowAuthKitNav));
                     OnPropertyChanged(nameof(ShowClassicNav));
                     OnPropertyChanged(nameof(ShowSidebarNav));
