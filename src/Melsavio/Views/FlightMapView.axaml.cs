@@ -551,14 +551,14 @@ namespace Melsavio.Views
                 // 2-letter codes for the header flags and airport names.
                 string cc1 = CountryCode2(depCode);
                 string cc2 = CountryCode2(arrCode);
-                string dn = JsEscape(Airport.GetByIcao(depCode)?.Name ?? "");
-                string an = JsEscape(Airport.GetByIcao(arrCode)?.Name ?? "");
-                var depC = ResolveAirportCoords(depCode);
-                var arrC = ResolveAirportCoords(arrCode);
-                double dLat = depC?.lat ?? 0, dLng = depC?.lng ?? 0, aLat = arrC?.lat ?? 0, aLng = arrC?.lng ?? 0;
+                string fromName = JsEscape(Airport.GetByIcao(depCode)?.Name ?? "");
+                string toName = JsEscape(Airport.GetByIcao(arrCode)?.Name ?? "");
+                var fromCoords = ResolveAirportCoords(depCode);
+                var toCoords = ResolveAirportCoords(arrCode);
+                double dLat = fromCoords?.lat ?? 0, dLng = fromCoords?.lng ?? 0, aLat = toCoords?.lat ?? 0, aLng = toCoords?.lng ?? 0;
                 using var pointsDoc = JsonDocument.Parse(pointsJson);
                 string points = JsonSerializer.Serialize(pointsDoc.RootElement);
-                string script = $"drawRouteWaypoints({points},'{JsEscape(depCode)}','{JsEscape(arrCode)}','{cc1}','{cc2}','{dn}','{an}',{dLat.ToString(System.Globalization.CultureInfo.InvariantCulture)},{dLng.ToString(System.Globalization.CultureInfo.InvariantCulture)},{aLat.ToString(System.Globalization.CultureInfo.InvariantCulture)},{aLng.ToString(System.Globalization.CultureInfo.InvariantCulture)});";
+                string script = $"drawRouteWaypoints({points},'{JsEscape(depCode)}','{JsEscape(arrCode)}','{cc1}','{cc2}','{fromName}','{toName}',{dLat.ToString(System.Globalization.CultureInfo.InvariantCulture)},{dLng.ToString(System.Globalization.CultureInfo.InvariantCulture)},{aLat.ToString(System.Globalization.CultureInfo.InvariantCulture)},{aLng.ToString(System.Globalization.CultureInfo.InvariantCulture)});";
                 QueueMapCommand(script);
                 OnRouteDrawn();
                 Services.SimBriefDiagnostics.Write("view", $"drawRouteWaypoints called, len={pointsJson.Length}, webInit={_webViewInitialized}");
