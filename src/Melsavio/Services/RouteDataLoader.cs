@@ -251,10 +251,10 @@ namespace Melsavio.Services
                 if (!string.IsNullOrWhiteSpace(airport.Iata)) _airportByIata[airport.Iata] = idx;
             }
 
-            var airlineRoutes = new Dictionary<string, AirportIndex>(StringComparer.OrdinalIgnoreCase);
+            var originAirports = new Dictionary<string, AirportIndex>(StringComparer.OrdinalIgnoreCase);
 
-            var root2 = doc.RootElement;
-            foreach (var prop in root2.EnumerateObject())
+            var root = doc.RootElement;
+            foreach (var prop in root.EnumerateObject())
             {
                 var entry = prop.Value;
                 var icao = entry.TryGetProperty("icao", out var xi) && xi.ValueKind == JsonValueKind.String
@@ -264,14 +264,13 @@ namespace Melsavio.Services
                 if (string.IsNullOrWhiteSpace(icao)) continue;
                 var airportIcao = RouteIngestionPolicy.CanonicalizeAirportIcao(icao, iataInit);
                 if (!_airportByIcao.TryGetValue(airportIcao, out var idx)) continue;
-                airlineRoutes[prop.Name] = idx;
+                originAirports[prop.Name] = idx;
             }
 
-            root2 = doc.RootElement;
-            foreach (var prop in root2.EnumerateObject())
+            foreach (var prop in root.EnumerateObject())
             {
                 var originCode = prop.Name;
-                if (!airlineRoutes.TryGetValue(originCode, out var originAirport)) continue;
+                if (!originAirports.TryGetValue(originCode, out var originAirport)) continue;
 
                 var entry = prop.Value;
                 if (!entry.TryGetProperty("routes", out var arr) || arr.ValueKind != JsonValueKind.Array) continue;
