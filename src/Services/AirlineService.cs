@@ -281,9 +281,7 @@ namespace Melsavio
                 _ => 0.5
             };
 
-            var probability = baseChance;
-
-            return random.NextDouble() <= probability;
+            return random.NextDouble() <= baseChance;
         }
 
         public Task InitializeAirlineDataAsync() => Task.CompletedTask;

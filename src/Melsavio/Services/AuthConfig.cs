@@ -53,8 +53,7 @@ public class AuthConfig
                     var host = uri.Host;
                     if (host.EndsWith("-default-rtdb.firebaseio.com", StringComparison.OrdinalIgnoreCase))
                     {
-                        var projectId = host[..^"-default-rtdb.firebaseio.com".Length];
-                        return projectId;
+                        return host[..^"-default-rtdb.firebaseio.com".Length];
                     }
                 }
             }

@@ -206,10 +206,9 @@ public sealed partial class CareerAuthorityService : ICareerAuthorityService
         {
             if (!preview.MatchesSimulator(livePosition)) throw new InvalidOperationException("Restore your saved MSFS flight to resume.");
             if (_telemetryQuarantineStore.ContainsKey(key)) throw new IOException("Your flight evidence needs to finish syncing before resuming.");
-            var replacement = !_telemetryJournals.TryGetValue(key, out var original)
+            var journal = !_telemetryJournals.TryGetValue(key, out var original)
                 ? new FlightTelemetryJournal { Key = key, UserId = flight.UserId, FlightId = preview.FlightId, TelemetryGeneration = preview.TelemetryGeneration }
                 : CloneTelemetryJournal(original);
-            var journal = replacement;
             if (journal.PendingOutboundBatch != null || journal.PendingSettlementBatch != null || journal.PendingRepairBatch != null || journal.Samples.Count > 0)
                 throw new IOException("Your flight is still syncing. Refresh before resuming.");
             if (journal.UploadedThroughSequence > preview.LastSequence)

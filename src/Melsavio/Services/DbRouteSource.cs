@@ -416,7 +416,6 @@ LEFT JOIN airports d ON d.icao = r.dest";
             var opCode = string.IsNullOrWhiteSpace(iata) ? r.Icao : iata;
             var hash = RouteDataLoader.StableHash($"{opCode}|{r.Origin}|{r.Dest}");
             var serial = 100 + (int)(hash % 4900);
-            var itemIndex = hash;
             var flightNumber = CallsignService.IsValidForAirline(r.FlightIcao, r.Icao)
                 ? r.FlightIcao
                 : r.FlightIata;
@@ -436,7 +435,7 @@ LEFT JOIN airports d ON d.icao = r.dest";
                 ArrivalCity = Melsavio.Models.AirportDirectory.Instance.Get(r.Dest)?.City ?? string.Empty,
                 FlightDuration = time,
                 Distance = distNm,
-                AircraftType = concorde ? "Concorde" : AirlineFleets.Pick(r.Icao, iata, distNm, (int)time.TotalMinutes, itemIndex, r.Origin, r.Dest),
+                AircraftType = concorde ? "Concorde" : AirlineFleets.Pick(r.Icao, iata, distNm, (int)time.TotalMinutes, hash, r.Origin, r.Dest),
                 OperatingDays = OperatingDaysFor(r.Weekly)
             };
 

@@ -339,7 +339,7 @@ public sealed class PersistedDictionary<T> : IPersistedDictionary<T>, IEnumerabl
     {
         List<KeyValuePair<string, T>> snapshot;
         lock (_lock) snapshot = _inner.ToList();
-        return ((IEnumerable<KeyValuePair<string, T>>)snapshot).GetEnumerator();
+        return snapshot.GetEnumerator();
     }
 
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
