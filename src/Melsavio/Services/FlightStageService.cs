@@ -218,7 +218,7 @@ public sealed class FlightStageService : IFlightStageService
         _beaconPrev = false; _fwdClosedPrev = false; _aftClosedPrev = false;
         _climbBeltArmed = true; _descentBeltArmed = false; _goAroundReArmable = false; _pa10Fired = false; _levelTicks = 0;
         _seatbeltAvailablePrev = false; _doorSwitchAvailablePrev = false;
-        _cruiseSeconds = 0; _nextServiceAtSec = 300; _prevServiceTs = null;
+        _cruiseSeconds = 0; _nextServiceAtSec = ServiceFirstSec; _prevServiceTs = null;
         if (old != _stage) StageChanged?.Invoke(this, new StageChangedEventArgs(_stage, old, NameFor(_stage)));
     }
 
@@ -256,7 +256,7 @@ public sealed class FlightStageService : IFlightStageService
         {
             _hasBeenAirborne = true;
             // A session that starts airborne at or above 10,000 ft AGL skips PA05 and arms PA06.
-            if (d.AltitudeAgl >= Msl10k && _climbBeltArmed) { _climbBeltArmed = false; _descentBeltArmed = true; }
+            if (d.AltitudeAgl >= SeatbeltAgl && _climbBeltArmed) { _climbBeltArmed = false; _descentBeltArmed = true; }
         }
 
         // A session that never walked a ground stage but sits parked at the departure airport
@@ -272,7 +272,7 @@ public sealed class FlightStageService : IFlightStageService
             _seatbeltKnown = false;
             if (!d.SeatbeltSignAvailable && _hasBeenAirborne && !d.OnGround)
             {
-                if (d.AltitudeAgl >= Msl10k) { _climbBeltArmed = false; _descentBeltArmed = true; }
+                if (d.AltitudeAgl >= SeatbeltAgl) { _climbBeltArmed = false; _descentBeltArmed = true; }
                 else if (_vertDir > 0) _climbBeltArmed = true;
             }
             _seatbeltAvailablePrev = d.SeatbeltSignAvailable;
@@ -474,7 +474,7 @@ public sealed class FlightStageService : IFlightStageService
 
         // PA05: climbing through 10,000 ft AGL, or the physical sign switched off.
         if (_climbBeltArmed && !d.OnGround &&
-            ((climbing && d.AltitudeAgl >= Msl10k) || turnedOff))
+            ((climbing && d.AltitudeAgl >= SeatbeltAgl) || turnedOff))
         {
             _climbBeltArmed = false;
             _descentBeltArmed = true;

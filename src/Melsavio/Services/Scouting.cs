@@ -8,7 +8,7 @@ public static class Scouting
     public static readonly TimeSpan OfferLifetime = TimeSpan.FromDays(3);
 
     /// <summary>At most this many unexpired offers may exist at once.</summary>
-    public static int MaxOffers => 3;
+    public static int MaxOffers => MaxConcurrentOffers;
 
     private const int MaxConcurrentOffers = 3;
 
