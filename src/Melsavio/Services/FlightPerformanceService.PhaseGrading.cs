@@ -515,7 +515,7 @@ namespace Melsavio.Services
             _anyOverspeed = s.AnyOverspeed;
             _anyStall = s.AnyStall;
             _pausedFlightSeconds = Math.Max(0, s.PausedFlightSeconds);
-            _anyPause = _pausedFlightSeconds > 300.0;
+            _anyPause = _pausedFlightSeconds > Economy.PauseGraceSeconds;
             _anySlew = s.AnySlew;
             _anyTimeAccel = s.AnyTimeAccel;
             _anyTeleport = s.AnyTeleport;
@@ -822,7 +822,7 @@ namespace Melsavio.Services
                     _activeFlightSeconds += cappedGap;
                 }
             }
-            _anyPause = _pausedFlightSeconds > 300.0;
+            _anyPause = _pausedFlightSeconds > Economy.PauseGraceSeconds;
             _prevTimestamp = d.Timestamp;
             _prevPauseState = d.PauseState;
             _prevPauseWasAirborne = _hasDetectedTakeoff && !_touchdownCaptured && !d.OnGround;
