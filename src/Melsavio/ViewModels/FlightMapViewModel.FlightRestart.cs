@@ -152,7 +152,7 @@ namespace Melsavio.ViewModels
                 FlightStatus = "Flight not restarted: reconnect MSFS before creating a fresh attempt.";
                 return;
             }
-            if (Interlocked.CompareExchange(ref _restartInProgress, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _restartInProgress, RestartCheckingAircraft, RestartIdle) != RestartIdle)
                 return;
             var lease = _liveLease;
             var originalAttemptId = flight.AuthorityFlightAttemptId?.Trim()
@@ -212,7 +212,7 @@ namespace Melsavio.ViewModels
                         || string.IsNullOrWhiteSpace(_lifecycleOwnerToken)
                         || _activeFlightLifecycleRevision <= 0)
                         return;
-                    if (Interlocked.CompareExchange(ref _restartInProgress, 2, 1) != 1)
+                    if (Interlocked.CompareExchange(ref _restartInProgress, RestartMutatingAttempt, RestartCheckingAircraft) != RestartCheckingAircraft)
                         return;
                     _simConnectService.PauseFlightTrackingForRestart();
                     trackingPaused = true;
@@ -373,7 +373,7 @@ namespace Melsavio.ViewModels
                                 }
                                 Volatile.Write(
                                     ref _restartInProgress,
-                                    0);
+                                    RestartIdle);
                                 BeginSavedFlightRecovery(
                                     recoveredActiveFlight);
                                 return;
@@ -423,7 +423,7 @@ namespace Melsavio.ViewModels
             finally
             {
                 IsFlightActionCheckingAircraft = false;
-                Volatile.Write(ref _restartInProgress, 0);
+                Volatile.Write(ref _restartInProgress, RestartIdle);
             }
         }
 

@@ -526,9 +526,9 @@ namespace Melsavio.ViewModels
                    double.IsFinite(frame.GroundSpeed) &&
                    double.IsFinite(frame.AirspeedIndicated) &&
                    double.IsFinite(frame.VerticalSpeed) &&
-                   frame.AltitudeAgl <= 50 &&
-                   Math.Abs(frame.GroundSpeed) <= 50 &&
-                   Math.Abs(frame.AirspeedIndicated) <= 50 &&
+                   frame.AltitudeAgl <= FreshStartGroundToleranceFeet &&
+                   Math.Abs(frame.GroundSpeed) <= FreshStartGroundMotionToleranceKnots &&
+                   Math.Abs(frame.AirspeedIndicated) <= FreshStartGroundMotionToleranceKnots &&
                    Math.Abs(frame.VerticalSpeed) <= FreshStartVerticalSpeedToleranceFeetPerMinute;
         }
 

@@ -282,7 +282,7 @@ public partial class FlightMapViewModel : ViewModelBase, IDisposable
     private void OnFlightDataReceived(object? sender, FlightDataEventArgs e)
     {
         if (_savedFlightRecoveryGate) return;
-        if (Volatile.Read(ref _restartInProgress) == 2) return;
+        if (Volatile.Read(ref _restartInProgress) == RestartMutatingAttempt) return;
         if (!HasOwnedAuthoritativeActiveFlight) return;
         try
         {
@@ -290,7 +290,7 @@ public partial class FlightMapViewModel : ViewModelBase, IDisposable
             var callbackStillOwned = false;
             if (!TryRunCommittedServiceAction(() =>
                 {
-                    if (Volatile.Read(ref _restartInProgress) == 2)
+                    if (Volatile.Read(ref _restartInProgress) == RestartMutatingAttempt)
                     {
                         restartMutationWon = true;
                         return;
@@ -348,7 +348,7 @@ public partial class FlightMapViewModel : ViewModelBase, IDisposable
     private void OnFlightStarted(object? sender, FlightEventArgs e)
     {
         if (_savedFlightRecoveryGate) return;
-        if (Volatile.Read(ref _restartInProgress) == 2) return;
+        if (Volatile.Read(ref _restartInProgress) == RestartMutatingAttempt) return;
         if (!HasOwnedAuthoritativeActiveFlight) return;
 
         if (!_flightTimerInitialized)
@@ -455,7 +455,7 @@ public partial class FlightMapViewModel : ViewModelBase, IDisposable
     {
         if ((_savedFlightRecoveryGate && !recordedArrival) || IsFinalizing) return;
         var lease = _liveLease;
-        if (Volatile.Read(ref _restartInProgress) == 2)
+        if (Volatile.Read(ref _restartInProgress) == RestartMutatingAttempt)
         {
             RejectSimulatorCompletionForRetry(lease);
             return;
@@ -470,7 +470,7 @@ public partial class FlightMapViewModel : ViewModelBase, IDisposable
         {
             if (!TryRunCommittedServiceAction(() =>
             {
-                if (Volatile.Read(ref _restartInProgress) == 2)
+                if (Volatile.Read(ref _restartInProgress) == RestartMutatingAttempt)
                 {
                     restartMutationWon = true;
                     _simConnectService.RejectFlightCompletionForRetry();
