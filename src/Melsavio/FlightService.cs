@@ -151,7 +151,7 @@ public partial class FlightService : IFlightService
             || snapshot.FinalXp < 0
             || snapshot.FinalXp > MaxPerFlightXp
             || snapshot.FinalMoney < 0m
-            || snapshot.FinalMoney > 60_000m
+            || snapshot.FinalMoney > MaxPerFlightSalary
             || !double.IsFinite(snapshot.GradePercent)
             || snapshot.GradePercent < 0
             || snapshot.GradePercent > 100
@@ -394,7 +394,7 @@ public partial class FlightService : IFlightService
         int xp = snapshot.FinalXp;
         decimal money = snapshot.FinalMoney;
         return xp is >= 0 and <= MaxPerFlightXp
-            && money is >= 0m and <= 60_000m
+            && money is >= 0m and <= MaxPerFlightSalary
             && double.IsFinite(snapshot.GradePercent)
             && snapshot.GradePercent is >= 0 and <= 100
             && double.IsFinite(snapshot.ObservedActiveFlightSeconds)

@@ -118,7 +118,7 @@ public partial class FlightService : IFlightService
 				// Deterministic, bounded-by-sanity-constants backfill for rows saved before
 				// awarded_xp / awarded_salary columns existed (0/0 under the old schema).
 				var reconcileXP = Math.Clamp(flight.TotalXP, 0, MaxPerFlightXp);
-				var reconcileSalary = Math.Clamp(flight.TotalEarnings, 0m, 60000m);
+				var reconcileSalary = Math.Clamp(flight.TotalEarnings, 0m, MaxPerFlightSalary);
 
 				(int XPGained, decimal SalaryGained) reconcileResult;
 				try
