@@ -301,9 +301,9 @@ namespace Melsavio.ViewModels
             }
             else
             {
-                if (_favoriteAirportCodes.Count >= 20)
+                if (_favoriteAirportCodes.Count >= AirportFavoritesService.MaxFavoriteAirports)
                 {
-                    StatusMessage = $"You can pin up to {20} airports.";
+                    StatusMessage = $"You can pin up to {AirportFavoritesService.MaxFavoriteAirports} airports.";
                     return;
                 }
                 _favoriteAirportCodes.Add(item.IcaoCode);
