@@ -40,7 +40,7 @@ public interface ICareerAuthorityService
         string operationId, string? airlineId = null, CancellationToken ct = default);
     Task<CareerAuthorityLogbookPage?> GetLogbookPageAsync(string userId, int pageSize = 50,
         string? cursor = null, CancellationToken ct = default);
-    Task<CareerAuthorityLeaderboard?> GetLeaderboardAsync(string userId, int limit = 5000,
+    Task<CareerAuthorityLeaderboard?> GetLeaderboardAsync(string userId, int limit = CareerAuthorityService.LeaderboardMaximumPilots,
         CancellationToken ct = default);
     Task<IReadOnlyList<CareerAuthorityOffer>> CheckRecruitingOffersAsync(
         string userId, CancellationToken ct = default) => Task.FromResult(

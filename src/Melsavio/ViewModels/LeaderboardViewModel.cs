@@ -224,7 +224,7 @@ public sealed class LeaderboardViewModel : ViewModelBase, IDisposable
 
         try
         {
-            var leaderboard = await _careerAuthority.GetLeaderboardAsync(_userId, 5000, ct);
+            var leaderboard = await _careerAuthority.GetLeaderboardAsync(_userId, CareerAuthorityService.LeaderboardMaximumPilots, ct);
             ct.ThrowIfCancellationRequested();
             if (leaderboard is null)
                 throw new InvalidOperationException("The leaderboard service returned no data.");

@@ -107,7 +107,7 @@ public partial class MainViewModel
             await _milestoneLeaderboardGate.WaitAsync(timeout.Token);
             entered = true;
             if (!IsAuthenticatedSessionCurrent(session)) return;
-            var leaderboard = await _careerAuthority.GetLeaderboardAsync(session.Uid, 5000, timeout.Token);
+            var leaderboard = await _careerAuthority.GetLeaderboardAsync(session.Uid, CareerAuthorityService.LeaderboardMaximumPilots, timeout.Token);
             if (leaderboard is null || leaderboard.SchemaVersion != 2
                 || !leaderboard.IsComplete || leaderboard.HasMore || leaderboard.XpIncluded || leaderboard.GradeIncluded
                 || leaderboard.CompetitiveEligible || !string.IsNullOrEmpty(leaderboard.NextCursor)
