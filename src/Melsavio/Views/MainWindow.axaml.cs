@@ -193,7 +193,7 @@ public partial class MainWindow : Window
     {
         if (DataContext is MainViewModel vm && Bounds.Width > 0)
         {
-            vm.IsCompactWindow = Bounds.Width < 1240;
+            vm.IsCompactWindow = Bounds.Width < WindowLayoutPolicy.CompactNavigationWidth;
         }
     }
 
