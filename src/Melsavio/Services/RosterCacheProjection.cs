@@ -15,25 +15,25 @@ public static class RosterCacheProjection
 			throw new InvalidOperationException("The server roster is missing its durable identity.");
 		}
 		localFlights = localFlights ?? new Dictionary<string, Flight>(StringComparer.OrdinalIgnoreCase);
-		Dictionary<string, Flight> dictionary = (existing?.Flights ?? new List<Flight>())
+		Dictionary<string, Flight> cachedFlightsById = (existing?.Flights ?? new List<Flight>())
 			.Where((Flight flight) => !string.IsNullOrWhiteSpace(flight.Id))
 			.GroupBy((Flight flight) => flight.Id, StringComparer.OrdinalIgnoreCase)
 			.ToDictionary((IGrouping<string, Flight> group) => group.Key, (IGrouping<string, Flight> group) => group.First(), StringComparer.OrdinalIgnoreCase);
-		List<CareerAuthorityRosterFlight> source = (snapshot.Flights ?? new List<CareerAuthorityRosterFlight>())
+		List<CareerAuthorityRosterFlight> rosterFlights = (snapshot.Flights ?? new List<CareerAuthorityRosterFlight>())
 			.Where((CareerAuthorityRosterFlight flight) => !string.IsNullOrWhiteSpace(flight.RosterFlightId))
 			.OrderBy((CareerAuthorityRosterFlight flight) => flight.Position)
 			.ThenBy((CareerAuthorityRosterFlight flight) => flight.RosterFlightId, StringComparer.OrdinalIgnoreCase)
 			.ToList();
-		List<CareerAuthorityRosterFlight> list = (from flight in source
+		List<CareerAuthorityRosterFlight> startedFlights = (from flight in rosterFlights
 			where string.Equals(flight.Status?.Trim(), "started", StringComparison.OrdinalIgnoreCase)
 			select flight).ToList();
 		CareerAuthorityActiveDispatch activeDispatch = snapshot.ActiveDispatch;
-		if (list.Count > 0)
+		if (startedFlights.Count > 0)
 		{
-			CareerAuthorityRosterFlight careerAuthorityRosterFlight = ((list.Count == 1) ? list[0] : null);
-			bool flag = string.Equals(activeDispatch?.TelemetryContract, "authoritative-telemetry-v2", StringComparison.Ordinal);
-			bool flag2 = string.Equals(activeDispatch?.TelemetryContract, "authoritative-telemetry-v1", StringComparison.Ordinal);
-			if (careerAuthorityRosterFlight == null || activeDispatch == null || string.IsNullOrWhiteSpace(activeDispatch.FlightAttemptId) || !CareerAuthorityService.IsTelemetryGeneration(activeDispatch.TelemetryGeneration) || !string.Equals(snapshot.ActiveFlightId?.Trim(), careerAuthorityRosterFlight.RosterFlightId, StringComparison.Ordinal) || !string.Equals(activeDispatch.RosterFlightId?.Trim(), careerAuthorityRosterFlight.RosterFlightId, StringComparison.Ordinal) || ((!flag && !flag2) || (flag && activeDispatch.UpgradeRequired) || (flag2 && !activeDispatch.UpgradeRequired)))
+			CareerAuthorityRosterFlight startedFlight = ((startedFlights.Count == 1) ? startedFlights[0] : null);
+			bool isTelemetryV2 = string.Equals(activeDispatch?.TelemetryContract, "authoritative-telemetry-v2", StringComparison.Ordinal);
+			bool isTelemetryV1 = string.Equals(activeDispatch?.TelemetryContract, "authoritative-telemetry-v1", StringComparison.Ordinal);
+			if (startedFlight == null || activeDispatch == null || string.IsNullOrWhiteSpace(activeDispatch.FlightAttemptId) || !CareerAuthorityService.IsTelemetryGeneration(activeDispatch.TelemetryGeneration) || !string.Equals(snapshot.ActiveFlightId?.Trim(), startedFlight.RosterFlightId, StringComparison.Ordinal) || !string.Equals(activeDispatch.RosterFlightId?.Trim(), startedFlight.RosterFlightId, StringComparison.Ordinal) || ((!isTelemetryV2 && !isTelemetryV1) || (isTelemetryV2 && activeDispatch.UpgradeRequired) || (isTelemetryV1 && !activeDispatch.UpgradeRequired)))
 			{
 				throw new InvalidOperationException("The server roster is missing its exact active dispatch receipt.");
 			}
@@ -42,80 +42,80 @@ public static class RosterCacheProjection
 		{
 			throw new InvalidOperationException("The server roster returned an active dispatch without a started flight.");
 		}
-		string text = ResolveAuthorityNextRosterFlightId(snapshot);
-		DateTime dateTime = NormalizeUtc(snapshot.UpdatedAtUtc) ?? NormalizeUtc(existing?.CreatedDate) ?? DateTime.UtcNow;
-		DateTime dateTime2 = dateTime.AddHours(12.0);
-		List<Flight> list2 = new List<Flight>(source.Count);
-		foreach (CareerAuthorityRosterFlight item in source)
+		string nextRosterFlightId = ResolveAuthorityNextRosterFlightId(snapshot);
+		DateTime rosterUpdatedUtc = NormalizeUtc(snapshot.UpdatedAtUtc) ?? NormalizeUtc(existing?.CreatedDate) ?? DateTime.UtcNow;
+		DateTime fallbackDepartureUtc = rosterUpdatedUtc.AddHours(12.0);
+		List<Flight> flights = new List<Flight>(rosterFlights.Count);
+		foreach (CareerAuthorityRosterFlight rosterFlight in rosterFlights)
 		{
-			if (!localFlights.TryGetValue(item.RosterFlightId, out var value) && !dictionary.TryGetValue(item.RosterFlightId, out value))
+			if (!localFlights.TryGetValue(rosterFlight.RosterFlightId, out var flight) && !cachedFlightsById.TryGetValue(rosterFlight.RosterFlightId, out flight))
 			{
-				value = new Flight
+				flight = new Flight
 				{
-					Id = item.RosterFlightId
+					Id = rosterFlight.RosterFlightId
 				};
 			}
-			TimeSpan timeSpan = TimeSpan.FromMinutes(Math.Clamp(item.ScheduledDurationMinutes, 5.0, 2880.0));
-			DateTime dateTime3 = (NormalizeUtc(item.ScheduledDepartureUtc) ?? ((value.ScheduledDeparture != default(DateTime)) ? value.ScheduledDeparture.ToUniversalTime() : dateTime2));
-			DateTime value2 = (NormalizeUtc(item.ScheduledArrivalUtc) ?? ((!(value.ScheduledArrival > dateTime3)) ? dateTime3.Add(timeSpan) : value.ScheduledArrival.ToUniversalTime()));
-			if (value2 <= dateTime3)
+			TimeSpan scheduledDuration = TimeSpan.FromMinutes(Math.Clamp(rosterFlight.ScheduledDurationMinutes, 5.0, 2880.0));
+			DateTime departureUtc = (NormalizeUtc(rosterFlight.ScheduledDepartureUtc) ?? ((flight.ScheduledDeparture != default(DateTime)) ? flight.ScheduledDeparture.ToUniversalTime() : fallbackDepartureUtc));
+			DateTime arrivalUtc = (NormalizeUtc(rosterFlight.ScheduledArrivalUtc) ?? ((!(flight.ScheduledArrival > departureUtc)) ? departureUtc.Add(scheduledDuration) : flight.ScheduledArrival.ToUniversalTime()));
+			if (arrivalUtc <= departureUtc)
 			{
-				value2 = dateTime3.Add(timeSpan);
+				arrivalUtc = departureUtc.Add(scheduledDuration);
 			}
-			dateTime2 = value2.AddHours(12.0);
-			value.Id = item.RosterFlightId;
-			value.UserId = userId;
-			value.RosterResetVersion = snapshot.RosterResetVersion;
-			value.DepartureAirport = item.DepartureAirport;
-			value.ArrivalAirport = item.ArrivalAirport;
-			item.ApplyDispatchSnapshot(value);
-			value.FlightNumber = item.FlightNumber;
-			string? archiveAircraftType = item.ArchiveAircraftType?.Trim();
-			value.AircraftType = (string.IsNullOrEmpty(archiveAircraftType) ? (item.AircraftType ?? string.Empty) : archiveAircraftType);
-			value.Distance = Math.Clamp(item.DistanceNm, 10, 12000);
-			value.ScheduledDuration = timeSpan;
-			value.ScheduledDeparture = dateTime3;
-			value.ScheduledArrival = value2;
-			value.AirlineId = item.AirlineId;
-			value.RewardStarTierOverride = Math.Clamp(item.AirlineTier, 1, 5);
-			value.ArchiveRoutePackId = (string.IsNullOrWhiteSpace(item.ArchivePackId) ? null : item.ArchivePackId.Trim());
-			value.IsGuestContractFlight = item.UseContractGig;
-			value.IsCustomFlight = item.IsCustomFlight;
-			value.WorldEventId = item.WorldEventId;
-			if (!string.IsNullOrWhiteSpace(item.CustomFeeReceiptId))
+			fallbackDepartureUtc = arrivalUtc.AddHours(12.0);
+			flight.Id = rosterFlight.RosterFlightId;
+			flight.UserId = userId;
+			flight.RosterResetVersion = snapshot.RosterResetVersion;
+			flight.DepartureAirport = rosterFlight.DepartureAirport;
+			flight.ArrivalAirport = rosterFlight.ArrivalAirport;
+			rosterFlight.ApplyDispatchSnapshot(flight);
+			flight.FlightNumber = rosterFlight.FlightNumber;
+			string? archiveAircraftType = rosterFlight.ArchiveAircraftType?.Trim();
+			flight.AircraftType = (string.IsNullOrEmpty(archiveAircraftType) ? (rosterFlight.AircraftType ?? string.Empty) : archiveAircraftType);
+			flight.Distance = Math.Clamp(rosterFlight.DistanceNm, 10, 12000);
+			flight.ScheduledDuration = scheduledDuration;
+			flight.ScheduledDeparture = departureUtc;
+			flight.ScheduledArrival = arrivalUtc;
+			flight.AirlineId = rosterFlight.AirlineId;
+			flight.RewardStarTierOverride = Math.Clamp(rosterFlight.AirlineTier, 1, 5);
+			flight.ArchiveRoutePackId = (string.IsNullOrWhiteSpace(rosterFlight.ArchivePackId) ? null : rosterFlight.ArchivePackId.Trim());
+			flight.IsGuestContractFlight = rosterFlight.UseContractGig;
+			flight.IsCustomFlight = rosterFlight.IsCustomFlight;
+			flight.WorldEventId = rosterFlight.WorldEventId;
+			if (!string.IsNullOrWhiteSpace(rosterFlight.CustomFeeReceiptId))
 			{
-				value.CustomFlightFeeReceiptId = item.CustomFeeReceiptId.Trim();
+				flight.CustomFlightFeeReceiptId = rosterFlight.CustomFeeReceiptId.Trim();
 			}
-			value.AuthorityRosterContextKey = snapshot.ContextKey;
-			value.AuthorityRosterId = snapshot.RosterId;
-			ApplyServerStatus(value, item.Status);
-			if (string.Equals(item.Status?.Trim(), "settlement_pending", StringComparison.OrdinalIgnoreCase))
+			flight.AuthorityRosterContextKey = snapshot.ContextKey;
+			flight.AuthorityRosterId = snapshot.RosterId;
+			ApplyServerStatus(flight, rosterFlight.Status);
+			if (string.Equals(rosterFlight.Status?.Trim(), "settlement_pending", StringComparison.OrdinalIgnoreCase))
 			{
-				ApplyPendingSettlementCoordinator(value, item.Settlement);
+				ApplyPendingSettlementCoordinator(flight, rosterFlight.Settlement);
 			}
-			if (string.Equals(item.Status?.Trim(), "started", StringComparison.OrdinalIgnoreCase))
+			if (string.Equals(rosterFlight.Status?.Trim(), "started", StringComparison.OrdinalIgnoreCase))
 			{
-				activeDispatch.ApplyDispatchSnapshot(value);
-				value.AuthorityFlightAttemptId = activeDispatch.FlightAttemptId.Trim();
-				value.AuthorityTelemetryGeneration = activeDispatch.TelemetryGeneration.Trim();
-				value.AuthorityUpgradeRequired = activeDispatch.UpgradeRequired;
+				activeDispatch.ApplyDispatchSnapshot(flight);
+				flight.AuthorityFlightAttemptId = activeDispatch.FlightAttemptId.Trim();
+				flight.AuthorityTelemetryGeneration = activeDispatch.TelemetryGeneration.Trim();
+				flight.AuthorityUpgradeRequired = activeDispatch.UpgradeRequired;
 				if (activeDispatch.UpgradeRequired)
 				{
-					value.AuthorityRestartRequestId = string.Empty;
+					flight.AuthorityRestartRequestId = string.Empty;
 				}
-				DateTime? dateTime4 = NormalizeUtc(activeDispatch.StartedAtUtc);
-				if (dateTime4.HasValue)
+				DateTime? dispatchStartedUtc = NormalizeUtc(activeDispatch.StartedAtUtc);
+				if (dispatchStartedUtc.HasValue)
 				{
-					value.ActualDeparture = dateTime4;
+					flight.ActualDeparture = dispatchStartedUtc;
 				}
 			}
-			list2.Add(value);
+			flights.Add(flight);
 		}
-		string text2 = User.CanonicalizeFlyingKey(flyingKey);
-		string text3 = list2.Select((Flight flight) => flight.AirlineId).FirstOrDefault((string id) => !string.IsNullOrWhiteSpace(id)) ?? existing?.AirlineId ?? string.Empty;
-		bool isGuestContractSchedule = source.Any((CareerAuthorityRosterFlight flight) => flight.UseContractGig);
+		string canonicalFlyingKey = User.CanonicalizeFlyingKey(flyingKey);
+		string airlineId = flights.Select((Flight flight) => flight.AirlineId).FirstOrDefault((string id) => !string.IsNullOrWhiteSpace(id)) ?? existing?.AirlineId ?? string.Empty;
+		bool isGuestContractSchedule = rosterFlights.Any((CareerAuthorityRosterFlight flight) => flight.UseContractGig);
 		string? activeFlightId = (string.IsNullOrWhiteSpace(snapshot.ActiveFlightId) ? null : snapshot.ActiveFlightId.Trim());
-		if (activeFlightId != null && list2.All((Flight flight) => !string.Equals(flight.Id, activeFlightId, StringComparison.OrdinalIgnoreCase)))
+		if (activeFlightId != null && flights.All((Flight flight) => !string.Equals(flight.Id, activeFlightId, StringComparison.OrdinalIgnoreCase)))
 		{
 			activeFlightId = null;
 		}
@@ -123,17 +123,17 @@ public static class RosterCacheProjection
 		{
 			Id = snapshot.RosterId,
 			UserId = userId,
-			AirlineId = text3,
-			FlyingKey = text2,
+			AirlineId = airlineId,
+			FlyingKey = canonicalFlyingKey,
 			AuthorityContextKey = snapshot.ContextKey,
 			AuthorityConfirmed = true,
 			AuthorityRevision = Math.Max(0L, snapshot.Revision),
 			RosterResetVersion = snapshot.RosterResetVersion,
-			AuthorityNextRosterFlightId = text,
+			AuthorityNextRosterFlightId = nextRosterFlightId,
 			IsGuestContractSchedule = isGuestContractSchedule,
-			GuestContractAirlineId = (isGuestContractSchedule ? text3 : null),
-			Flights = list2,
-			CreatedDate = dateTime,
+			GuestContractAirlineId = (isGuestContractSchedule ? airlineId : null),
+			Flights = flights,
+			CreatedDate = rosterUpdatedUtc,
 			ValidUntil = DateTime.MaxValue,
 			ActiveFlightId = activeFlightId
 		};
@@ -142,8 +142,8 @@ public static class RosterCacheProjection
 	internal static string? ResolveAuthorityNextRosterFlightId(CareerAuthorityRosterSnapshot snapshot)
 	{
 		ArgumentNullException.ThrowIfNull(snapshot, "snapshot");
-		List<CareerAuthorityRosterFlight> source = snapshot.Flights ?? new List<CareerAuthorityRosterFlight>();
-		if (source.Any((CareerAuthorityRosterFlight flight) => string.Equals(flight.Status?.Trim(), "started", StringComparison.OrdinalIgnoreCase)))
+		List<CareerAuthorityRosterFlight> rosterFlights = snapshot.Flights ?? new List<CareerAuthorityRosterFlight>();
+		if (rosterFlights.Any((CareerAuthorityRosterFlight flight) => string.Equals(flight.Status?.Trim(), "started", StringComparison.OrdinalIgnoreCase)))
 		{
 			return string.Empty;
 		}
@@ -151,25 +151,25 @@ public static class RosterCacheProjection
 		{
 			return null;
 		}
-		int value = snapshot.NextIndex.Value;
-		if (value < 0 || value > source.Count)
+		int nextIndex = snapshot.NextIndex.Value;
+		if (nextIndex < 0 || nextIndex > rosterFlights.Count)
 		{
 			throw new InvalidOperationException("The server roster returned an invalid next-flight position.");
 		}
-		if (value == source.Count)
+		if (nextIndex == rosterFlights.Count)
 		{
-			if (source.Any((CareerAuthorityRosterFlight flight) => string.Equals(flight.Status?.Trim(), "scheduled", StringComparison.OrdinalIgnoreCase)))
+			if (rosterFlights.Any((CareerAuthorityRosterFlight flight) => string.Equals(flight.Status?.Trim(), "scheduled", StringComparison.OrdinalIgnoreCase)))
 			{
 				throw new InvalidOperationException("The server roster marked itself complete while startable flights remain.");
 			}
 			return string.Empty;
 		}
-		CareerAuthorityRosterFlight careerAuthorityRosterFlight = source[value];
-		if (string.IsNullOrWhiteSpace(careerAuthorityRosterFlight.RosterFlightId) || !string.Equals(careerAuthorityRosterFlight.Status?.Trim(), "scheduled", StringComparison.OrdinalIgnoreCase))
+		CareerAuthorityRosterFlight nextFlight = rosterFlights[nextIndex];
+		if (string.IsNullOrWhiteSpace(nextFlight.RosterFlightId) || !string.Equals(nextFlight.Status?.Trim(), "scheduled", StringComparison.OrdinalIgnoreCase))
 		{
 			throw new InvalidOperationException("The server roster's next-flight position is not startable.");
 		}
-		return careerAuthorityRosterFlight.RosterFlightId.Trim();
+		return nextFlight.RosterFlightId.Trim();
 	}
 
 	private static DateTime? NormalizeUtc(DateTime? value)
@@ -273,19 +273,19 @@ public static class RosterCacheProjection
 			}
 			return;
 		}
-		string text = coordinator.SettlementAttemptId?.Trim() ?? string.Empty;
-		string text2 = coordinator.SettlementRequestId?.Trim() ?? string.Empty;
-		string text3 = coordinator.SettlementTelemetryGeneration?.Trim() ?? string.Empty;
-		string text4 = coordinator.SettlementPendingReason?.Trim() ?? string.Empty;
-		if (!CareerAuthorityService.IsSafeEntityId(text) || !CareerAuthorityService.IsSafeEntityId(text2) || !CareerAuthorityService.IsTelemetryGeneration(text3) || !IsSafePendingSettlementReason(text4))
+		string attemptId = coordinator.SettlementAttemptId?.Trim() ?? string.Empty;
+		string requestId = coordinator.SettlementRequestId?.Trim() ?? string.Empty;
+		string telemetryGeneration = coordinator.SettlementTelemetryGeneration?.Trim() ?? string.Empty;
+		string pendingReason = coordinator.SettlementPendingReason?.Trim() ?? string.Empty;
+		if (!CareerAuthorityService.IsSafeEntityId(attemptId) || !CareerAuthorityService.IsSafeEntityId(requestId) || !CareerAuthorityService.IsTelemetryGeneration(telemetryGeneration) || !IsSafePendingSettlementReason(pendingReason))
 		{
 			ClearPendingSettlementCoordinator(flight, preserveAttemptIdentity: false);
 			return;
 		}
-		flight.AuthorityFlightAttemptId = text;
-		flight.AuthoritySettlementRequestId = text2;
-		flight.AuthorityTelemetryGeneration = text3;
-		flight.AuthoritySettlementReasonCode = text4;
+		flight.AuthorityFlightAttemptId = attemptId;
+		flight.AuthoritySettlementRequestId = requestId;
+		flight.AuthorityTelemetryGeneration = telemetryGeneration;
+		flight.AuthoritySettlementReasonCode = pendingReason;
 	}
 
 	private static bool HasValidPendingSettlementCoordinator(Flight flight)
