@@ -14,13 +14,13 @@ public static partial class AirlineFleets
         {
             return System.Array.Empty<Melsavio.Models.AircraftType>();
         }
-        return System.Linq.Enumerable.ToArray<Melsavio.Models.AircraftType>(System.Linq.Enumerable.Select<AirlineFleets.FleetAircraft, Melsavio.Models.AircraftType>((System.Collections.Generic.IEnumerable<AirlineFleets.FleetAircraft>)fleet, (System.Func<AirlineFleets.FleetAircraft, Melsavio.Models.AircraftType>)((AirlineFleets.FleetAircraft aircraft) => new Melsavio.Models.AircraftType
+        return System.Linq.Enumerable.ToArray<Melsavio.Models.AircraftType>(System.Linq.Enumerable.Select<AirlineFleets.FleetAircraft, Melsavio.Models.AircraftType>(fleet, (AirlineFleets.FleetAircraft aircraft) => new Melsavio.Models.AircraftType
         {
             Model = aircraft.DisplayName,
             Manufacturer = AirlineFleets.ManufacturerFor(aircraft.DisplayName),
             Count = System.Math.Max(0, aircraft.AircraftCount.GetValueOrDefault()),
             Category = AirlineFleets.CategoryLabel(aircraft.Category)
-        })));
+        }));
     }
     public static bool HasFleet(string airlineIcao, string airlineIata = null)
     {
@@ -28,22 +28,22 @@ public static partial class AirlineFleets
     }
     public static System.Collections.Generic.IReadOnlyList<string> GetFamilyNames(string airlineIcao, string airlineIata = null)
     {
-        return System.Linq.Enumerable.ToArray<string>((System.Collections.Generic.IEnumerable<string>)System.Linq.Enumerable.OrderBy<string, string>(System.Linq.Enumerable.Distinct<string>(System.Linq.Enumerable.Select<AirlineFleets.FleetAircraft, string>((System.Collections.Generic.IEnumerable<AirlineFleets.FleetAircraft>)AirlineFleets.ResolveFleet(airlineIcao, airlineIata), (System.Func<AirlineFleets.FleetAircraft, string>)((AirlineFleets.FleetAircraft aircraft) => string.IsNullOrWhiteSpace(aircraft.Family) ? aircraft.DisplayName : aircraft.Family.Replace(" family", "", System.StringComparison.OrdinalIgnoreCase))), (System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.OrdinalIgnoreCase), (System.Func<string, string>)((string name) => name)));
+        return System.Linq.Enumerable.ToArray<string>(System.Linq.Enumerable.OrderBy<string, string>(System.Linq.Enumerable.Distinct<string>(System.Linq.Enumerable.Select<AirlineFleets.FleetAircraft, string>(AirlineFleets.ResolveFleet(airlineIcao, airlineIata), (AirlineFleets.FleetAircraft aircraft) => string.IsNullOrWhiteSpace(aircraft.Family) ? aircraft.DisplayName : aircraft.Family.Replace(" family", "", System.StringComparison.OrdinalIgnoreCase)), System.StringComparer.OrdinalIgnoreCase), (string name) => name));
     }
     public static bool CanOperate(string airlineIcao, string airlineIata, int distanceNm)
     {
-        return System.Linq.Enumerable.Any<AirlineFleets.FleetAircraft>((System.Collections.Generic.IEnumerable<AirlineFleets.FleetAircraft>)AirlineFleets.ResolveFleet(airlineIcao, airlineIata), (System.Func<AirlineFleets.FleetAircraft, bool>)((AirlineFleets.FleetAircraft aircraft) => distanceNm <= 0 || aircraft.UsableRangeNm >= distanceNm));
+        return System.Linq.Enumerable.Any<AirlineFleets.FleetAircraft>(AirlineFleets.ResolveFleet(airlineIcao, airlineIata), (AirlineFleets.FleetAircraft aircraft) => distanceNm <= 0 || aircraft.UsableRangeNm >= distanceNm);
     }
     public static bool CanOperate(string careerId, string legacyIata, int distanceNm, string aircraftDisplayOrCode)
     {
         string expected = AirlineFleets.Normalize(aircraftDisplayOrCode);
         string type = AirlineFleets.ResolveIcaoType(aircraftDisplayOrCode);
-        return System.Linq.Enumerable.Any<AirlineFleets.FleetAircraft>((System.Collections.Generic.IEnumerable<AirlineFleets.FleetAircraft>)AirlineFleets.ResolveFleet(careerId, legacyIata), (System.Func<AirlineFleets.FleetAircraft, bool>)((AirlineFleets.FleetAircraft aircraft) => aircraft.UsableRangeNm >= distanceNm && (type == aircraft.IcaoType || expected == AirlineFleets.Normalize(aircraft.IcaoType) || expected == AirlineFleets.Normalize(aircraft.DisplayName))));
+        return System.Linq.Enumerable.Any<AirlineFleets.FleetAircraft>(AirlineFleets.ResolveFleet(careerId, legacyIata), (AirlineFleets.FleetAircraft aircraft) => aircraft.UsableRangeNm >= distanceNm && (type == aircraft.IcaoType || expected == AirlineFleets.Normalize(aircraft.IcaoType) || expected == AirlineFleets.Normalize(aircraft.DisplayName)));
     }
     public static string DisplayNameFor(string careerId, string legacyIata, string aircraftDisplayOrCode)
     {
         string type = AirlineFleets.ResolveIcaoType(aircraftDisplayOrCode);
-        return System.Linq.Enumerable.FirstOrDefault<AirlineFleets.FleetAircraft>((System.Collections.Generic.IEnumerable<AirlineFleets.FleetAircraft>)AirlineFleets.ResolveFleet(careerId, legacyIata), (System.Func<AirlineFleets.FleetAircraft, bool>)((AirlineFleets.FleetAircraft a) => a.IcaoType == type))?.DisplayName ?? aircraftDisplayOrCode;
+        return System.Linq.Enumerable.FirstOrDefault<AirlineFleets.FleetAircraft>(AirlineFleets.ResolveFleet(careerId, legacyIata), (AirlineFleets.FleetAircraft a) => a.IcaoType == type)?.DisplayName ?? aircraftDisplayOrCode;
     }
     public static bool IsRouteAircraftAllowed(string careerId, string legacyIata, string origin, string destination, string aircraftDisplayOrCode)
     {
@@ -53,7 +53,7 @@ public static partial class AirlineFleets
     {
         string type = AirlineFleets.ResolveIcaoType(aircraftDisplayOrCode);
         string career = AirlineFleets.ResolveCareerId(careerId, legacyIata);
-        return System.Linq.Enumerable.Any<AirlineFleets.FleetAircraft>((System.Collections.Generic.IEnumerable<AirlineFleets.FleetAircraft>)AirlineFleets.ResolveFleet(careerId, legacyIata), (System.Func<AirlineFleets.FleetAircraft, bool>)((AirlineFleets.FleetAircraft aircraft) => (distanceNm <= 0 || aircraft.UsableRangeNm >= distanceNm) && (string.IsNullOrWhiteSpace(aircraftDisplayOrCode) || aircraft.IcaoType == type) && Melsavio.Services.RouteAircraftRestrictions.IsAllowed(career, origin, destination, aircraft.IcaoType)));
+        return System.Linq.Enumerable.Any<AirlineFleets.FleetAircraft>(AirlineFleets.ResolveFleet(careerId, legacyIata), (AirlineFleets.FleetAircraft aircraft) => (distanceNm <= 0 || aircraft.UsableRangeNm >= distanceNm) && (string.IsNullOrWhiteSpace(aircraftDisplayOrCode) || aircraft.IcaoType == type) && Melsavio.Services.RouteAircraftRestrictions.IsAllowed(career, origin, destination, aircraft.IcaoType));
     }
     private static string ResolveCareerId(string careerId, string legacyIata)
     {
@@ -63,10 +63,10 @@ public static partial class AirlineFleets
             return identity;
         }
         string iata = (legacyIata ?? (identity.Length <= 2 ? identity : string.Empty)).Trim();
-        if (!catalog.IataToIcao.TryGetValue(iata, out var icao) || icao.Count != 1) {
+        if (!catalog.IataToIcao.TryGetValue(iata, out var icaoCodes) || icaoCodes.Count != 1) {
             return identity;
         }
-        return System.Linq.Enumerable.Single<string>((System.Collections.Generic.IEnumerable<string>)icao);
+        return System.Linq.Enumerable.Single<string>(icaoCodes);
     }
     public static string Pick(string airlineIcao, string airlineIata, int distanceNm, int durationMin, int seed, string origin = null, string destination = null)
     {
@@ -88,7 +88,7 @@ public static partial class AirlineFleets
         for (int i = 0; i < categories.Length; i++)
         {
             int category = categories[i];
-            AirlineFleets.FleetAircraft[] candidates = System.Linq.Enumerable.ToArray<AirlineFleets.FleetAircraft>(System.Linq.Enumerable.Where<AirlineFleets.FleetAircraft>((System.Collections.Generic.IEnumerable<AirlineFleets.FleetAircraft>)fleet, (System.Func<AirlineFleets.FleetAircraft, bool>)((AirlineFleets.FleetAircraft aircraft) => aircraft.Category == category)));
+            AirlineFleets.FleetAircraft[] candidates = System.Linq.Enumerable.ToArray<AirlineFleets.FleetAircraft>(System.Linq.Enumerable.Where<AirlineFleets.FleetAircraft>(fleet, (AirlineFleets.FleetAircraft aircraft) => aircraft.Category == category));
             if (candidates.Length != 0)
             {
                 return AirlineFleets.DeterministicWeightedPick(candidates, seed).DisplayName;
@@ -105,7 +105,7 @@ public static partial class AirlineFleets
         }
         string expected = AirlineFleets.Normalize(aircraftDisplayOrCode);
         string type = AirlineFleets.ResolveIcaoType(aircraftDisplayOrCode);
-        return System.Linq.Enumerable.Any<AirlineFleets.FleetAircraft>((System.Collections.Generic.IEnumerable<AirlineFleets.FleetAircraft>)AirlineFleets.ResolveFleet(airlineIcao, airlineIata), (System.Func<AirlineFleets.FleetAircraft, bool>)((AirlineFleets.FleetAircraft aircraft) => type == aircraft.IcaoType || string.Equals(expected, AirlineFleets.Normalize(aircraft.IcaoType), System.StringComparison.OrdinalIgnoreCase) || string.Equals(expected, AirlineFleets.Normalize(aircraft.DisplayName), System.StringComparison.OrdinalIgnoreCase)));
+        return System.Linq.Enumerable.Any<AirlineFleets.FleetAircraft>(AirlineFleets.ResolveFleet(airlineIcao, airlineIata), (AirlineFleets.FleetAircraft aircraft) => type == aircraft.IcaoType || string.Equals(expected, AirlineFleets.Normalize(aircraft.IcaoType), System.StringComparison.OrdinalIgnoreCase) || string.Equals(expected, AirlineFleets.Normalize(aircraft.DisplayName), System.StringComparison.OrdinalIgnoreCase));
     }
     public static string ResolveIcaoType(string aircraftDisplayOrCode)
     {
@@ -158,11 +158,11 @@ public static partial class AirlineFleets
         Melsavio.Services.AirlineDivisionCatalog.Division division = Melsavio.Services.AirlineDivisionCatalog.Current.Find(icao);
         if (division != null)
         {
-            return System.Linq.Enumerable.ToArray<AirlineFleets.FleetAircraft>(System.Linq.Enumerable.Select<AirlineFleets.FleetAircraft, AirlineFleets.FleetAircraft>(System.Linq.Enumerable.Select<string, AirlineFleets.FleetAircraft>(System.Linq.Enumerable.Where<string>((System.Collections.Generic.IEnumerable<string>)division.AircraftTypes, (System.Func<string, bool>)catalog.AircraftTypes.ContainsKey), (System.Func<string, AirlineFleets.FleetAircraft>)((string type) => catalog.AircraftTypes[type])), (System.Func<AirlineFleets.FleetAircraft, AirlineFleets.FleetAircraft>)((AirlineFleets.FleetAircraft a) => a with
+            return System.Linq.Enumerable.ToArray<AirlineFleets.FleetAircraft>(System.Linq.Enumerable.Select<AirlineFleets.FleetAircraft, AirlineFleets.FleetAircraft>(System.Linq.Enumerable.Select<string, AirlineFleets.FleetAircraft>(System.Linq.Enumerable.Where<string>(division.AircraftTypes, (System.Func<string, bool>)catalog.AircraftTypes.ContainsKey), (string type) => catalog.AircraftTypes[type]), (AirlineFleets.FleetAircraft a) => a with
             {
-                DisplayName = System.Collections.Generic.CollectionExtensions.GetValueOrDefault<string, string>((System.Collections.Generic.IReadOnlyDictionary<string, string>)division.AircraftDisplayNames, a.IcaoType) ?? a.DisplayName,
+                DisplayName = System.Collections.Generic.CollectionExtensions.GetValueOrDefault<string, string>(division.AircraftDisplayNames, a.IcaoType) ?? a.DisplayName,
                 AircraftCount = default(int?)
-            })));
+            }));
         }
         if (icao.Contains('-'))
         {
@@ -177,11 +177,10 @@ public static partial class AirlineFleets
         {
             return System.Array.Empty<AirlineFleets.FleetAircraft>();
         }
-        string code = System.Linq.Enumerable.Single<string>((System.Collections.Generic.IEnumerable<string>)codes);
+        string code = System.Linq.Enumerable.Single<string>(codes);
         if (!catalog.ByIcao.TryGetValue(code, out var codeFleet))
         {
-            System.Collections.Generic.IReadOnlyList<AirlineFleets.FleetAircraft> result = System.Array.Empty<AirlineFleets.FleetAircraft>();
-            return result;
+            return System.Array.Empty<AirlineFleets.FleetAircraft>();
         }
         return AirlineFleets.PassengerFleet(code, codeFleet);
     }
@@ -195,8 +194,7 @@ public static partial class AirlineFleets
         {
             return fleet;
         }
-        IReadOnlyList<FleetAircraft> unified = fleet.Where(a => !AirlineFleets.IsFreighterLabel(a.DisplayName)).ToArray();
-        return unified;
+        return fleet.Where(a => !AirlineFleets.IsFreighterLabel(a.DisplayName)).ToArray();
     }
     private static bool IsFreighterLabel(string label) => label.Contains("freighter", StringComparison.OrdinalIgnoreCase) || label.Contains("cargo", StringComparison.OrdinalIgnoreCase) || label.Contains("BCF", StringComparison.OrdinalIgnoreCase) || label.Contains("BDSF", StringComparison.OrdinalIgnoreCase) || label.EndsWith("F", StringComparison.OrdinalIgnoreCase);
     private static AirlineFleets.Catalog EnsureCatalog()
@@ -250,30 +248,27 @@ public static partial class AirlineFleets
         {
             destination.IataToIcao.Clear();
         }
-        foreach ((string key, System.Collections.Generic.HashSet<string> value) in source.IataToIcao)
+        foreach ((string iata, System.Collections.Generic.HashSet<string> codes) in source.IataToIcao)
         {
-            string text = key;
-            System.Collections.Generic.HashSet<string> codes = value;
-            if (!destination.IataToIcao.TryGetValue(text, out System.Collections.Generic.HashSet<string> hashSet))
+            if (!destination.IataToIcao.TryGetValue(iata, out System.Collections.Generic.HashSet<string> destinationCodes))
             {
-                destination.IataToIcao[text] = hashSet = new System.Collections.Generic.HashSet<string>((System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.OrdinalIgnoreCase);
+                destination.IataToIcao[iata] = destinationCodes = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
             }
-            hashSet.UnionWith((System.Collections.Generic.IEnumerable<string>)codes);
+            destinationCodes.UnionWith(codes);
         }
-        foreach ((string identity, string icao2) in source.AircraftIdentityToIcao)
+        foreach ((string identity, string icao) in source.AircraftIdentityToIcao)
         {
-            destination.AircraftIdentityToIcao[identity] = icao2;
+            destination.AircraftIdentityToIcao[identity] = icao;
         }
         foreach ((string type, AirlineFleets.FleetAircraft aircraft) in source.AircraftTypes)
         {
             destination.AircraftTypes[type] = aircraft;
         }
-        foreach ((string icao, System.Collections.Generic.IReadOnlyList<AirlineFleets.FleetAircraft> list) in source.ByIcao)
+        foreach ((string icao, System.Collections.Generic.IReadOnlyList<AirlineFleets.FleetAircraft> fleet) in source.ByIcao)
         {
-            System.Collections.Generic.IReadOnlyList<AirlineFleets.FleetAircraft> aircraft = list;
-            if (aircraft.Count != 0 && (replaceAirlineFleets || !destination.ByIcao.ContainsKey(icao)))
+            if (fleet.Count != 0 && (replaceAirlineFleets || !destination.ByIcao.ContainsKey(icao)))
             {
-                destination.ByIcao[icao] = aircraft;
+                destination.ByIcao[icao] = fleet;
             }
         }
     }
@@ -297,14 +292,14 @@ public static partial class AirlineFleets
     };
     private static AirlineFleets.FleetAircraft DeterministicWeightedPick(System.Collections.Generic.IReadOnlyList<AirlineFleets.FleetAircraft> candidates, int seed)
     {
-        int total = System.Linq.Enumerable.Sum<AirlineFleets.FleetAircraft>((System.Collections.Generic.IEnumerable<AirlineFleets.FleetAircraft>)candidates, (System.Func<AirlineFleets.FleetAircraft, int>)((AirlineFleets.FleetAircraft candidate) => System.Math.Max(1, candidate.AircraftCount.GetValueOrDefault(1))));
+        int total = System.Linq.Enumerable.Sum<AirlineFleets.FleetAircraft>(candidates, (AirlineFleets.FleetAircraft candidate) => System.Math.Max(1, candidate.AircraftCount.GetValueOrDefault(1)));
         int target = (int)((uint)seed % (uint)total);
-        foreach (AirlineFleets.FleetAircraft candidate2 in candidates)
+        foreach (AirlineFleets.FleetAircraft candidate in candidates)
         {
-            target -= System.Math.Max(1, candidate2.AircraftCount.GetValueOrDefault(1));
+            target -= System.Math.Max(1, candidate.AircraftCount.GetValueOrDefault(1));
             if (target < 0)
             {
-                return candidate2;
+                return candidate;
             }
         }
         return candidates[candidates.Count - 1];
@@ -325,14 +320,14 @@ public static partial class AirlineFleets
         {
             return "Bombardier";
         }
-        return System.Linq.Enumerable.FirstOrDefault<string>((System.Collections.Generic.IEnumerable<string>)displayName.Split(' ', System.StringSplitOptions.RemoveEmptyEntries)) ?? string.Empty;
+        return System.Linq.Enumerable.FirstOrDefault<string>(displayName.Split(' ', System.StringSplitOptions.RemoveEmptyEntries)) ?? string.Empty;
     }
     private static string Normalize(string value)
     {
-        return new string(System.Linq.Enumerable.ToArray<char>(System.Linq.Enumerable.Select<char, char>(System.Linq.Enumerable.Where<char>((System.Collections.Generic.IEnumerable<char>)value, (System.Func<char, bool>)char.IsLetterOrDigit), (System.Func<char, char>)char.ToUpperInvariant)));
+        return new string(System.Linq.Enumerable.ToArray<char>(System.Linq.Enumerable.Select<char, char>(System.Linq.Enumerable.Where<char>(value, (System.Func<char, bool>)char.IsLetterOrDigit), (System.Func<char, char>)char.ToUpperInvariant)));
     }
     private static readonly object Gate = new object();
-    private static readonly System.Collections.Generic.IReadOnlyDictionary<string, string> AircraftIcaoAliases = new System.Collections.Generic.Dictionary<string, string>((System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.OrdinalIgnoreCase)
+    private static readonly System.Collections.Generic.IReadOnlyDictionary<string, string> AircraftIcaoAliases = new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase)
     {
         { "B737700", "B737" },
         { "737700", "B737" },
@@ -354,19 +349,19 @@ public static partial class AirlineFleets
         { "TBM900", "TBM9" },
         { "CONCORDE", "CONC" }
     };
-    private static readonly System.Collections.Generic.IReadOnlyDictionary<string, string> CargoDisplayNames = new System.Collections.Generic.Dictionary<string, string>((System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.OrdinalIgnoreCase)
+    private static readonly System.Collections.Generic.IReadOnlyDictionary<string, string> CargoDisplayNames = new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase)
     {
         { "B77L", "Boeing 777 freighter" }
     };
     private sealed record FleetAircraft(string IcaoType, string DisplayName, string Family, int Category, int UsableRangeNm, int? AircraftCount);
     private sealed class Catalog
     {
-        public System.Collections.Generic.Dictionary<string, System.Collections.Generic.IReadOnlyList<AirlineFleets.FleetAircraft>> ByIcao { get; } = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.IReadOnlyList<AirlineFleets.FleetAircraft>>((System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.OrdinalIgnoreCase);
+        public System.Collections.Generic.Dictionary<string, System.Collections.Generic.IReadOnlyList<AirlineFleets.FleetAircraft>> ByIcao { get; } = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.IReadOnlyList<AirlineFleets.FleetAircraft>>(System.StringComparer.OrdinalIgnoreCase);
 
-        public System.Collections.Generic.Dictionary<string, AirlineFleets.FleetAircraft> AircraftTypes { get; } = new System.Collections.Generic.Dictionary<string, AirlineFleets.FleetAircraft>((System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.OrdinalIgnoreCase);
+        public System.Collections.Generic.Dictionary<string, AirlineFleets.FleetAircraft> AircraftTypes { get; } = new System.Collections.Generic.Dictionary<string, AirlineFleets.FleetAircraft>(System.StringComparer.OrdinalIgnoreCase);
 
-        public System.Collections.Generic.Dictionary<string, System.Collections.Generic.HashSet<string>> IataToIcao { get; } = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.HashSet<string>>((System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.OrdinalIgnoreCase);
+        public System.Collections.Generic.Dictionary<string, System.Collections.Generic.HashSet<string>> IataToIcao { get; } = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.HashSet<string>>(System.StringComparer.OrdinalIgnoreCase);
 
-        public System.Collections.Generic.Dictionary<string, string> AircraftIdentityToIcao { get; } = new System.Collections.Generic.Dictionary<string, string>((System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.OrdinalIgnoreCase);
+        public System.Collections.Generic.Dictionary<string, string> AircraftIdentityToIcao { get; } = new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
     }
 }
