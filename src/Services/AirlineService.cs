@@ -247,14 +247,10 @@ namespace Melsavio
             return Task.FromResult(airlines);
         }
 
-        public Task<List<Route>> GetAirlineRoutesAsync(string airlineId)
+        public async Task<List<Route>> GetAirlineRoutesAsync(string airlineId)
         {
-            var airline = ResolveAirlineIdentity(
-                WithHistoricArchiveAirlines(LoadAirlinesFromDatabase()), airlineId);
-            if (airline != null) EnrichAirlineCodes(airline);
-            if (airline != null)
-                _airlineRoutesService.Value.PopulateAirlineRoutes(airline);
-            return Task.FromResult(airline?.Routes ?? new List<Route>());
+            var airline = await GetAirlineWithRoutesAsync(airlineId);
+            return airline?.Routes ?? new List<Route>();
         }
 
         public async Task<double> CalculateAcceptanceProbabilityAsync(string airlineId, PilotLevel pilotLevel)
