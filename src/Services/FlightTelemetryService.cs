@@ -81,7 +81,7 @@ var response = await _backend.PostAsync<AuthorityEnvelope>("career/initialize", 
     userId = local.Id,
     schemaVersion = 1,
     airlineSelectionKey = match?.StableKey,
-    airlineId = match != null ? 1 : (int?)null
+    airlineId = match?.StableKey
 }, ct);
 local.ClearVerifiedArchiveRoutePacks();
 if (response != null)
