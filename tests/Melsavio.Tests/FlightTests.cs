@@ -90,6 +90,9 @@ public class FlightTests
 
         await WaitUntil(() => dashboard.NextFlight is { IsCustomFlight: true }, "custom next flight");
         Assert.Equal(("RJAA", "RJTT"), (dashboard.NextFlight!.DepartureAirport, dashboard.NextFlight.ArrivalAirport));
+        // The next-flight card's destination clock reads Tokyo time (UTC+9), not a default UTC-5.
+        var tokyo = DateTime.UtcNow.AddHours(9);
+        Assert.Contains(dashboard.DestinationTime, new[] { tokyo.ToString("HH:mm"), tokyo.AddMinutes(1).ToString("HH:mm") });
         Assert.False(custom.IsVisible);
         var prefs = await SendAsUser(HttpMethod.Get, $"firestore/v1/projects/melsavio-local/databases/(default)/documents/userPreferences/{_uid}", null);
         Assert.Contains("RJAA", prefs.ToJsonString());

@@ -18,6 +18,7 @@ public sealed class DbRouteSource
     private Dictionary<string, List<Route>> _byIcao = new(StringComparer.OrdinalIgnoreCase);
     private Dictionary<string, List<Route>> _byIata = new(StringComparer.OrdinalIgnoreCase);
     private Dictionary<string, string> _icaoToIata = new(StringComparer.OrdinalIgnoreCase);
+    private Dictionary<string, string> _airportTimeZones = new(StringComparer.OrdinalIgnoreCase);
     private Dictionary<string, List<Route>>? _departuresByOrigin;
     private bool _loaded;
     public const string ActiveRouteDbPointerFileName = "active-routes-db.txt";
@@ -278,6 +279,14 @@ public sealed class DbRouteSource
         return _icaoToIata.TryGetValue(airlineIcao ?? string.Empty, out var iata) ? iata : string.Empty;
     }
 
+    /// <summary>The time zone routes.db gives an airport (ICAO), or null where it gives none.</summary>
+    public TimeZoneInfo? GetAirportTimeZone(string airportIcao)
+    {
+        EnsureLoaded();
+        return _airportTimeZones.TryGetValue(airportIcao ?? string.Empty, out var id)
+               && RouteScheduleTime.TryFindTimeZone(id, out var zone) ? zone : null;
+    }
+
     public void Invalidate()
     {
         lock (_gate)
@@ -298,11 +307,15 @@ public sealed class DbRouteSource
             var byIcao = new Dictionary<string, List<Route>>(StringComparer.OrdinalIgnoreCase);
             var byIata = new Dictionary<string, List<Route>>(StringComparer.OrdinalIgnoreCase);
             var icaoToIata = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var airportTimeZones = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             try
             {
                 var dbPath = ResolveDbPath();
                 if (File.Exists(dbPath))
+                {
                     LoadFrom(dbPath, byIcao, byIata, icaoToIata);
+                    LoadAirportTimeZones(dbPath, airportTimeZones);
+                }
             }
             catch
             {
@@ -311,9 +324,21 @@ public sealed class DbRouteSource
             _byIcao = byIcao;
             _byIata = byIata;
             _icaoToIata = icaoToIata;
+            _airportTimeZones = airportTimeZones;
             _departuresByOrigin = null;
             _loaded = true;
         }
+    }
+
+    private static void LoadAirportTimeZones(string dbPath, Dictionary<string, string> airportTimeZones)
+    {
+        using var conn = new SqliteConnection($"Data Source={dbPath};Mode=ReadOnly");
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "SELECT icao, timezone FROM airports WHERE timezone IS NOT NULL";
+        using var reader = cmd.ExecuteReader();
+        while (reader.Read())
+            airportTimeZones[reader.GetString(0).Trim()] = reader.GetString(1);
     }
 
     private static void LoadFrom(

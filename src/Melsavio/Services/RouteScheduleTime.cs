@@ -48,7 +48,7 @@ public static class RouteScheduleTime
     return true;
   }
 
-  private static bool TryFindTimeZone(string? id, out TimeZoneInfo zone)
+  internal static bool TryFindTimeZone(string? id, out TimeZoneInfo zone)
   {
     zone = TimeZoneInfo.Utc;
     if (string.IsNullOrWhiteSpace(id)) return false;

@@ -1329,6 +1329,8 @@ namespace Melsavio.ViewModels
         {
             if (NextFlight?.ArrivalAirport != null)
             {
+                if (DbRouteSource.Instance.GetAirportTimeZone(NextFlight.ArrivalAirport) is { } zone)
+                    return zone.GetUtcOffset(DateTime.UtcNow).TotalHours;
                 switch (NextFlight.ArrivalAirport)
                 {
                     case "KEWR": return -5;
